@@ -152,6 +152,52 @@ public static partial class DellProbe
         return string.Join(", ", parts);
     }
 
+    /// <summary>
+    /// Mọi lớp của namespace: phương thức (tham số vào → ra) và tối đa MaxInstances bản ghi mỗi lớp.
+    /// Lớp hệ thống (__…) bị bỏ; lớp có tên bắt đầu bằng SkipValuePrefixes không in bản ghi. Lớp
+    /// không có phương thức lẫn bản ghi thì không in gì.
+    /// </summary>
+    static void DumpNamespace(StringBuilder sb, string ns)
+    {
+        var opts = new System.Management.EnumerationOptions { EnumerateDeep = true, Timeout = TimeSpan.FromSeconds(10), ReturnImmediately = false };
+        using var root = new ManagementClass(new ManagementScope(ns), new ManagementPath(), null);
+        int shown = 0;
+        foreach (ManagementClass c in root.GetSubclasses(opts))
+        using (c)
+        {
+            string name = c.ClassPath.ClassName;
+            if (name.StartsWith("__", StringComparison.Ordinal)) continue;
+            var part = new StringBuilder();
+            try
+            {
+                foreach (MethodData m in c.Methods)
+                    part.AppendLine($"   phương thức {m.Name}({Params(m.InParameters)}) → ({Params(m.OutParameters)})");
+                if (!SkipValuePrefixes.Any(p => name.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+                {
+                    int n = 0;
+                    // Chỉ bản ghi của chính lớp này; lớp con tự in khi tới lượt
+                    using var instances = c.GetInstances(new System.Management.EnumerationOptions { EnumerateDeep = false, Timeout = TimeSpan.FromSeconds(10), ReturnImmediately = false });
+                    foreach (ManagementObject o in instances)
+                    using (o)
+                    {
+                        if (++n > MaxInstances) { part.AppendLine($"   ... (chỉ in {MaxInstances} bản ghi đầu)"); break; }
+                        part.AppendLine($"   [{n}]");
+                        DumpProperties(part, o.Properties, "      ");
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or COMException)
+            {
+                part.AppendLine($"   !! {ex.Message.Trim()}");
+            }
+            if (part.Length == 0) continue;
+            shown++;
+            sb.AppendLine($"-- {name}");
+            sb.Append(part);
+        }
+        if (shown == 0) sb.AppendLine("  (không có lớp nào có phương thức hoặc bản ghi)");
+    }
+
     static void DumpProperties(StringBuilder sb, PropertyDataCollection props, string indent)
     {
         foreach (PropertyData p in props)

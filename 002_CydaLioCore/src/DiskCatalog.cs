@@ -25,6 +25,38 @@ public static class DiskCatalog
     /// </summary>
     static readonly string[] SamsungNvmeParts = { "MZVL", "MZVK", "MZVP", "MZAL", "MZ9L" };
 
+    /// <summary>
+    /// Mọi ổ vật lý (PhysicalDrive0..31) kèm các phân vùng có ký tự ổ của nó. Phân vùng không
+    /// biết thuộc ổ nào (ổ động, Storage Spaces…) gom vào một mục Number = -1.
+    /// </summary>
+    public static List<PhysicalDiskInfo> Enumerate()
+    {
+        List<PhysicalDiskInfo> disks = [];
+        for (int n = 0; n < 32; n++)
+            if (ReadDisk(n) is { } d) disks.Add(d);
+
+        PhysicalDiskInfo? other = null;
+        foreach (DriveInfo drive in DriveInfo.GetDrives())
+        {
+            if (drive.DriveType is not (DriveType.Fixed or DriveType.Removable)) continue;
+            VolumeInfo v;
+            try
+            {
+                if (!drive.IsReady) continue;
+                v = new VolumeInfo(drive.Name.TrimEnd('\\'), drive.VolumeLabel, drive.DriveFormat,
+                    drive.TotalSize / 1073741824.0, drive.AvailableFreeSpace / 1073741824.0);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }   // ổ vừa rút hoặc bị khóa
+
+            int? num = DiskNumberOf(v.Letter);
+            PhysicalDiskInfo? disk = num is int k ? disks.FirstOrDefault(x => x.Number == k) : null;
+            if (disk == null) disk = other ??= new PhysicalDiskInfo { Number = -1, Model = "Ổ khác" };
+            disk.Volumes.Add(v);
+        }
+        if (other != null) disks.Add(other);
+        return disks;
+    }
+
     /// <summary>Ổ đĩa (ví dụ "C:") → số ổ vật lý (0, 1, 2...), null nếu không đọc được.</summary>
     private static int? DiskNumberOf(string letter)
     {
@@ -81,7 +113,7 @@ public static class DiskCatalog
             var fix = FixModelName(model);
             model = fix.Name;
             if (fix.Nvme && bus.Length == 0) bus = "NVMe";
-            if (model.Length == 0) model = "Ổ NVMe";
+            if (model.Length == 0 && bus == "NVMe") model = "Ổ NVMe";
 
             // 2) Loại ổ: quay đĩa hay không (seek penalty)
             var q2 = new STORAGE_PROPERTY_QUERY { PropertyId = 7, QueryType = 0 };

@@ -183,6 +183,46 @@ public static partial class DiskSmartReader
         }
     }
 
+    /// <summary>
+    /// Số liệu Windows tự đọc từ ổ (MSFT_StorageReliabilityCounter) khi driver chặn Health Log.
+    /// Ít hơn Health Log: không có số TB đã ghi/đọc. Null khi Windows không có số liệu nào.
+    /// </summary>
+    private static DiskSmart? ReadNvmeReliability(int diskNumber)
+    {
+        try
+        {
+            // DeviceId của bộ đếm trùng số ổ (MSFT_Disk.Number / MSFT_PhysicalDisk.DeviceId)
+            using var searcher = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage",
+                $"SELECT * FROM MSFT_StorageReliabilityCounter WHERE DeviceId = '{diskNumber}'");
+            foreach (ManagementBaseObject o in searcher.Get())
+            using (o)
+            {
+                long? temp = Prop(o, "Temperature"), wear = Prop(o, "Wear"), hours = Prop(o, "PowerOnHours"),
+                      cycles = Prop(o, "StartStopCycleCount"), readErr = Prop(o, "ReadErrorsUncorrected"), writeErr = Prop(o, "WriteErrorsUncorrected");
+                if (temp is null && wear is null && hours is null && cycles is null && readErr is null && writeErr is null) continue;
+                // Nhiệt độ 0 nghĩa là ổ không báo
+                double? tempC = temp > 0 ? temp : null;
+                var attrs = new List<SmartAttr>();
+                if (tempC != null) attrs.Add(new SmartAttr(0, "Nhiệt độ", $"{tempC:0} °C", tempC >= 70));
+                if (wear != null) attrs.Add(new SmartAttr(0, "Mức hao mòn", $"{wear}%", wear >= 90));
+                if (hours != null) attrs.Add(new SmartAttr(0, "Giờ đã chạy", $"{hours:N0} giờ", false));
+                if (cycles != null) attrs.Add(new SmartAttr(0, "Số lần bật nguồn", cycles.Value.ToString("N0"), false));
+                if (readErr != null) attrs.Add(new SmartAttr(0, "Lỗi đọc không sửa được", readErr.Value.ToString("N0"), readErr > 0));
+                if (writeErr != null) attrs.Add(new SmartAttr(0, "Lỗi ghi không sửa được", writeErr.Value.ToString("N0"), writeErr > 0));
+                return new DiskSmart
+                {
+                    Number = diskNumber, Source = "Windows Storage (MSFT_StorageReliabilityCounter)",
+                    HealthPercent = wear is null ? null : (int)Math.Clamp(100 - wear.Value, 0, 100),
+                    TempC = tempC, PowerOnHours = hours, PowerCycles = cycles,
+                    Warning = readErr > 0 || writeErr > 0,
+                    Attrs = attrs,
+                };
+            }
+        }
+        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException) { }
+        return null;
+    }
+
     private static readonly List<string> RstTrace = new();
 
     /// <summary>Đọc Health Log page 02h qua NVMe tunnel của driver RAID Intel.</summary>

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace CydaLio.Core;
 
-public sealed record MacroFileInfo(string Path, bool HasMacro, string? Error)
+public sealed record MacroFileInfo(string Path, bool HasMacro, string? Error = null)
 {
     public string Name => System.IO.Path.GetFileName(Path);
 }
@@ -15,7 +15,7 @@ public sealed record JunkOptions(bool BrokenNames, bool HiddenSheets)
     public bool Any => BrokenNames || HiddenSheets;
 }
 
-public sealed record JunkReport(int BrokenNames, int HiddenSheets, string? Error)
+public sealed record JunkReport(int BrokenNames, int HiddenSheets, string? Error = null)
 {
     public bool Found => BrokenNames > 0 || HiddenSheets > 0;
 }

@@ -77,8 +77,8 @@ namespace CydaLio.Core
 
                 var info = new UpdateInfo(
                     Version: best,
-                    Tag: "v" + best,
-                    HtmlUrl: first.M.Page ?? first.Base,
+                    TagName: "v" + best,
+                    PageUrl: first.M.Page ?? first.Base,
                     PublishedAt: null,
                     Notes: first.M.Notes ?? "",
                     AssetName: first.M.File,

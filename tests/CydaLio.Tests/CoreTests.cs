@@ -1,0 +1,163 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using CydaLio.Core;
+using Xunit;
+
+namespace CydaLio.Tests;
+
+public class JsonLiteTests
+{
+    [Fact]
+    public void ParseDict_ReadsNestingNumbersAndEscapes()
+    {
+        var d = JsonLite.ParseDict("""{"a":{"b":[1,2.5,"x\n\"\u00e9",true,null]},"n":-7,"big":1e3}""")!;
+        var list = (List<object>)((Dictionary<string, object>)d["a"])["b"];
+        Assert.Equal(1L, list[0]);
+        Assert.Equal(2.5, list[1]);
+        Assert.Equal("x\n\"é", list[2]);
+        Assert.Equal(true, list[3]);
+        Assert.Null(list[4]);
+        Assert.Equal(-7L, d["n"]);
+        Assert.Equal(1000.0, d["big"]);
+    }
+
+    [Theory]
+    [InlineData("{\"a\":")]
+    [InlineData("not json")]
+    [InlineData("[1,2]")]
+    [InlineData("\"text\"")]
+    public void ParseDict_InvalidOrNonObject_IsNull(string json) => Assert.Null(JsonLite.ParseDict(json));
+}
+
+public class SensorTests
+{
+    private static SensorSnapshot Snap(params (string Type, string Name, double Value)[] items) =>
+        new(DateTime.UtcNow, items.Select(i => new SensorItem("CPU", i.Type, i.Name, i.Value)).ToList());
+
+    [Fact]
+    public void CpuTemperature_FollowsPreferenceOrder()
+    {
+        // A named package sensor wins over hotter cores and over later names in the list.
+        Assert.Equal(70, SensorHost.CpuTemperature(Snap(("Temperature", "Core #1", 90), ("Temperature", "Core Max", 80),
+            ("Temperature", "CPU Package", 70), ("Power", "Tdie", 5))));
+        Assert.Equal(80, SensorHost.CpuTemperature(Snap(("Temperature", "Core #1", 90), ("Temperature", "Core Max", 80))));
+        // Without a preferred name the hottest core is used; a non-temperature sensor never counts.
+        Assert.Equal(91, SensorHost.CpuTemperature(Snap(("Temperature", "Core #1", 90), ("Temperature", "Core #2", 91),
+            ("Power", "CPU Package", 30))));
+        Assert.Null(SensorHost.CpuTemperature(Snap(("Temperature", "GPU Core", 60), ("Load", "Core #1", 50))));
+    }
+
+    [Fact]
+    public void Snapshot_RoundTripsThroughJson()
+    {
+        var snap = Snap(("Temperature", "CPU Package", 61.5), ("Load", "CPU Total", 12));
+        var back = JsonSerializer.Deserialize<SensorSnapshot>(JsonSerializer.Serialize(snap))!;
+        Assert.Equal(snap.WrittenUtc, back.WrittenUtc);
+        Assert.Equal(snap.Items, back.Items);
+        Assert.Equal(61.5, SensorHost.CpuTemperature(back));
+    }
+}
+
+public class UpdateTests
+{
+    [Theory]
+    [InlineData("2.0.1", true)]
+    [InlineData("2.0.2", false)]
+    [InlineData("2.0.10", false)] // compared as numbers, not text
+    [InlineData("bản lạ", false)]
+    public void IsNewerThan(string current, bool expected)
+    {
+        var info = new UpdateInfo(new Version(2, 0, 2), "v2.0.2", "", null, "", null, null, 0, []);
+        Assert.Equal(expected, info.IsNewerThan(current));
+    }
+
+    [Fact]
+    public async Task CheckLatest_PicksHighestSkipsBadAndReportsAllFailing()
+    {
+        int port;
+        using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); }
+        string root = $"http://127.0.0.1:{port}/";
+        var manifests = new Dictionary<string, string>
+        {
+            ["/a/version.json"] = """{"version":"2.0.1","file":"old.exe"}""",
+            ["/bad/version.json"] = """{"version":"9.9.9"}""",
+            ["/b/version.json"] = """{"version":"v2.1.0","file":"CydaLio 2.1.0.exe","sha256":"AB","notes":"mới"}""",
+            ["/c/version.json"] = """{"version":"2.1.0","file":"CydaLio 2.1.0.exe","page":"http://127.0.0.1/p"}""",
+        };
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(root);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await listener.GetContextAsync(); } catch { return; }
+                if (manifests.TryGetValue(ctx.Request.Url!.AbsolutePath, out var body))
+                {
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    ctx.Response.OutputStream.Write(bytes);
+                }
+                else ctx.Response.StatusCode = 404;
+                ctx.Response.Close();
+            }
+        });
+
+        string[] saved = UpdateSources.BaseUrls.ToArray();
+        try
+        {
+            string[] bases = [root + "a/", root + "bad/", root + "b/", root + "c/"];
+            bases.CopyTo(UpdateSources.BaseUrls, 0);
+            var ok = await UpdateChecker.CheckLatestAsync();
+            Assert.Null(ok.Error);
+            var info = ok.Info!;
+            Assert.Equal(new Version(2, 1, 0), info.Version);
+            Assert.Equal("v2.1.0", info.TagName);
+            // The first source with the best version gives file, hash, notes and page; every such
+            // source gets a download URL, in list order.
+            Assert.Equal(root + "b/", info.PageUrl);
+            Assert.Equal("AB", info.Sha256);
+            Assert.Equal([root + "b/CydaLio%202.1.0.exe", root + "c/CydaLio%202.1.0.exe"], info.AssetUrls);
+
+            for (int i = 0; i < UpdateSources.BaseUrls.Length; i++) UpdateSources.BaseUrls[i] = root + "none" + i + "/";
+            var fail = await UpdateChecker.CheckLatestAsync();
+            Assert.Null(fail.Info);
+            Assert.StartsWith("Không kết nối được nguồn cập nhật nào", fail.Error);
+        }
+        finally
+        {
+            saved.CopyTo(UpdateSources.BaseUrls, 0);
+            listener.Stop();
+        }
+    }
+}
+
+public class MacroCleanerTests
+{
+    [Fact]
+    public void Scan_FindsVbaProjectInXlsm_AndReportsCorruptFile()
+    {
+        string dir = Directory.CreateTempSubdirectory("cydalio-macro").FullName;
+        try
+        {
+            string withMacro = Path.Combine(dir, "a.xlsm"), plain = Path.Combine(dir, "b.xlsm"), broken = Path.Combine(dir, "c.xlsm");
+            using (var z = ZipFile.Open(withMacro, ZipArchiveMode.Create))
+            {
+                z.CreateEntry("xl/workbook.xml");
+                z.CreateEntry("xl/vbaProject.bin");
+            }
+            using (var z = ZipFile.Open(plain, ZipArchiveMode.Create)) z.CreateEntry("xl/workbook.xml");
+            File.WriteAllBytes(broken, [1, 2, 3, 4, 5]);
+
+            Assert.Equal(new MacroFileInfo(withMacro, true), MacroCleaner.Scan(withMacro));
+            Assert.Equal(new MacroFileInfo(plain, false), MacroCleaner.Scan(plain));
+            var bad = MacroCleaner.Scan(broken);
+            Assert.False(bad.HasMacro);
+            Assert.False(string.IsNullOrEmpty(bad.Error));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+}
