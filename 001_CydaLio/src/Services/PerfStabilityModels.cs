@@ -58,12 +58,22 @@ public static class PerfSegmentKindExtensions
 /// <summary>Trạng thái hoàn thành của bài thử độc lập.</summary>
 public enum PerfModuleState
 {
+    Excluded,
     Queued,
     Running,
     Passed,
     Issue,
-    Skipped
+    Skipped,
+    Resting,
+    Completed,
+    Faulted,
+    StoppedEarly
 }
+
+public enum PerfRunMode { MixedRandom, LockSingle1Of3, LockCombo2Of3, LockFull3Of3 }
+public enum GpuTestMode { FullCombined, VramOnly, ComputeStressOnly }
+public enum GpuFullBurnConclusion { Stable, Throttled, StoppedByThermalLimit, HasError }
+public enum GpuFullBurnStopReason { CompletedTime, UserStopped, ThermalLimitReached, StabilityOrDriverError }
 
 /// <summary>
 /// Cấu hình của một đoạn chạy tải đồng thời.

@@ -82,7 +82,7 @@ internal sealed class BatReport
         return TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out var t) ? t : null;
     }
 
-    void Parse(XDocument doc)
+    internal void Parse(XDocument doc)
     {
         var bat = doc.Descendants().FirstOrDefault(x => x.Name.LocalName == "Battery");
         if (bat != null)

@@ -45,7 +45,7 @@ public static class ConsoleUi
     public static FrameworkElement Section(string title, params (string Key, string Value)[] rows) =>
         Section(title, rows.Select(r => (r.Key, r.Value, (Brush?)null)).ToArray());
 
-    public static FrameworkElement Section(string title, (string Key, string Value, Brush? Color)[] rows)
+    public static FrameworkElement Section(string title, params (string Key, string Value, Brush? Color)[] rows)
     {
         var panel = new StackPanel { Margin = new Thickness(0, 0, 24, 24) };
         panel.Children.Add(Header(title));

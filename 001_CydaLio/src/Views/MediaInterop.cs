@@ -17,6 +17,15 @@ internal interface IGraphBuilder
 }
 
 /// <summary>
+/// A DirectShow filter. Only passed along to AddFilter and RenderStream, never called, so no
+/// method is declared (the leading run here is empty).
+/// </summary>
+[ComImport, Guid("56a86895-0ad4-11ce-b03a-0020af0ba770"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IBaseFilter
+{
+}
+
+/// <summary>
 /// InterfaceIsDual puts the IDispatch slots first, so Run becomes the first method after them.
 /// </summary>
 [ComImport, Guid("56a868b1-0ad4-11ce-b03a-0020af0ba770"), InterfaceType(ComInterfaceType.InterfaceIsDual)]

@@ -120,7 +120,7 @@ public partial class OverviewView : UserControl
         // The -0.05 W dead band ignores the few mW of jitter around zero. For example, a rate of
         // -12.3 W is shown as 12.3 W, measured directly.
         if (battery < -0.05) _power = (-battery, "Đo trực tiếp (driver pin)", false);
-        else try { _power = BenchSystem.ReadTotalSystemPowerWatts(_sensors); } catch { _power = (null, "", false); }
+        else try { _power = BenchSystem.ReadTotalSystemPowerWatts(_sensors, null); } catch { _power = (null, "", false); }
     }
 
     void UpdateUi()
@@ -253,6 +253,10 @@ public partial class OverviewView : UserControl
 
     /// <summary>Nhiệt độ CPU: lấy cảm biến phần cứng, thiếu thì dùng nhiệt độ từ số liệu hệ thống.</summary>
     double CpuTemp() => (_sensors is { } s ? SensorHost.CpuTemperature(s) : null) ?? _stats.CpuTempC;
+
+    void UpdateCpuTemp() => ShowTemp(CpuTempPanel, CpuTempIcon, CpuTempText, CpuTemp(),
+        "Nhiệt độ CPU từ cảm biến phần cứng (nếu chưa bật cảm biến Admin thì lấy từ Windows).",
+        "Chưa đọc được nhiệt độ CPU. Bật 'Đọc cảm biến Admin' ở trang Cảm biến để xem.");
 
     void UpdateGpu()
     {
@@ -574,7 +578,7 @@ public partial class OverviewView : UserControl
             DiskRows.Children.Add(meta);
             foreach (var v in disk.Volumes)
                 DiskRows.Children.Add(VolumeBar.Create(v.Letter, v.UsedGb, v.TotalGb, row++,
-                    nameWidth: 12, percentWidth: 66, infoWidth: 118, height: 13));
+                    barHeight: 13, letterWidth: 78, sizeWidth: 118));
         }
         if (ordered.Count == 0)
             DiskRows.Children.Add(new TextBlock { Text = "Không đọc được ổ đĩa", Style = (Style)FindResource("DSub") });

@@ -38,11 +38,12 @@ public class TouchpadView : UserControl
     private bool ptp;
     private bool active;
     private bool doneShown;
-    private readonly string[] names;
-    private readonly Border[] tiles;
-    private readonly TextBlock[] tileTexts;
-    private readonly int[] counts;
+    private string[] names = [];
+    private Border[] tiles = [];
+    private TextBlock[] tileTexts = [];
+    private int[] counts = [];
     private readonly TextBlock hint;
+    private readonly WrapPanel tilePanel;
     private readonly TextBlock info;
     private readonly PadCanvas pad;
     private readonly DispatcherTimer tick;
@@ -84,25 +85,11 @@ public class TouchpadView : UserControl
         FontFamily = new FontFamily("Segoe UI");
         FontSize = 13;
         ptp = PtpRaw.Present();
-        names = ptp
-            ? ["Click trái", "Click phải", "Nhấp đúp", "Cuộn lên", "Cuộn xuống", "Cuộn trái", "Cuộn phải",
-               "Phóng to / thu nhỏ", "Quét kín mặt pad", "Đặt 2 ngón", "Đặt 3 ngón", "Đặt 4 ngón"]
-            : ["Click trái", "Click phải", "Nhấp đúp", "Cuộn lên", "Cuộn xuống", "Cuộn trái", "Cuộn phải",
-               "Phóng to / thu nhỏ", "Kéo thả"];
-        tiles = new Border[names.Length];
-        tileTexts = new TextBlock[names.Length];
-        counts = new int[names.Length];
 
         var root = new DockPanel { Margin = new Thickness(20) };
-        var note = ptp
-            ? "Chế độ Precision Touchpad: CydaLio đọc trực tiếp vị trí ngón tay trên mặt touchpad. " +
-              "Rê ngón tay khắp mặt pad đến khi phủ xanh hết (ô xám còn lại = vùng có thể bị liệt). " +
-              "Test đa điểm: đặt 2 / 3 / 4 ngón lên và GIỮ YÊN (đừng chạm nhanh hay vuốt vì Windows sẽ hiểu là cử chỉ)."
-            : "Touchpad này không phải loại Precision Touchpad nên không đọc được vị trí ngón tay → " +
-              "test bằng cách vẽ: nét vẽ phải liền, không giật. Thử click, nhấp đúp, giữ để kéo thả, cuộn 2 ngón, chụm 2 ngón.";
         hint = new TextBlock
         {
-            Text = note, TextWrapping = TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             Foreground = new SolidColorBrush(Color.FromRgb(30, 60, 110))
         };
         var hintBorder = new Border
@@ -120,24 +107,7 @@ public class TouchpadView : UserControl
         DockPanel.SetDock(reset, Dock.Right);
         root.Children.Add(reset);
 
-        var tilePanel = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
-        for (var i = 0; i < names.Length; i++)
-        {
-            tileTexts[i] = new TextBlock
-            {
-                Text = names[i], TextAlignment = TextAlignment.Center,
-                TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center
-            };
-            tileTexts[i].SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
-            tiles[i] = new Border
-            {
-                Width = 170, Height = 40, Margin = new Thickness(3), CornerRadius = new CornerRadius(6),
-                Padding = new Thickness(6), BorderThickness = new Thickness(1), Child = tileTexts[i]
-            };
-            tiles[i].SetResourceReference(Border.BackgroundProperty, "ControlFillColorDefaultBrush");
-            tiles[i].SetResourceReference(Border.BorderBrushProperty, "ControlStrokeColorDefaultBrush");
-            tilePanel.Children.Add(tiles[i]);
-        }
+        tilePanel = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
         DockPanel.SetDock(tilePanel, Dock.Top);
         root.Children.Add(tilePanel);
 
@@ -159,7 +129,6 @@ public class TouchpadView : UserControl
         root.Children.Add(infoBorder);
 
         pad = new PadCanvas { Painter = (dc, w, h) => { if (ptp) PaintPad(dc, w, h); else PaintDraw(dc, w, h); } };
-        pad.Cursor = ptp ? Cursors.Arrow : Cursors.Cross;
         pad.MouseLeftButtonDown += (_, e) =>
         {
             // Any left press on the pad counts as a left click, and a second press within the
@@ -202,9 +171,10 @@ public class TouchpadView : UserControl
         {
             src = PresentationSource.FromVisual(this) as HwndSource;
             src?.AddHook(Hook);
-            // If raw-input registration fails, the view falls back to drawing mode. The tile names
-            // and the hint stay as they were built for PTP.
+            // If raw-input registration fails, the view falls back to drawing mode; the tiles and
+            // the hint are chosen after registering, so they follow the mode actually in use.
             if (ptp && src is not null && !PtpRaw.Register(src.Handle)) ptp = false;
+            ChooseTiles();
             Start();
         };
         Unloaded += (_, _) =>
@@ -213,6 +183,44 @@ public class TouchpadView : UserControl
             Stop();
         };
         Reset();
+    }
+
+    /// <summary>Dựng các ô và lời dặn theo chế độ (PTP hay vẽ).</summary>
+    private void ChooseTiles()
+    {
+        names = ptp
+            ? ["Click trái", "Click phải", "Nhấp đúp", "Cuộn lên", "Cuộn xuống", "Cuộn trái", "Cuộn phải",
+               "Phóng to / thu nhỏ", "Quét kín mặt pad", "Đặt 2 ngón", "Đặt 3 ngón", "Đặt 4 ngón"]
+            : ["Click trái", "Click phải", "Nhấp đúp", "Cuộn lên", "Cuộn xuống", "Cuộn trái", "Cuộn phải",
+               "Phóng to / thu nhỏ", "Kéo thả"];
+        tiles = new Border[names.Length];
+        tileTexts = new TextBlock[names.Length];
+        counts = new int[names.Length];
+        hint.Text = ptp
+            ? "Chế độ Precision Touchpad: CydaLio đọc trực tiếp vị trí ngón tay trên mặt touchpad. " +
+              "Rê ngón tay khắp mặt pad đến khi phủ xanh hết (ô xám còn lại = vùng có thể bị liệt). " +
+              "Test đa điểm: đặt 2 / 3 / 4 ngón lên và GIỮ YÊN (đừng chạm nhanh hay vuốt vì Windows sẽ hiểu là cử chỉ)."
+            : "Touchpad này không phải loại Precision Touchpad nên không đọc được vị trí ngón tay → " +
+              "test bằng cách vẽ: nét vẽ phải liền, không giật. Thử click, nhấp đúp, giữ để kéo thả, cuộn 2 ngón, chụm 2 ngón.";
+        pad.Cursor = ptp ? Cursors.Arrow : Cursors.Cross;
+        tilePanel.Children.Clear();
+        for (var i = 0; i < names.Length; i++)
+        {
+            tileTexts[i] = new TextBlock
+            {
+                Text = names[i], TextAlignment = TextAlignment.Center,
+                TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center
+            };
+            tileTexts[i].SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
+            tiles[i] = new Border
+            {
+                Width = 170, Height = 40, Margin = new Thickness(3), CornerRadius = new CornerRadius(6),
+                Padding = new Thickness(6), BorderThickness = new Thickness(1), Child = tileTexts[i]
+            };
+            tiles[i].SetResourceReference(Border.BackgroundProperty, "ControlFillColorDefaultBrush");
+            tiles[i].SetResourceReference(Border.BorderBrushProperty, "ControlStrokeColorDefaultBrush");
+            tilePanel.Children.Add(tiles[i]);
+        }
     }
 
     public void Start() { active = true; Reset(); }
