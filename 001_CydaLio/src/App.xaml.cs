@@ -37,7 +37,7 @@ namespace CydaLio
             SensorHost.Shutdown();
             // The type check matters because the first window created, such as the admin prompt,
             // becomes MainWindow by default. Cleanup runs only when the main UI actually started.
-            if (MainWindow is Views.MainWindow)
+            if (MainWindow is CydaLio.MainWindow)
             {
                 Portable.CleanTemp();
             }
@@ -48,6 +48,8 @@ namespace CydaLio
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            // OEM code pages (OemEncoding: netsh / pnputil / dism output) exist only once this provider is registered.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             // This runs before any mode check, so every helper mode starts with the catalog
             // registered.
             ElevatedTaskCatalog.RegisterAll();
@@ -94,6 +96,9 @@ namespace CydaLio
                 return;
             }
 
+            // The admin prompt is the first window: closing it must not end the app before the
+            // main window exists.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             if (!Elevation.IsAdmin && TryRelaunchAsAdmin(args))
             {
                 Shutdown();
@@ -125,6 +130,7 @@ namespace CydaLio
             MainWindow = w;
             ListenForShowRequests();
             TrayService.RefreshStartupPath();
+            LowBatteryWatcher.Start();
             if (tray || TrayService.Enabled && Has(args, "/taifile"))
             {
                 TrayService.Ensure();

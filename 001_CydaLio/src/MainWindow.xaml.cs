@@ -57,6 +57,7 @@ public partial class MainWindow : FluentWindow
     private NavItem? _current;
     private NavItem? _parent;
     private bool _exiting;
+    private bool _simStopped;
     private string? _updNotified;
 
     [DllImport("user32.dll")]
@@ -168,6 +169,15 @@ public partial class MainWindow : FluentWindow
         {
             e.Cancel = true;
             TrayService.HideToTray(this);
+            return;
+        }
+        // A running simulation is stopped first (it closes what it opened); the window closes
+        // once it has ended.
+        if (!_simStopped && _pageCache.TryGetValue("tool:simulator", out var sim) && sim is SimulatorView simView)
+        {
+            e.Cancel = true;
+            _simStopped = true;
+            simView.StopThen(() => Dispatcher.BeginInvoke(new Action(() => { _exiting = true; Close(); })));
             return;
         }
         base.OnClosing(e);

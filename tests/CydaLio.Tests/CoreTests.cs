@@ -61,6 +61,7 @@ public class SensorTests
     }
 }
 
+[Collection("UpdateSources")]
 public class UpdateTests
 {
     [Theory]

@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using CydaLio.Shaders;
 using static CydaLio.Services.D3D11TestDevice;
 
 namespace CydaLio.Services;
@@ -185,11 +186,11 @@ public static class BenchD3DFullBurn
             featureLevel = device.FeatureLevel;
 
             // Compile Shaders
-            vsCelestial = device.GetVertexShader("CelestialCore3D.hlsl", GpuBenchShaders.CelestialCore3D, "VSCelestial");
-            psCelestial = device.GetPixelShader("CelestialCore3D.hlsl", GpuBenchShaders.CelestialCore3D, "PSCelestial");
-            fp32ComputeShader = device.GetComputeShader("Fp32Compute.hlsl", GpuBenchShaders.Fp32Compute, "main");
-            vramWriteShader = device.GetComputeShader("VramPattern.hlsl", GpuBenchShaders.VramPattern, "CSWrite");
-            vramVerifyShader = device.GetComputeShader("VramPattern.hlsl", GpuBenchShaders.VramPattern, "CSVerify");
+            vsCelestial = device.GetVertexShader("CelestialCore3D.hlsl", GpuShaderStore.CelestialCore3DHlsl, "VSCelestial");
+            psCelestial = device.GetPixelShader("CelestialCore3D.hlsl", GpuShaderStore.CelestialCore3DHlsl, "PSCelestial");
+            fp32ComputeShader = device.GetComputeShader("Fp32Compute.hlsl", GpuShaderStore.Fp32ComputeHlsl, "main");
+            vramWriteShader = device.GetComputeShader("VramPattern.hlsl", GpuShaderStore.VramPatternHlsl, "CSWrite");
+            vramVerifyShader = device.GetComputeShader("VramPattern.hlsl", GpuShaderStore.VramPatternHlsl, "CSVerify");
 
             // Create Offscreen Render Target
             device.CreateOffscreenRenderTarget(renderWidth, renderHeight, 1, out renderTex, out renderRtv, out depthTex, out depthDsv);
@@ -752,37 +753,8 @@ public static class BenchD3DFullBurn
         sw.Stop();
         DateTime endedAt = DateTime.Now;
 
-        GpuFullBurnConclusion conclusion;
-        string conclSummary;
-        // The conclusion follows a fixed priority: errors, then thermal stop, then throttling,
-        // then stable. A run with errors is reported as HasError even if it also hit the thermal
-        // limit.
-        if (driverReset || vramBitErrors > 0 || computeErrors > 0 || stopReason == GpuFullBurnStopReason.StabilityOrDriverError)
-        {
-            conclusion = GpuFullBurnConclusion.HasError;
-            var parts = new List<string>();
-            if (driverReset) parts.Add("driver bị reset / GPU ngừng phản hồi");
-            if (vramBitErrors > 0) parts.Add($"phát hiện {vramBitErrors:N0} lỗi bit VRAM");
-            if (computeErrors > 0) parts.Add($"phát hiện {computeErrors:N0} lỗi tính toán Compute");
-            conclSummary = "Có lỗi ổn định trong lúc ép tải (" + string.Join(", ", parts) + "). Cần kiểm tra lại nhiệt độ, nguồn cấp, cài đặt xung nhịp hoặc driver.";
-        }
-        else if (stopReason == GpuFullBurnStopReason.ThermalLimitReached)
-        {
-            conclusion = GpuFullBurnConclusion.StoppedByThermalLimit;
-            conclSummary = $"Dừng vì nhiệt độ chạm ngưỡng bảo vệ ({thermalLimitC:0} °C). Không phát hiện lỗi bit VRAM hay lỗi tính toán trước khi dừng, nhưng cần vệ sinh tản nhiệt / kiểm tra luồng gió.";
-        }
-        else if (throttleDetected)
-        {
-            conclusion = GpuFullBurnConclusion.Throttled;
-            conclSummary = $"Card chạy không lỗi dữ liệu (0 lỗi VRAM, 0 lỗi tính toán), nhưng CÓ THROTTLE ({throttleCause}) bắt đầu từ {throttleStartTs}.";
-        }
-        else
-        {
-            conclusion = GpuFullBurnConclusion.Stable;
-            conclSummary = stopReason != GpuFullBurnStopReason.UserStopped
-                ? $"Ổn định suốt {FmtNum(sw.Elapsed.TotalMinutes, "0.0")} phút ép tải 3D + Compute + {allocMb:N0} MB VRAM (0 lỗi bit VRAM, 0 lỗi tính toán, không bị throttle)."
-                : $"Ổn định trong {FmtNum(sw.Elapsed.TotalMinutes, "0.0")} phút trước khi người dùng dừng (0 lỗi bit VRAM, 0 lỗi tính toán, không bị throttle).";
-        }
+        GpuFullBurnConclusion conclusion = GpuFullBurnReport.Conclude(driverReset, vramBitErrors, computeErrors, stopReason,
+            thermalLimitC, throttleDetected, throttleCause, throttleStartTs, sw.Elapsed, allocMb, out string conclSummary);
 
         return new GpuFullBurnReport
         {

@@ -153,7 +153,7 @@ public sealed class PerfStabilityRunner
     {
         DateTime start = DateTime.Now;
 
-        (int physicalCores, int logicalCores) coreCounts = CydaLio.Core.CpuTopology.Read();
+        (int physicalCores, long l2Kb, long l3Kb) coreCounts = CydaLio.Core.CpuTopology.Read();
         int knownPhysical = coreCounts.physicalCores;
         // Logical count comes from the runtime. Physical falls back to it when the topology read
         // returns zero or less.

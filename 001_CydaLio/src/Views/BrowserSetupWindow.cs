@@ -57,12 +57,12 @@ namespace CydaLio.Views
             return buf;
         }
 
-        public static void Run()
+        public static void Run() => Run(Console.OpenStandardInput(), Console.OpenStandardOutput());
+
+        internal static void Run(System.IO.Stream inS, System.IO.Stream outS)
         {
             try
             {
-                var inS = Console.OpenStandardInput();
-                var outS = Console.OpenStandardOutput();
                 // Native messaging frames every message with a 4-byte length prefix. BitConverter
                 // reads it in machine byte order, which is little-endian on Windows.
                 var hdr = ReadExact(inS, 4);
@@ -223,8 +223,8 @@ namespace CydaLio.Views
         {
             InitializeComponent();
             TxtSteps.Text = "Sau khi tích hợp, khi bấm tải file trên trình duyệt, file sẽ tự chuyển sang CydaLio để tải nhiều luồng.\n" +
-                "Chuột phải vào link → \"Tải file bằng CydaLio\". Bấm biểu tượng CydaLio trên thanh tiện ích để BẬT / TẮT tự bắt tải xuống.\n" +
-                "Video YouTube / Facebook / TikTok: chuột phải vào video → \"Tải video này bằng CydaLio\".\n" +
+                "Chuột phải vào link → \"Tải file bằng TiDownload\". Chuột phải vào biểu tượng TiDownload trên thanh tiện ích → \"Tắt / Bật tự bắt tải xuống\"; bấm biểu tượng để tải video ở trang đang xem.\n" +
+                "Video YouTube / Facebook / TikTok: chuột phải vào video → \"Tải video này bằng TiDownload\".\n" +
                 "Cần cài \"Bổ trợ tải video\" trong TiDownload; cài trước hay sau khi nạp tiện ích đều được, không phải nạp lại.\n\n" +
                 "CÁC BƯỚC (làm 1 lần cho mỗi trình duyệt):\n\n" +
                 "  1.  Bấm nút \"1. Cài đặt\" bên dưới (tạo tiện ích + đăng ký với trình duyệt).\n\n" +

@@ -165,8 +165,10 @@ public sealed class ExcelMacroView : UserControl, IKeepOnThemeChange
         // thread. The thread pool must not read the WPF controls.
         string root = _root;
         bool recursive = _recursive.IsChecked == true;
-        List<MacroFileInfo> results = await Task.Run(() =>
-            MacroCleaner.ListFiles(root, recursive).Select(MacroCleaner.Scan).ToList());
+        List<MacroFileInfo> results;
+        // Thư mục con bị chặn quyền làm ListFiles ném lỗi: ghi lại rồi trả trang về trạng thái rảnh.
+        try { results = await Task.Run(() => MacroCleaner.ListFiles(root, recursive).Select(MacroCleaner.Scan).ToList()); }
+        catch (Exception ex) { CrashLog.Write(ex, "Quét macro Excel"); Log("LỖI: " + ex.Message); SetBusy(false); return; }
         _found = results;
         _junk.Clear();
         Log("Đang đếm tên rác và sheet rất ẩn...");

@@ -276,6 +276,7 @@ public sealed class GpuStressRunSession
                 selectedAdapter, resW, resH, durationMin, thermalEnabled, thermalLimitC, liveReporter, logger, token);
 
             LastReport = report;
+            BenchD3DFullBurn.SaveReportAndCsv(report, logger);
             // TotalMinutes is truncated and Seconds is the remainder. For example, 125 s displays
             // as 02:05.
             HeaderTitle = $"HOÀN TẤT ÉP TẢI VGA & VRAM ({(int)report.ActualDuration.TotalMinutes:00}:{report.ActualDuration.Seconds:00}) — {report.StopReasonLabel.ToUpperInvariant()}";

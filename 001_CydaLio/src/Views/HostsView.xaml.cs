@@ -98,7 +98,21 @@ public partial class HostsView : UserControl
 
     private void Save_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        StatusText.Text = "Bản xem giao diện: chức năng Lưu (qua quyền Admin) sẽ làm ở bước logic.";
+        // Công cụ này chạy bằng quyền Admin (NeedsAdmin), nên ghi thẳng vào file hosts.
+        try
+        {
+            var text = Editor.Text;
+            File.WriteAllText(HostsPath, text);
+            _original = text;
+            UpdateStatus();
+            StatusText.Text += "  ·  Đã lưu";
+        }
+        catch (Exception ex)
+        {
+            var crash = CrashLog.Write(ex, "Lưu file hosts");
+            StatusText.Text = $"Không lưu được {HostsPath}: {ex.Message}" +
+                              (crash == null ? "" : $" (chi tiết: {crash})");
+        }
     }
 
     private void OpenFolder_Click(object sender, System.Windows.RoutedEventArgs e)

@@ -111,7 +111,7 @@ namespace CydaLio.Views
 
             // ---------- 4. ÉP HIỆU NĂNG ----------
             int cores = Environment.ProcessorCount;
-            StressLoad.Mem(out var totalMem, out _);
+            BenchSystem.ReadMemory(out var totalMem, out _, out _);
             // Threads range from 1 to the machine's logical processor count, so the maximum loads
             // every logical CPU.
             cCpu = Chk("Ép CPU", true); nCpu = Num(1, 1, cores);
@@ -337,7 +337,7 @@ namespace CydaLio.Views
             // engine is assigned only after the callbacks are set and before the thread starts, so
             // the first Status call already matches.
             engine = eng;
-            Input.KeepAwake(true);
+            BenchSystem.KeepAwake(true);
             SetRunning(true);
             Log((tLog.Text.Length > 0 ? Environment.NewLine : "") + "===== BẮT ĐẦU GIẢ LẬP  -  " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + " =====");
             if (!hotkey) Log("(Không đăng ký được phím tắt Ctrl+Alt+X - phím này đang bị phần mềm khác dùng. Hãy dùng nút Dừng.)");
@@ -390,7 +390,7 @@ namespace CydaLio.Views
             // The hotkey is released only if registration succeeded; hotkey is reset so a later
             // failed registration is not mistaken for a live one.
             if (hotkey && hwndSrc != null) { UnregisterHotKey(hwndSrc.Handle, HOTKEY_ID); hotkey = false; }
-            Input.KeepAwake(false);
+            BenchSystem.KeepAwake(false);
             SetRunning(false);
             if (Owner() is Window w && w.WindowState == WindowState.Minimized) w.WindowState = WindowState.Normal;
 
