@@ -275,7 +275,7 @@ namespace CydaLio
             {
                 var psi = new ProcessStartInfo(Environment.ProcessPath
                     ?? throw new InvalidOperationException("Không xác định được đường dẫn CydaLio.exe."),
-                    string.Join(" ", args.Select(QuoteArg)))
+                    string.Join(" ", args.Select(SelfRestart.QuoteArg)))
                 {
                     UseShellExecute = true,
                     Verb = "runas"
@@ -292,32 +292,6 @@ namespace CydaLio
                 CrashLog.Write(ex, "Mở lại CydaLio bằng quyền Admin");
                 return false;
             }
-        }
-
-        /// <summary>
-        /// Quotes one argument by the Windows command-line rules. Backslashes before a quote are
-        /// doubled plus one, and trailing backslashes are doubled because the closing quote
-        /// follows. C:\dir\ becomes "C:\dir\\", a"b becomes "a\"b", and an empty string becomes "".
-        /// </summary>
-        private static string QuoteArg(string arg)
-        {
-            var sb = new StringBuilder("\"");
-            int slashes = 0;
-            foreach (char ch in arg ?? "")
-            {
-                if (ch == '\\')
-                {
-                    slashes++;
-                    continue;
-                }
-
-                sb.Append('\\', ch == '"' ? slashes * 2 + 1 : slashes);
-                sb.Append(ch);
-                slashes = 0;
-            }
-
-            sb.Append('\\', slashes * 2).Append('"');
-            return sb.ToString();
         }
 
         // -----------------------------------------------------------------

@@ -18,6 +18,7 @@ public sealed class GpuTelemetryReader : IDisposable
 
     // NVML: null = chưa thử khởi tạo; false = không có / lỗi.
     private bool? _nvmlOk;
+    private bool _nvmlInited;
     private readonly Dictionary<string, nint> _nvmlByLuid = new(StringComparer.OrdinalIgnoreCase);
 
     public GpuTelemetryReader()
@@ -174,7 +175,7 @@ public sealed class GpuTelemetryReader : IDisposable
 
     private void ReadNvml(GpuAdapterInfo a, GpuCardLiveStat st)
     {
-        if (_nvmlOk == null) _nvmlOk = nvmlInit_v2() == 0;
+        if (_nvmlOk == null) _nvmlOk = _nvmlInited = nvmlInit_v2() == 0;
         if (_nvmlOk != true) return;
 
         if (!_nvmlByLuid.TryGetValue(a.LuidKey, out nint dev))
@@ -244,7 +245,7 @@ public sealed class GpuTelemetryReader : IDisposable
                 D3DKMTCloseAdapter(ref c);
             }
             _kmtHandles.Clear();
-            if (_nvmlOk == true) { try { nvmlShutdown(); } catch { } }
+            if (_nvmlInited) { try { nvmlShutdown(); } catch { } }
             _nvmlByLuid.Clear();
         }
     }

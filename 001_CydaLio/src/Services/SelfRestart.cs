@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Text;
 using CydaLio.Core;
 
 namespace CydaLio.Services;
@@ -56,7 +57,7 @@ public static class SelfRestart
     public static bool StartRestartAsAdmin(string location)
     {
         var args = RestartArg + " " + Environment.ProcessId;
-        if (!string.IsNullOrEmpty(location)) args += " /open \"" + location + "\"";
+        if (!string.IsNullOrEmpty(location)) args += " /open " + QuoteArg(location);
         try
         {
             Process.Start(new ProcessStartInfo(ExePath, args) { UseShellExecute = true, Verb = "runas" });
@@ -74,7 +75,7 @@ public static class SelfRestart
     /// </summary>
     public static void StartReplace(string newExe)
     {
-        Process.Start(new ProcessStartInfo(newExe, ReplaceArg + " " + Environment.ProcessId + " \"" + ExePath + "\"")
+        Process.Start(new ProcessStartInfo(newExe, ReplaceArg + " " + Environment.ProcessId + " " + QuoteArg(ExePath))
         {
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(newExe) ?? ""
@@ -128,5 +129,31 @@ public static class SelfRestart
             WorkingDirectory = Path.GetDirectoryName(target) ?? ""
         });
         return true;
+    }
+
+    /// <summary>
+    /// Quotes one argument by the Windows command-line rules. Backslashes before a quote are
+    /// doubled plus one, and trailing backslashes are doubled because the closing quote
+    /// follows. C:\dir\ becomes "C:\dir\\", a"b becomes "a\"b", and an empty string becomes "".
+    /// </summary>
+    internal static string QuoteArg(string arg)
+    {
+        var sb = new StringBuilder("\"");
+        int slashes = 0;
+        foreach (char ch in arg ?? "")
+        {
+            if (ch == '\\')
+            {
+                slashes++;
+                continue;
+            }
+
+            sb.Append('\\', ch == '"' ? slashes * 2 + 1 : slashes);
+            sb.Append(ch);
+            slashes = 0;
+        }
+
+        sb.Append('\\', slashes * 2).Append('"');
+        return sb.ToString();
     }
 }

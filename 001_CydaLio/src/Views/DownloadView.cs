@@ -482,6 +482,13 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
             Task.Run(async () =>
             {
                 for (int i = 0; i < 20 && it.State == 1; i++) await Task.Delay(250);
+                // A torrent writes straight into its file (or its folder when it has several).
+                if (it.Kind is "torrent" or "magnet")
+                {
+                    if (it.FileName == "") return;
+                    try { if (Directory.Exists(it.FullPath)) Directory.Delete(it.FullPath, true); else File.Delete(it.FullPath); } catch { }
+                    return;
+                }
                 var files = it.Kind == "video" ? VideoDl.TempFiles(it) : it.FileName != "" ? new List<string> { it.PartPath } : new List<string>();
                 foreach (var f in files) try { File.Delete(f); } catch { }
             });
@@ -490,7 +497,7 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
 
     private void OpenFile(DlItem it)
     {
-        if (!File.Exists(it.FullPath)) { Explore(it.Folder, null); return; }
+        if (!File.Exists(it.FullPath) && !Directory.Exists(it.FullPath)) { Explore(it.Folder, null); return; }
         Explore(it.Folder, it.FullPath);
     }
 

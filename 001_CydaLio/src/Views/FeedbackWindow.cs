@@ -36,7 +36,7 @@ namespace CydaLio.Views
         private readonly Button _send = new() { Content = "Gửi", Padding = new Thickness(18, 4, 18, 4), Margin = new Thickness(0, 0, 8, 0), IsDefault = true, FontWeight = FontWeights.Bold };
         private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
         private readonly List<string> _attached = new();
-        private Task<string>? _info;
+        private readonly Task<string> _info;
 
         public FeedbackWindow(string? screenshotPath)
         {
@@ -75,7 +75,7 @@ namespace CydaLio.Views
             panel.Children.Add(_withInfo);
             panel.Children.Add(new Expander { Header = "Xem trước thông tin gửi kèm", Margin = new Thickness(0, 6, 0, 0), Content = _preview });
             panel.Children.Add(Hint("Luôn gửi kèm: mã máy ngẫu nhiên " + UsageStats.MachineId() + ", CydaLio " + CrashLog.AppVersion
-                                    + ", " + UsageStats.WindowsVersion() + ". Không gửi tên máy, tên người dùng hay địa chỉ IP."));
+                                    + ", " + UsageStats.WindowsVersion() + "."));
 
             var close = new Button { Content = "Đóng", Padding = new Thickness(14, 4, 14, 4), IsCancel = true };
             close.Click += (_, _) => Close();
@@ -121,7 +121,7 @@ namespace CydaLio.Views
             }
             _send.IsEnabled = false;
             ShowStatus("Đang gửi...", false);
-            string? info = _withInfo.IsChecked == true && _info != null ? await _info : null;
+            string? info = _withInfo.IsChecked == true ? await _info : null;
             var fields = new List<KeyValuePair<string, string>>
             {
                 new("id", UsageStats.MachineId()),

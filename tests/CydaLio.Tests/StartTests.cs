@@ -1,0 +1,26 @@
+using CydaLio.Services;
+using CydaLio.Views;
+using Xunit;
+
+namespace CydaLio.Tests;
+
+public class StartTests
+{
+    [Theory]
+    [InlineData("", "\"\"")]
+    [InlineData(@"C:\Program Files\x", "\"C:\\Program Files\\x\"")]
+    [InlineData(@"C:\dir\", "\"C:\\dir\\\\\"")]
+    [InlineData("a\"b", "\"a\\\"b\"")]
+    [InlineData("a\\\"b", "\"a\\\\\\\"b\"")]
+    public void QuoteArg_FollowsWindowsCommandLineRules(string arg, string quoted)
+        => Assert.Equal(quoted, SelfRestart.QuoteArg(arg));
+
+    [Fact]
+    public void NativeHost_RecognisesTheBrowsersArguments()
+    {
+        Assert.True(NativeHost.IsHost(["chrome-extension://abcdefghijklmnop/"]));
+        Assert.True(NativeHost.IsHost(["chrome-extension://abc/", "--parent-window=1234"]));
+        Assert.False(NativeHost.IsHost(["/tray"]));
+        Assert.False(NativeHost.IsHost([]));
+    }
+}
