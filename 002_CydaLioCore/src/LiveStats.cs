@@ -156,8 +156,9 @@ public sealed class LiveStats : IDisposable
     private static double? Read(nint counter)
     {
         if (counter == 0) return null;
+        // CStatus 0 (PDH_CSTATUS_VALID_DATA) and 1 (PDH_CSTATUS_NEW_DATA) both mean valid data.
         if (PdhGetFormattedCounterValue(counter, PDH_FMT_DOUBLE | PDH_FMT_NOCAP100, out _, out PDH_FMT_COUNTERVALUE v) != 0
-            || v.CStatus != 0) return null;
+            || v.CStatus > 1) return null;
         return v.doubleValue;
     }
 
@@ -177,7 +178,7 @@ public sealed class LiveStats : IDisposable
             for (int i = 0; i < itemCount; i++)
             {
                 var it = Marshal.PtrToStructure<PDH_FMT_COUNTERVALUE_ITEM>(buf + i * itemSize);
-                if (it.FmtValue.CStatus == 0) list.Add(it.FmtValue.doubleValue);
+                if (it.FmtValue.CStatus <= 1) list.Add(it.FmtValue.doubleValue);
             }
         }
         finally { Marshal.FreeHGlobal(buf); }

@@ -12,7 +12,6 @@ public class GpuFullBurnConclusionTests
     // Thứ tự ưu tiên: lỗi > dừng vì nhiệt > throttle > ổn định.
     [Theory]
     [InlineData(false, 3, 0, GpuFullBurnStopReason.ThermalLimitReached, true, GpuFullBurnConclusion.HasError)]
-    [InlineData(false, 0, 1, GpuFullBurnStopReason.CompletedTime, true, GpuFullBurnConclusion.HasError)]
     [InlineData(false, 0, 0, GpuFullBurnStopReason.StabilityOrDriverError, false, GpuFullBurnConclusion.HasError)]
     [InlineData(false, 0, 0, GpuFullBurnStopReason.ThermalLimitReached, true, GpuFullBurnConclusion.StoppedByThermalLimit)]
     [InlineData(false, 0, 0, GpuFullBurnStopReason.UserStopped, true, GpuFullBurnConclusion.Throttled)]

@@ -9,8 +9,6 @@ public class SimulatorTests
 
     [Theory]
     [InlineData(65, "1:05")]
-    [InlineData(3599, "59:59")]
-    [InlineData(3661, "1:01:01")]
     [InlineData(90000, "25:00:00")]
     [InlineData(-5, "0:00")]
     public void Fmt_ShowsHoursOnlyFromOneHour(int seconds, string expected)

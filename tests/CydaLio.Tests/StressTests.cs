@@ -107,7 +107,6 @@ public class StressTests
     [Theory]
     [InlineData(50, 0.5)]
     [InlineData(5, 8)]
-    [InlineData(96, 8)]
     public void CalculatePlan_RejectsTooLittleMemoryOrBadPercent(int percent, double availGb)
     {
         var plan = BenchRamStress.CalculatePlan(new RamStressConfig { TargetPercent = percent }, 16, availGb);

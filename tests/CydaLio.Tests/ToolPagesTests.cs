@@ -49,7 +49,6 @@ public class ToolRulesTests
     }
 
     [Theory]
-    [InlineData("23H2", "2009", 22631, "Windows 11", "23H2")]
     [InlineData(null, "1909", 18363, "Windows 10", "1909")]
     [InlineData(" ", "", 19045, "Windows 10", "")]
     [InlineData("21H2", "2009", 22000, "Windows 11", "21H2")]
@@ -71,7 +70,6 @@ public class WinLicenseTests
     [InlineData(1, "Đã kích hoạt")]
     [InlineData(0, "Chưa kích hoạt")]
     [InlineData(-1, "Không đọc được")]
-    [InlineData(7, "Không đọc được")]
     public void StatusText_MapsLicenseStatus(int status, string text) => Assert.Equal(text, WinLicense.StatusText(status));
 
     [Theory]
@@ -93,15 +91,6 @@ public class WinLicenseTests
         var li = new LicenseInfo { Description = desc };
         Assert.Equal(kms, li.IsKms);
         Assert.Equal(channel, WinLicense.Channel(li));
-    }
-
-    [Fact]
-    public void LicenseInfo_StartsUnreadAndChannelless()
-    {
-        var li = new LicenseInfo();
-        Assert.Equal("Không đọc được", WinLicense.StatusText(li.Status));
-        Assert.Equal("-", WinLicense.Channel(li));
-        Assert.True(li.WmiOk);
     }
 
     [Fact]

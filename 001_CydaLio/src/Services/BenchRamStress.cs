@@ -453,7 +453,6 @@ public sealed class BenchRamStress
                 {
                     var rec = new SingleTestRecord
                     {
-                        PassIndex = passIndex,
                         TestIndex = t,
                         TestName = TestNames[t],
                         PatternName = pat is { } pk ? RamStressReport.GetPatternName(pk) : ""

@@ -27,7 +27,6 @@ public sealed class RamStressConfig
 /// <summary>Kết quả một bài (một mẫu) trong một vòng, hoặc bài Bit fade chạy một lần.</summary>
 public sealed class SingleTestRecord
 {
-    public int PassIndex { get; set; }
     /// <summary>Số thứ tự bài: 1 Walking bit · 2 Address · 3 Moving inversions · 4 Random inversion · 5 Block move · 6 Bit fade.</summary>
     public int TestIndex { get; set; }
     public string TestName { get; set; } = "";

@@ -208,8 +208,9 @@ public sealed class SimEngine
 
     void StartStress(TimeSpan forTime)
     {
-        stressUntil = forTime > TimeSpan.Zero ? DateTime.Now + forTime : DateTime.MaxValue;
+        // Một lượt đang chạy thì giữ hạn của nó, không kéo dài thêm.
         if (load != null || gpu != null) return;
+        stressUntil = forTime > TimeSpan.Zero ? DateTime.Now + forTime : DateTime.MaxValue;
         if (s.StressCpu || s.StressRam)
         {
             load = new StressLoad();

@@ -76,7 +76,7 @@ internal static class SpeedLimit
 }
 
 /// <summary>Hàng đợi và động cơ tải của TiDownload: nhiều kết nối (byte range), tải tiếp từ file .part, thử lần lượt các nguồn.</summary>
-internal static partial class DlEngine
+internal static class DlEngine
 {
     /// <summary>Số kết nối tối đa cho một file.</summary>
     public const int Connections = 8;
@@ -144,11 +144,7 @@ internal static partial class DlEngine
             {
                 case "video": VideoDl.Run(it); break;
                 case "torrent":
-                case "magnet":
-                    bool handled = false;
-                    RunTorrent(it, ref handled);
-                    if (!handled) throw new Exception("Bản này chưa có bộ tải torrent.");
-                    break;
+                case "magnet": TorrentEngine.Run(it); break;
                 default: RunHttp(it); break;
             }
         }
@@ -159,9 +155,6 @@ internal static partial class DlEngine
         }
         it.Speed = 0;
     }
-
-    /// <summary>Bộ tải torrent / magnet (viết ở phần riêng của DlEngine); nhận việc thì đặt handled = true.</summary>
-    static partial void RunTorrent(DlItem it, ref bool handled);
 
     // ===== Tải http(s) =====
 
@@ -452,10 +445,11 @@ internal static partial class DlEngine
                     // Running and waiting items are saved as waiting, so they go on by themselves
                     // at the next start.
                     w.WriteNumber("state", it.State <= 1 ? 0 : it.State);
-                    if (it.Segs != null)
+                    // Read once: the worker sets Segs to null when the file is done.
+                    if (it.Segs is { } segs)
                     {
                         w.WriteStartArray("segs");
-                        foreach (var s in it.Segs)
+                        foreach (var s in segs)
                         {
                             w.WriteStartArray();
                             w.WriteNumberValue(s[0]);

@@ -44,7 +44,7 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private Action<string>? _reinstall, _winpe;
     private IsoListWindow? _isoWin;
-    private DateTime _startAt = DateTime.MinValue, _stopAt = DateTime.MinValue;
+    private DateTime _startAt = DateTime.MinValue, _stopAt = DateTime.MinValue, _sayUntil;
     private bool _busy, _addonBusy;
 
     private static readonly (string Label, string Act)[] AfterActs = { ("Không làm gì", ""), ("Tắt máy", "shutdown"), ("Ngủ", "sleep") };
@@ -237,7 +237,8 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
         if (SpeedLimit.Kbps > 0) sb.Append(" (giới hạn " + SpeedLimit.Kbps + " KB/s)");
         if (_startAt != DateTime.MinValue) sb.Append(" · bắt đầu lúc " + _startAt.ToString("HH:mm dd/MM"));
         if (_stopAt != DateTime.MinValue) sb.Append(" · dừng lúc " + _stopAt.ToString("HH:mm dd/MM"));
-        _status.Text = sb.ToString();
+        // A message from Say stays a few seconds before the summary takes the line back.
+        if (now >= _sayUntil) _status.Text = sb.ToString();
     }
 
     private void UpdateButtons()
@@ -598,7 +599,11 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
 
     // ===== Giao diện =====
 
-    private void Say(string s) => _status.Text = s;
+    private void Say(string s)
+    {
+        _status.Text = s;
+        _sayUntil = DateTime.Now.AddSeconds(5);
+    }
 
     private static Border Card() => new() { Style = (Style)Application.Current.FindResource("TiCard"), Margin = new Thickness(0, 0, 0, 12) };
     private static TextBlock Title(string t) => new() { Text = t, Style = (Style)Application.Current.FindResource("TiCardTitle") };

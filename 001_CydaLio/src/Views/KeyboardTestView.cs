@@ -104,8 +104,11 @@ public class KeyboardTestView : UserControl
         if (m != 0x0100 && m != 0x0101 && m != 0x0104 && m != 0x0105) return;
         var lp = msg.lParam.ToInt64();
         var code = (int)((lp >> 16) & 0xFF) | (((lp >> 24) & 1) != 0 ? 0x100 : 0);
-        if (m == 0x0100 || m == 0x0104) rules.Down(code, Environment.TickCount64);
-        else rules.Up(code, Environment.TickCount64);
+        // Giờ của chính tin phím (msg.time), không phải lúc xử lý: luồng UI bận một lúc thì các tin
+        // dồn lại, tính theo lúc xử lý sẽ ra khoảng nhả-nhấn gần 0 và chấm nhầm là chập.
+        var at = Environment.TickCount64 - (uint)(Environment.TickCount - msg.time);
+        if (m == 0x0100 || m == 0x0104) rules.Down(code, at);
+        else rules.Up(code, at);
         Repaint();
         handled = true;
     }

@@ -14,15 +14,6 @@ using System.Threading.Tasks;
 
 namespace CydaLio.Views;
 
-internal static partial class DlEngine
-{
-    static partial void RunTorrent(DlItem it, ref bool handled)
-    {
-        handled = true;
-        TorrentEngine.Run(it);
-    }
-}
-
 /// <summary>
 /// Bộ tải torrent / magnet của TiDownload (chỉ tải về, không chia sẻ): tracker HTTP và UDP, giao thức
 /// peer, lấy metadata cho magnet (BEP 9/10). Trạng thái từng mục nằm trong <see cref="TorrentJob"/>.

@@ -26,8 +26,7 @@ internal sealed class TorrentInfo
     public List<TorrentFile> Files = new();
     /// <summary>announce + announce-list của file .torrent (rỗng khi dựng từ info của magnet).</summary>
     public List<string> Trackers = new();
-    /// <summary>Nguyên văn từ điển info: SHA-1 của nó là info-hash.</summary>
-    public byte[] Raw = Array.Empty<byte>();
+    /// <summary>Info-hash: SHA-1 của từ điển info nguyên văn.</summary>
     public byte[] Hash = Array.Empty<byte>();
 
     /// <summary>Đọc file .torrent: trackers và từ điển info (giữ nguyên byte để tính info-hash).</summary>
@@ -60,7 +59,6 @@ internal sealed class TorrentInfo
         var d = TorrentBytes.Dict(raw);
         var ti = new TorrentInfo
         {
-            Raw = raw,
             Hash = SHA1.HashData(raw),
             Name = DlEngine.CleanName(TorrentBytes.Text(d.GetValueOrDefault("name"))),
             PieceLength = (int)TorrentBytes.Num(d.GetValueOrDefault("piece length")),

@@ -115,7 +115,7 @@ public sealed class WinPEView : UserControl, IKeepOnThemeChange
 
             var script = Path.Combine(Path.GetTempPath(), "cydalio_winpe.txt");
             File.WriteAllText(script,
-                $"select volume {sysVol}\r\nshrink desired={mb} minimum={mb}\r\ncreate partition primary size={mb}\r\n" +
+                $"select volume {sysVol}\r\nshrink desired={mb} minimum={mb}\r\ncreate partition primary\r\n" +
                 $"format quick fs=ntfs label=\"WinPE\"\r\nassign letter={letter}\r\n", Encoding.ASCII);
             if (!await Step($"Thu nhỏ ổ {sysVol}: và tạo phân vùng NTFS {mb} MB ({letter}:)",
                     () => SysTools.Run("diskpart.exe", $"/s \"{script}\"", Log) == 0)) return;
