@@ -49,7 +49,7 @@ namespace CydaLio
         {
             base.OnStartup(e);
             // OEM code pages (OemEncoding: netsh / pnputil / dism output) exist only once this provider is registered.
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // This runs before any mode check, so every helper mode starts with the catalog
             // registered.
             ElevatedTaskCatalog.RegisterAll();

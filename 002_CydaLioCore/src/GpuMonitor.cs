@@ -191,7 +191,7 @@ public sealed class GpuMonitor : System.IDisposable
     }
 
     /// <summary>Query nhận buffer struct rồi trả về bản copy đã điền dữ liệu.</summary>
-    private static T? QueryStruct<T>(uint hAdapter, int type) where T : struct
+    public static T? QueryStruct<T>(uint hAdapter, int type) where T : struct
     {
         int size = Marshal.SizeOf<T>();
         nint buf = Marshal.AllocHGlobal(size);
@@ -236,7 +236,7 @@ public sealed class GpuMonitor : System.IDisposable
         PdhCollectQueryData(_query); // mẫu nền — lần Sample() đầu sẽ có dữ liệu
     }
 
-    private static List<(string Name, double Value)> ReadArray(nint counter)
+    public static List<(string Name, double Value)> ReadArray(nint counter)
     {
         var list = new List<(string, double)>();
         if (counter == nint.Zero) return list;
@@ -285,14 +285,14 @@ public sealed class GpuMonitor : System.IDisposable
     private const int KMTQAITYPE_GETSEGMENTSIZE = 3;
     private const int KMTQAITYPE_ADAPTERREGISTRYINFO = 8;
     private const int KMTQAITYPE_ADAPTERTYPE = 15;
-    private const int KMTQAITYPE_ADAPTERPERFDATA = 62;
+    public const int KMTQAITYPE_ADAPTERPERFDATA = 62;
 
-    private const uint PDH_FMT_DOUBLE = 0x00000200;
-    private const uint PDH_FMT_NOCAP100 = 0x00008000;
-    private const uint PDH_MORE_DATA = 0x800007D2;
+    internal const uint PDH_FMT_DOUBLE = 0x00000200;
+    internal const uint PDH_FMT_NOCAP100 = 0x00008000;
+    internal const uint PDH_MORE_DATA = 0x800007D2;
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct LUID { public uint LowPart; public int HighPart; }
+    public struct LUID { public uint LowPart; public int HighPart; }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct D3DKMT_ENUMADAPTERS2 { public uint NumAdapters; public nint pAdapters; }
@@ -316,7 +316,7 @@ public sealed class GpuMonitor : System.IDisposable
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct D3DKMT_CLOSEADAPTER { public uint hAdapter; }
+    public struct D3DKMT_CLOSEADAPTER { public uint hAdapter; }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct D3DKMT_ADAPTERREGISTRYINFO
@@ -336,7 +336,7 @@ public sealed class GpuMonitor : System.IDisposable
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct D3DKMT_ADAPTER_PERFDATA
+    public struct D3DKMT_ADAPTER_PERFDATA
     {
         public uint PhysicalAdapterIndex;
         public ulong MemoryFrequency;
@@ -352,23 +352,23 @@ public sealed class GpuMonitor : System.IDisposable
 
     [DllImport("gdi32.dll")] private static extern int D3DKMTEnumAdapters2(ref D3DKMT_ENUMADAPTERS2 e);
     [DllImport("gdi32.dll")] private static extern int D3DKMTQueryAdapterInfo(ref D3DKMT_QUERYADAPTERINFO q);
-    [DllImport("gdi32.dll")] private static extern int D3DKMTCloseAdapter(ref D3DKMT_CLOSEADAPTER c);
+    [DllImport("gdi32.dll")] public static extern int D3DKMTCloseAdapter(ref D3DKMT_CLOSEADAPTER c);
 
     [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhOpenQuery(string? dataSource, nint userData, out nint query);
+    public static extern uint PdhOpenQuery(string? dataSource, nint userData, out nint query);
 
     [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhAddEnglishCounter(nint query, string path, nint userData, out nint counter);
+    public static extern uint PdhAddEnglishCounter(nint query, string path, nint userData, out nint counter);
 
-    [DllImport("pdh.dll")] private static extern uint PdhCollectQueryData(nint query);
+    [DllImport("pdh.dll")] public static extern uint PdhCollectQueryData(nint query);
 
     [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhGetFormattedCounterArray(nint counter, uint format, ref uint bufferSize, ref uint itemCount, nint itemBuffer);
+    internal static extern uint PdhGetFormattedCounterArray(nint counter, uint format, ref uint bufferSize, ref uint itemCount, nint itemBuffer);
 
-    [DllImport("pdh.dll")] private static extern uint PdhCloseQuery(nint query);
+    [DllImport("pdh.dll")] public static extern uint PdhCloseQuery(nint query);
 
     [StructLayout(LayoutKind.Explicit)]
-    private struct PDH_FMT_COUNTERVALUE
+    internal struct PDH_FMT_COUNTERVALUE
     {
         [FieldOffset(0)] public uint CStatus;
         /// <summary>
@@ -379,7 +379,7 @@ public sealed class GpuMonitor : System.IDisposable
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct PDH_FMT_COUNTERVALUE_ITEM
+    internal struct PDH_FMT_COUNTERVALUE_ITEM
     {
         public nint szName;
         public PDH_FMT_COUNTERVALUE FmtValue;

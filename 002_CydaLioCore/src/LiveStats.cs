@@ -1,6 +1,7 @@
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using static CydaLio.Core.GpuMonitor;
 
 namespace CydaLio.Core;
 
@@ -185,24 +186,6 @@ public sealed class LiveStats : IDisposable
         return list;
     }
 
-    private const uint PDH_FMT_DOUBLE = 0x00000200;
-    private const uint PDH_FMT_NOCAP100 = 0x00008000;
-    private const uint PDH_MORE_DATA = 0x800007D2;
-
-    [StructLayout(LayoutKind.Explicit)]
-    private struct PDH_FMT_COUNTERVALUE
-    {
-        [FieldOffset(0)] public uint CStatus;
-        [FieldOffset(8)] public double doubleValue;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct PDH_FMT_COUNTERVALUE_ITEM
-    {
-        public nint szName;
-        public PDH_FMT_COUNTERVALUE FmtValue;
-    }
-
     private struct MEMORYSTATUSEX
     {
         public uint dwLength, dwMemoryLoad;
@@ -211,19 +194,7 @@ public sealed class LiveStats : IDisposable
 
     [DllImport("kernel32.dll")] private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
 
-    [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhOpenQuery(string? dataSource, nint userData, out nint query);
-
-    [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhAddEnglishCounter(nint query, string path, nint userData, out nint counter);
-
-    [DllImport("pdh.dll")] private static extern uint PdhCollectQueryData(nint query);
-
+    // PdhOpenQuery, PdhGetFormattedCounterArray… và các cấu trúc PDH khác dùng chung của GpuMonitor (using static).
     [DllImport("pdh.dll")]
     private static extern uint PdhGetFormattedCounterValue(nint counter, uint format, out uint type, out PDH_FMT_COUNTERVALUE value);
-
-    [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhGetFormattedCounterArray(nint counter, uint format, ref uint bufferSize, ref uint itemCount, nint itemBuffer);
-
-    [DllImport("pdh.dll")] private static extern uint PdhCloseQuery(nint query);
 }

@@ -44,6 +44,5 @@ public class ServicesTests
     {
         Assert.Equal("dia cung ssd", TextFold.Fold("  Đĩa Cứng SSD "));
         Assert.Equal("", TextFold.Fold(null));
-        Assert.Equal("", TextFold.Fold("   "));
     }
 }

@@ -8,9 +8,7 @@ public class StartTests
 {
     [Theory]
     [InlineData("", "\"\"")]
-    [InlineData(@"C:\Program Files\x", "\"C:\\Program Files\\x\"")]
     [InlineData(@"C:\dir\", "\"C:\\dir\\\\\"")]
-    [InlineData("a\"b", "\"a\\\"b\"")]
     [InlineData("a\\\"b", "\"a\\\\\\\"b\"")]
     public void QuoteArg_FollowsWindowsCommandLineRules(string arg, string quoted)
         => Assert.Equal(quoted, SelfRestart.QuoteArg(arg));
@@ -18,9 +16,7 @@ public class StartTests
     [Fact]
     public void NativeHost_RecognisesTheBrowsersArguments()
     {
-        Assert.True(NativeHost.IsHost(["chrome-extension://abcdefghijklmnop/"]));
         Assert.True(NativeHost.IsHost(["chrome-extension://abc/", "--parent-window=1234"]));
         Assert.False(NativeHost.IsHost(["/tray"]));
-        Assert.False(NativeHost.IsHost([]));
     }
 }

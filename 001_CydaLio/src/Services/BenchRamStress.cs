@@ -34,38 +34,7 @@ public sealed class BenchRamStress
 
     #region Windows: bộ nhớ, nguồn điện
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MEMORYSTATUSEX
-    {
-        public uint dwLength;
-        public uint dwMemoryLoad;
-        public ulong ullTotalPhys;
-        public ulong ullAvailPhys;
-        public ulong ullTotalPageFile;
-        public ulong ullAvailPageFile;
-        public ulong ullTotalVirtual;
-        public ulong ullAvailVirtual;
-        public ulong ullAvailExtendedVirtual;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct SYSTEM_POWER_STATUS
-    {
-        public byte ACLineStatus;
-        public byte BatteryFlag;
-        public byte BatteryLifePercent;
-        public byte SystemStatusFlag;
-        public uint BatteryLifeTime;
-        public uint BatteryFullLifeTime;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
-
-    [DllImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
+    // MEMORYSTATUSEX / GlobalMemoryStatusEx dùng chung của BenchSystem; trạng thái nguồn của PowerInfo (Core).
 
     [DllImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -74,8 +43,8 @@ public sealed class BenchRamStress
     /// <summary>Đọc RAM vật lý và bộ nhớ ảo (commit: RAM + pagefile). Lỗi đọc → tất cả bằng 0.</summary>
     public static void ReadSystemMemory(out ulong totalPhys, out ulong availPhys, out uint memoryLoad, out ulong pageTotal, out ulong pageAvail)
     {
-        var mem = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
-        if (GlobalMemoryStatusEx(ref mem))
+        var mem = new BenchSystem.MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<BenchSystem.MEMORYSTATUSEX>() };
+        if (BenchSystem.GlobalMemoryStatusEx(ref mem))
         {
             totalPhys = mem.ullTotalPhys;
             availPhys = mem.ullAvailPhys;
@@ -97,10 +66,8 @@ public sealed class BenchRamStress
     public static bool IsRunningOnBattery(out string note)
     {
         note = "";
-        if (!GetSystemPowerStatus(out var s)) return false;
-        // BatteryFlag 128 = không có pin, 255 = không rõ.
-        bool hasBattery = s.BatteryFlag != 255 && (s.BatteryFlag & 128) == 0;
-        if (!hasBattery)
+        if (!PowerInfo.GetSystemPowerStatus(out var s)) return false;
+        if (!s.HasBattery)
         {
             note = "Không có pin";
             return false;

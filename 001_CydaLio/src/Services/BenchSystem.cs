@@ -17,7 +17,7 @@ public static class BenchSystem
     /// after it.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-    private struct MEMORYSTATUSEX
+    internal struct MEMORYSTATUSEX
     {
         public uint dwLength;
         public uint dwMemoryLoad;
@@ -32,7 +32,7 @@ public static class BenchSystem
 
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
+    internal static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
 
     /// <summary>
     /// Đọc thông số RAM vật lý qua P/Invoke GlobalMemoryStatusEx.

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static CydaLio.Core.GpuMonitor;
 
 namespace CydaLio.Services;
 
@@ -62,6 +63,7 @@ public sealed class GpuTelemetryReader : IDisposable
     }
 
     // ------------------------------------------------------------------ PDH
+    // PdhOpenQuery / PdhCollectQueryData / ReadArray… dùng chung của GpuMonitor (Core).
 
     private void ReadPdh(Dictionary<string, GpuCardLiveStat> stats)
     {
@@ -106,30 +108,6 @@ public sealed class GpuTelemetryReader : IDisposable
         return i >= 0 && i + 26 <= instance.Length ? instance.Substring(i, 26) : null;
     }
 
-    private static List<(string Name, double Value)> ReadArray(nint counter)
-    {
-        var list = new List<(string, double)>();
-        if (counter == nint.Zero) return list;
-        uint bufSize = 0, itemCount = 0;
-        if (PdhGetFormattedCounterArray(counter, PDH_FMT_DOUBLE | PDH_FMT_NOCAP100, ref bufSize, ref itemCount, nint.Zero) != PDH_MORE_DATA)
-            return list;
-        nint buf = Marshal.AllocHGlobal((int)bufSize);
-        try
-        {
-            if (PdhGetFormattedCounterArray(counter, PDH_FMT_DOUBLE | PDH_FMT_NOCAP100, ref bufSize, ref itemCount, buf) != 0)
-                return list;
-            int itemSize = Marshal.SizeOf<PDH_FMT_COUNTERVALUE_ITEM>();
-            for (int i = 0; i < itemCount; i++)
-            {
-                var it = Marshal.PtrToStructure<PDH_FMT_COUNTERVALUE_ITEM>(buf + i * itemSize);
-                if (it.FmtValue.CStatus != 0) continue;
-                list.Add((Marshal.PtrToStringUni(it.szName) ?? "", it.FmtValue.doubleValue));
-            }
-        }
-        finally { Marshal.FreeHGlobal(buf); }
-        return list;
-    }
-
     // --------------------------------------------------------------- D3DKMT
 
     private uint KmtHandle(GpuAdapterInfo a)
@@ -155,20 +133,6 @@ public sealed class GpuTelemetryReader : IDisposable
         // MemoryFrequency tính bằng Hz. NVML (nếu có) ghi đè sau.
         if (perf.MemoryFrequency > 0) st.MemClockMhz = (int)(perf.MemoryFrequency / 1_000_000UL);
         // Trường Power của D3DKMT là % (đơn vị 0,1%), không phải W, nên không dùng cho PowerW.
-    }
-
-    private static T? QueryStruct<T>(uint hAdapter, int type) where T : struct
-    {
-        int size = Marshal.SizeOf<T>();
-        nint buf = Marshal.AllocHGlobal(size);
-        try
-        {
-            for (int i = 0; i < size; i++) Marshal.WriteByte(buf, i, 0);
-            var q = new D3DKMT_QUERYADAPTERINFO { hAdapter = hAdapter, Type = type, pPrivateDriverData = buf, PrivateDriverDataSize = (uint)size };
-            if (D3DKMTQueryAdapterInfo(ref q) != 0) return null;
-            return Marshal.PtrToStructure<T>(buf);
-        }
-        finally { Marshal.FreeHGlobal(buf); }
     }
 
     // ----------------------------------------------------------------- NVML
@@ -251,60 +215,17 @@ public sealed class GpuTelemetryReader : IDisposable
     }
 
     // ------------------------------------------------------------- P/Invoke
+    // LUID, D3DKMT_ADAPTER_PERFDATA, QueryStruct, D3DKMTCloseAdapter… dùng chung của GpuMonitor.
 
     private const int KMTQAITYPE_ADAPTERADDRESS = 6;
-    private const int KMTQAITYPE_ADAPTERPERFDATA = 62;
-    private const uint PDH_FMT_DOUBLE = 0x00000200;
-    private const uint PDH_FMT_NOCAP100 = 0x00008000;
-    private const uint PDH_MORE_DATA = 0x800007D2;
     private const int NVML_CLOCK_GRAPHICS = 0;
     private const int NVML_CLOCK_MEM = 2;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct LUID { public uint LowPart; public int HighPart; }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct D3DKMT_OPENADAPTERFROMLUID { public LUID AdapterLuid; public uint hAdapter; }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct D3DKMT_CLOSEADAPTER { public uint hAdapter; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct D3DKMT_QUERYADAPTERINFO
-    {
-        public uint hAdapter;
-        public int Type;
-        public nint pPrivateDriverData;
-        public uint PrivateDriverDataSize;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
     private struct D3DKMT_ADAPTERADDRESS { public uint BusNumber; public uint DeviceNumber; public uint FunctionNumber; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct D3DKMT_ADAPTER_PERFDATA
-    {
-        public uint PhysicalAdapterIndex;
-        public ulong MemoryFrequency;
-        public ulong MaxMemoryFrequency;
-        public ulong MaxMemoryFrequencyOC;
-        public ulong MemoryBandwidth;
-        public ulong PCIEBandwidth;
-        public uint FanRPM;
-        public uint Power;
-        public uint Temperature;
-        public byte PowerStateOverride;
-    }
-
-    [StructLayout(LayoutKind.Explicit)]
-    private struct PDH_FMT_COUNTERVALUE
-    {
-        [FieldOffset(0)] public uint CStatus;
-        [FieldOffset(8)] public double doubleValue;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct PDH_FMT_COUNTERVALUE_ITEM { public nint szName; public PDH_FMT_COUNTERVALUE FmtValue; }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     private struct NvmlPciInfo
@@ -319,17 +240,6 @@ public sealed class GpuTelemetryReader : IDisposable
     }
 
     [DllImport("gdi32.dll")] private static extern int D3DKMTOpenAdapterFromLuid(ref D3DKMT_OPENADAPTERFROMLUID o);
-    [DllImport("gdi32.dll")] private static extern int D3DKMTQueryAdapterInfo(ref D3DKMT_QUERYADAPTERINFO q);
-    [DllImport("gdi32.dll")] private static extern int D3DKMTCloseAdapter(ref D3DKMT_CLOSEADAPTER c);
-
-    [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhOpenQuery(string? dataSource, nint userData, out nint query);
-    [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhAddEnglishCounter(nint query, string path, nint userData, out nint counter);
-    [DllImport("pdh.dll")] private static extern uint PdhCollectQueryData(nint query);
-    [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
-    private static extern uint PdhGetFormattedCounterArray(nint counter, uint format, ref uint bufferSize, ref uint itemCount, nint itemBuffer);
-    [DllImport("pdh.dll")] private static extern uint PdhCloseQuery(nint query);
 
     private const string Nvml = "nvml.dll";
     [DllImport(Nvml)] private static extern int nvmlInit_v2();

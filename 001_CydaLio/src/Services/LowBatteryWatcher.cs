@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using CydaLio.Core;
 
@@ -36,9 +35,9 @@ public static class LowBatteryWatcher
     {
         try
         {
-            if (!GetSystemPowerStatus(out var st)) return;
-            // BatteryFlag 128 = không có pin, 255 = không rõ; ACLineStatus 0 = đang dùng pin.
-            bool hasBattery = st.BatteryFlag != 255 && (st.BatteryFlag & 128) == 0;
+            if (!PowerInfo.GetSystemPowerStatus(out var st)) return;
+            // ACLineStatus 0 = đang dùng pin.
+            bool hasBattery = st.HasBattery;
             int pct = st.BatteryLifePercent <= 100 ? st.BatteryLifePercent : -1;
             switch (LowBatteryRule.Decide(hasBattery, st.ACLineStatus == 0, pct, Threshold, ref alerted))
             {
@@ -57,21 +56,6 @@ public static class LowBatteryWatcher
         }
         catch (Exception ex) { CrashLog.Write(ex, "Theo dõi pin yếu"); }
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct SYSTEM_POWER_STATUS
-    {
-        public byte ACLineStatus;
-        public byte BatteryFlag;
-        public byte BatteryLifePercent;
-        public byte SystemStatusFlag;
-        public uint BatteryLifeTime;
-        public uint BatteryFullLifeTime;
-    }
-
-    [DllImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    static extern bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
 }
 
 /// <summary>Quy tắc báo pin yếu, tách khỏi cửa sổ: báo một lần mỗi lần xả pin, cắm sạc thì thôi báo.</summary>

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using CydaLio.Core;
 
 namespace CydaLio.Views;
@@ -66,8 +65,7 @@ public sealed class DiskUsageView : UserControl, IKeepOnThemeChange
 
     private void PickFolder()
     {
-        var dlg = new OpenFolderDialog { Title = "Chọn thư mục cần phân tích" };
-        if (dlg.ShowDialog(Window.GetWindow(this)) == true) Scan(dlg.FolderName);
+        if (ToolUi.PickFolder(this, "Chọn thư mục cần phân tích") is { } dir) Scan(dir);
     }
 
     private async void Scan(string path)

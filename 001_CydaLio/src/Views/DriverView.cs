@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using CydaLio.Core;
 
 namespace CydaLio.Views;
@@ -29,16 +28,10 @@ public sealed class DriverView : UserControl, IKeepOnThemeChange
             ToolUi.Card(ToolUi.Title("Nhật ký"), _log));
     }
 
-    private string? PickFolder(string title)
-    {
-        var dlg = new OpenFolderDialog { Title = title };
-        return dlg.ShowDialog(Window.GetWindow(this)) == true ? dlg.FolderName : null;
-    }
-
     private async Task BackupAsync()
     {
         if (_busy || !AdminCheck.Require("Sao lưu driver")) return;
-        var root = PickFolder("Chọn nơi lưu bản sao lưu driver");
+        var root = ToolUi.PickFolder(this, "Chọn nơi lưu bản sao lưu driver");
         if (root == null) return;
         await RunAsync("Sao lưu driver", () =>
         {
@@ -52,7 +45,7 @@ public sealed class DriverView : UserControl, IKeepOnThemeChange
     private async Task RestoreAsync()
     {
         if (_busy || !AdminCheck.Require("Cài lại driver")) return;
-        var dir = PickFolder("Chọn thư mục chứa driver đã sao lưu");
+        var dir = ToolUi.PickFolder(this, "Chọn thư mục chứa driver đã sao lưu");
         if (dir == null) return;
         await RunAsync("Cài lại driver", () =>
             (SysTools.Run("pnputil.exe", $"/add-driver \"{Path.Combine(dir, "*.inf")}\" /subdirs /install", l => ToolUi.Log(_log, l)), dir));

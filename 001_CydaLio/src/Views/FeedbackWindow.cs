@@ -22,7 +22,7 @@ namespace CydaLio.Views
         public static readonly string[] Endpoints =
         {
             "https://feedback.sample-app.example/report",
-            "https://feedback.sample-user.workers.dev/report",
+            "https://feedback2.sample-app.example/report",
         };
 
         /// <summary>Số ký tự cuối của crash.log gửi kèm.</summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using CydaLio.Core;
 
 namespace CydaLio.Views;
@@ -55,8 +54,7 @@ public sealed class ReinstallView : UserControl, IKeepOnThemeChange
 
     private void PickIso()
     {
-        var dlg = new OpenFileDialog { Title = "Chọn file ISO Windows", Filter = "File ISO (*.iso)|*.iso" };
-        if (dlg.ShowDialog(Window.GetWindow(this)) == true) LoadIso(dlg.FileName);
+        if (ToolUi.PickIso(this, "Chọn file ISO Windows") is { } iso) LoadIso(iso);
     }
 
     /// <summary>Nhận file ISO (chọn tay hoặc tải xong từ TiDownload) và kiểm tra ngay.</summary>

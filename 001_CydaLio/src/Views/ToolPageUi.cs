@@ -60,6 +60,20 @@ internal static class ToolUi
     public static void Log(TextBox box, string line) =>
         box.Dispatcher.BeginInvoke(new Action(() => { box.AppendText(line + Environment.NewLine); box.ScrollToEnd(); }));
 
+    /// <summary>Hộp thoại chọn thư mục, mở trên cửa sổ chứa trang; null khi bấm Hủy.</summary>
+    public static string? PickFolder(FrameworkElement owner, string title)
+    {
+        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = title };
+        return dlg.ShowDialog(Window.GetWindow(owner)) == true ? dlg.FolderName : null;
+    }
+
+    /// <summary>Hộp thoại chọn một file .iso; null khi bấm Hủy.</summary>
+    public static string? PickIso(FrameworkElement owner, string title)
+    {
+        var dlg = new Microsoft.Win32.OpenFileDialog { Title = title, Filter = "File ISO (*.iso)|*.iso" };
+        return dlg.ShowDialog(Window.GetWindow(owner)) == true ? dlg.FileName : null;
+    }
+
     /// <summary>Xếp các thẻ thành trang cuộn dọc, cùng bề rộng tối đa như trang Giới thiệu.</summary>
     public static UIElement Page(params UIElement[] cards)
     {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using CydaLio.Core;
 
 namespace CydaLio.Views;
@@ -51,17 +50,11 @@ public sealed class WifiView : UserControl, IKeepOnThemeChange
             : $"{names.Count} mạng WiFi đã lưu: {string.Join(", ", names)}";
     }
 
-    private string? PickFolder(string title)
-    {
-        var dlg = new OpenFolderDialog { Title = title };
-        return dlg.ShowDialog(Window.GetWindow(this)) == true ? dlg.FolderName : null;
-    }
-
     private async Task ExportAsync()
     {
         // key=clear writes the passwords in plain text, which only an administrator may read.
         if (_busy || !AdminCheck.Require("Xuất cấu hình WiFi")) return;
-        var dir = PickFolder("Chọn thư mục lưu cấu hình WiFi");
+        var dir = ToolUi.PickFolder(this, "Chọn thư mục lưu cấu hình WiFi");
         if (dir == null) return;
         await Busy("Xuất cấu hình WiFi", () =>
         {
@@ -75,7 +68,7 @@ public sealed class WifiView : UserControl, IKeepOnThemeChange
     private async Task ImportAsync()
     {
         if (_busy || !AdminCheck.Require("Nhập cấu hình WiFi")) return;
-        var dir = PickFolder("Chọn thư mục chứa file cấu hình WiFi (.xml)");
+        var dir = ToolUi.PickFolder(this, "Chọn thư mục chứa file cấu hình WiFi (.xml)");
         if (dir == null) return;
         await Busy("Nhập cấu hình WiFi", () =>
         {

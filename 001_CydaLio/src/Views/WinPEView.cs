@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using CydaLio.Core;
 
 namespace CydaLio.Views;
@@ -47,8 +46,7 @@ public sealed class WinPEView : UserControl, IKeepOnThemeChange
 
     private void PickIso()
     {
-        var dlg = new OpenFileDialog { Title = "Chọn file ISO", Filter = "File ISO (*.iso)|*.iso" };
-        if (dlg.ShowDialog(Window.GetWindow(this)) == true) LoadIso(dlg.FileName);
+        if (ToolUi.PickIso(this, "Chọn file ISO") is { } iso) LoadIso(iso);
     }
 
     public void LoadIso(string path)

@@ -14,7 +14,6 @@ public enum ControlAppearance
 public enum WindowBackdropType
 {
     None,
-    Auto,
     Mica,
     Acrylic,
     Tabbed,
@@ -23,8 +22,5 @@ public enum WindowBackdropType
 /// <summary>Corner rounding of a <see cref="FluentWindow"/> (DWMWA_WINDOW_CORNER_PREFERENCE values).</summary>
 public enum WindowCornerPreference
 {
-    Default = 0,
-    DoNotRound = 1,
     Round = 2,
-    RoundSmall = 3,
 }

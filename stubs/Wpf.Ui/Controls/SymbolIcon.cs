@@ -55,11 +55,10 @@ public class SymbolIcon : IconElement
         UpdateGlyph();
     }
 
-    public SymbolIcon(SymbolRegular symbol, double fontSize = 14, bool filled = false) : this()
+    public SymbolIcon(SymbolRegular symbol, double fontSize) : this()
     {
         Symbol = symbol;
         FontSize = fontSize;
-        Filled = filled;
     }
 
     public SymbolRegular Symbol
