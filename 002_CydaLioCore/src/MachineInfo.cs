@@ -122,7 +122,9 @@ public sealed class MachineInfo
     public static bool HasTouchScreen()
     {
         int dig = GetSystemMetrics(SM_DIGITIZER);
-        return (dig & (NID_INTEGRATED_TOUCH | NID_EXTERNAL_TOUCH)) != 0 && (dig & NID_READY) != 0;
+        // Bộ số hóa chỉ do driver ảo (phần mềm điều khiển từ xa) hoặc thiết bị đã tắt thì không tính
+        return (dig & (NID_INTEGRATED_TOUCH | NID_EXTERNAL_TOUCH)) != 0 && (dig & NID_READY) != 0
+            && TouchDevices.Find() is var devs && (devs.Count == 0 || devs.Any(d => !d.Virtual && !d.Disabled));
     }
 
     /// <summary>Mô tả cảm ứng cho người đọc: có/không, bao nhiêu điểm chạm, có bút không.</summary>
@@ -137,6 +139,8 @@ public sealed class MachineInfo
             : "Có màn hình cảm ứng" + (points > 1 ? $" ({points} điểm chạm)" : points == 1 ? " (1 điểm chạm)" : "");
         if (touch && pen) s += " · nhận bút";
         if ((dig & NID_READY) == 0) s += " · chưa sẵn sàng (có thể đang tắt trong Device Manager)";
+        List<TouchDevices.Device> devs = touch ? TouchDevices.Find() : [];
+        if (devs.Count > 0 && devs.All(d => d.Virtual)) s += " · chỉ có driver cảm ứng ảo (" + string.Join(", ", devs.Select(d => d.Description)) + ")";
         return s;
     }
 
