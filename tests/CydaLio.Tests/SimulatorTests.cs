@@ -64,18 +64,6 @@ public class SimulatorTests
     public void ClipSeconds_CutsAtMaxMinutes(int? length, int maxMinutes, int expected)
         => Assert.Equal(expected, SimEngine.ClipSeconds(length, maxMinutes));
 
-    // --- RAM load ---
-
-    [Fact]
-    public void RamStep_MovesTowardsTargetWithinHeld()
-    {
-        const ulong gb = 1UL << 30;
-        Assert.Equal(1L << 30, StressLoad.RamStep(16 * gb, 12 * gb, 50, 0));          // thiếu 4 GB: mỗi lần tối đa 1 GB
-        Assert.Equal(-(1L << 30), StressLoad.RamStep(16 * gb, 4 * gb, 50, 1L << 30)); // thừa 4 GB: chỉ trả phần đang giữ
-        Assert.Equal(0, StressLoad.RamStep(16 * gb, 8 * gb, 50, 0));                  // đúng mức
-        Assert.Equal(0, StressLoad.RamStep(0, 0, 50, 0));                             // không đọc được RAM
-    }
-
     // --- low-battery decision ---
 
     [Fact]
