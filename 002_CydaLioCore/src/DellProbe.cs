@@ -9,14 +9,13 @@ namespace CydaLio.Core;
 public static partial class DellProbe
 {
     /// <summary>
-    /// MaxInstances is not read by any shown code; MaxArray caps how many array elements Format
-    /// prints before appending ", ...".
+    /// MaxInstances caps how many instances DumpNamespace prints per class; MaxArray caps how many
+    /// array elements Format prints before appending ", ...".
     /// </summary>
     const int MaxInstances = 30, MaxArray = 64;
 
     /// <summary>
-    /// Class-name prefixes to leave out when dumping a namespace; DumpNamespace is expected to
-    /// consult this list.
+    /// Class-name prefixes whose instances DumpNamespace leaves out when dumping a namespace.
     /// </summary>
     static readonly string[] SkipValuePrefixes =
     [

@@ -41,7 +41,7 @@ public static class Displays
             }
 
             byte[]? edid = RawEdid(monitorId);
-            string name = edid != null ? EdidText(edid, 0xFC) : "";
+            string name = edid != null ? HardwareDetails.EdidText(edid, 0xFC) : "";
             // "Generic PnP Monitor" không nói lên gì, để trống cho nơi gọi tự đặt tên
             if (name.Length == 0 && !monitorText.StartsWith("Generic", StringComparison.OrdinalIgnoreCase)) name = monitorText;
 
@@ -117,23 +117,13 @@ public static class Displays
     /// <summary>Hãng tấm nền theo mã PNP 3 chữ ở byte 8-9; hãng lạ thì trả luôn mã 3 chữ.</summary>
     private static string PanelMaker(byte[] edid)
     {
-        int v = (edid[8] << 8) | edid[9];
-        string id = new([(char)(64 + ((v >> 10) & 31)), (char)(64 + ((v >> 5) & 31)), (char)(64 + (v & 31))]);
+        string id = HardwareDetails.EdidVendor(edid);
         return id switch
         {
             "AUO" => "AU Optronics", "BOE" => "BOE", "LGD" => "LG Display", "SDC" => "Samsung Display",
             "SHP" => "Sharp", "CMN" or "INX" => "Innolux", "IVO" => "InfoVision", "CSO" => "CSOT",
             "NCP" => "Panda", "TMA" => "Tianma", _ => id,
         };
-    }
-
-    /// <summary>Chuỗi ASCII trong block mô tả có tag cho trước (0xFC tên màn, 0xFE chuỗi riêng hãng).</summary>
-    private static string EdidText(byte[] edid, byte tag)
-    {
-        for (int off = 54; off <= 108; off += 18)
-            if (edid[off] == 0 && edid[off + 1] == 0 && edid[off + 3] == tag)
-                return System.Text.Encoding.ASCII.GetString(edid, off + 5, 13).Split('\n')[0].Trim();
-        return "";
     }
 
     private static DISPLAY_DEVICE NewDevice() => new() { cb = Marshal.SizeOf<DISPLAY_DEVICE>() };

@@ -258,9 +258,10 @@ public sealed class GpuMonitor : System.IDisposable
             for (int i = 0; i < itemCount; i++)
             {
                 var it = Marshal.PtrToStructure<PDH_FMT_COUNTERVALUE_ITEM>(buf + i * itemSize);
-                // Items with a non-zero status are skipped rather than being counted as 0, so a
+                // CStatus 0 (PDH_CSTATUS_VALID_DATA) and 1 (PDH_CSTATUS_NEW_DATA) both mean valid data;
+                // items with any other status are skipped rather than being counted as 0, so a
                 // bad instance cannot pull down the maximum or the sum.
-                if (it.FmtValue.CStatus != 0) continue;
+                if (it.FmtValue.CStatus > 1) continue;
                 list.Add((Marshal.PtrToStringUni(it.szName) ?? "", it.FmtValue.doubleValue));
             }
         }

@@ -308,7 +308,7 @@ public static class HardwareDetails
     }
 
     // ── RAM ─────────────────────────────────────────────
-    [DllImport("kernel32.dll")] private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
+    [DllImport("kernel32.dll")] internal static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
 
     /// <summary>Đoán chế độ kênh từ tên vị trí các thanh RAM</summary>
     private static string ChannelMode(List<MemoryModule> mods)
@@ -514,8 +514,7 @@ public static class HardwareDetails
             if (edid != null)
             {
                 // Mã hãng 3 chữ (SAM = Samsung, AUO/BOE/LGD = hãng tấm nền...) là thứ thợ tra để biết đúng loại màn
-                int v = (edid[8] << 8) | edid[9];
-                string vendor = new([(char)(64 + ((v >> 10) & 31)), (char)(64 + ((v >> 5) & 31)), (char)(64 + (v & 31))]);
+                string vendor = EdidVendor(edid);
                 // The product code is little-endian, unlike the maker ID above. For example, byte
                 // 10 = 0x34 and byte 11 = 0x12 give 0x1234, shown as four hex digits after the
                 // maker letters.
@@ -583,8 +582,15 @@ public static class HardwareDetails
         r.Add("Cảm ứng", MachineInfo.TouchStatus());
     }
 
+    /// <summary>Mã hãng PNP 3 chữ ở byte 8-9 của EDID</summary>
+    internal static string EdidVendor(byte[] edid)
+    {
+        int v = (edid[8] << 8) | edid[9];
+        return new([(char)(64 + ((v >> 10) & 31)), (char)(64 + ((v >> 5) & 31)), (char)(64 + (v & 31))]);
+    }
+
     /// <summary>Tag EDID 0xFF/0xFC/0xFE: chuỗi ASCII 13 ký tự, xuống dòng kết thúc, bù space</summary>
-    private static string EdidText(byte[] edid, byte tag)
+    internal static string EdidText(byte[] edid, byte tag)
     {
         // The four 18-byte descriptor slots sit at offsets 54, 72, 90 and 108, so off + 17 never
         // passes byte 125 of the base block.
@@ -917,7 +923,7 @@ public static class HardwareDetails
         }
     }
 
-    private struct MEMORYSTATUSEX
+    internal struct MEMORYSTATUSEX
     {
         public uint dwLength, dwMemoryLoad;
         public ulong ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile, ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;

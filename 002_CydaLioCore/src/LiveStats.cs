@@ -68,12 +68,12 @@ public sealed class LiveStats : IDisposable
                 if (Read(_diskCounter) is { } idle) DiskPercent = Math.Clamp(100 - idle, 0, 100);
                 // Thermal zones report Kelvin; the hottest zone stands for the CPU. Zones reading 0 K
                 // are not real sensors.
-                var zones = ReadArray(_tempCounter).Where(k => k > 0).ToList();
+                var zones = ReadArray(_tempCounter).Select(z => z.Value).Where(k => k > 0).ToList();
                 CpuTempC = zones.Count > 0 ? zones.Max() - 273.15 : double.NaN;
             }
 
-            var mem = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
-            if (GlobalMemoryStatusEx(ref mem) && mem.ullTotalPhys > 0)
+            var mem = new HardwareDetails.MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<HardwareDetails.MEMORYSTATUSEX>() };
+            if (HardwareDetails.GlobalMemoryStatusEx(ref mem) && mem.ullTotalPhys > 0)
             {
                 const double Gb = 1024.0 * 1024 * 1024;
                 RamTotalGb = mem.ullTotalPhys / Gb;
@@ -163,38 +163,8 @@ public sealed class LiveStats : IDisposable
         return v.doubleValue;
     }
 
-    private static List<double> ReadArray(nint counter)
-    {
-        var list = new List<double>();
-        if (counter == 0) return list;
-        uint bufSize = 0, itemCount = 0;
-        if (PdhGetFormattedCounterArray(counter, PDH_FMT_DOUBLE | PDH_FMT_NOCAP100, ref bufSize, ref itemCount, 0) != PDH_MORE_DATA)
-            return list;
-        nint buf = Marshal.AllocHGlobal((int)bufSize);
-        try
-        {
-            if (PdhGetFormattedCounterArray(counter, PDH_FMT_DOUBLE | PDH_FMT_NOCAP100, ref bufSize, ref itemCount, buf) != 0)
-                return list;
-            int itemSize = Marshal.SizeOf<PDH_FMT_COUNTERVALUE_ITEM>();
-            for (int i = 0; i < itemCount; i++)
-            {
-                var it = Marshal.PtrToStructure<PDH_FMT_COUNTERVALUE_ITEM>(buf + i * itemSize);
-                if (it.FmtValue.CStatus <= 1) list.Add(it.FmtValue.doubleValue);
-            }
-        }
-        finally { Marshal.FreeHGlobal(buf); }
-        return list;
-    }
-
-    private struct MEMORYSTATUSEX
-    {
-        public uint dwLength, dwMemoryLoad;
-        public ulong ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile, ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
-    }
-
-    [DllImport("kernel32.dll")] private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
-
-    // PdhOpenQuery, PdhGetFormattedCounterArray… và các cấu trúc PDH khác dùng chung của GpuMonitor (using static).
+    // PdhOpenQuery, ReadArray… và các cấu trúc PDH khác dùng chung của GpuMonitor (using static);
+    // MEMORYSTATUSEX / GlobalMemoryStatusEx của HardwareDetails.
     [DllImport("pdh.dll")]
     private static extern uint PdhGetFormattedCounterValue(nint counter, uint format, out uint type, out PDH_FMT_COUNTERVALUE value);
 }

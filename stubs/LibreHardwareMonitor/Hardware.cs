@@ -5,12 +5,12 @@ namespace LibreHardwareMonitor.Hardware;
 
 public enum HardwareType
 {
-    Motherboard, SuperIO, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network, Cooler, EmbeddedController, Psu, Battery
+    Network
 }
 
 public enum SensorType
 {
-    Voltage, Current, Power, Clock, Temperature, Load, Frequency, Fan, Flow, Control, Level, Factor, Data, SmallData, Throughput, TimeSpan, Energy, Noise
+    Voltage, Current, Power, Clock, Temperature, Load, Frequency, Fan, Flow, Control, Level, Factor, Data, SmallData, Throughput, Energy, Noise
 }
 
 public interface IVisitor
@@ -46,13 +46,10 @@ public interface ISensor : IElement
     string Name { get; }
     SensorType SensorType { get; }
     float? Value { get; }
-    IList<IParameter> Parameters { get; }
 }
 
 public interface IParameter : IElement
 {
-    string Name { get; }
-    float Value { get; }
 }
 
 /// <summary>Stand-in: opens no driver, so it lists no hardware.</summary>

@@ -7,26 +7,6 @@ namespace CydaLio.Tests;
 public class ToolRulesTests
 {
     [Fact]
-    public void WimEditions_ReadsIndexAndNameOfEachImage()
-    {
-        var dism = new[]
-        {
-            "Deployment Image Servicing and Management tool",
-            "Version: 10.0.22621.1",
-            "Details for image : E:\\sources\\install.wim",
-            "Index : 1",
-            "Name : Windows 11 Home",
-            "Description : Windows 11 Home",
-            "Size : 18,334,125,610 bytes",
-            "Index : 6",
-            "Name : Windows 11 Pro",
-            "Description : Windows 11 Pro",
-            "The operation completed successfully.",
-        };
-        Assert.Equal(new[] { (1, "Windows 11 Home"), (6, "Windows 11 Pro") }, ToolRules.WimEditions(dism));
-    }
-
-    [Fact]
     public void WlanProfiles_TakesNamesBelowTheUnderlineOnce()
     {
         var netsh = new[]

@@ -18,7 +18,6 @@ namespace CydaLio.Services
         const double PadY = FH - 40, PadH = 14, Ball = 9;
 
         class Brick { public Rect R; public int Hp; public Color C; }
-        class Particle { public double X, Y, VX, VY, Life; public Color C; }
 
         static readonly Color[] RowColors =
         {
@@ -27,7 +26,7 @@ namespace CydaLio.Services
         };
 
         readonly List<Brick> bricks = new();
-        readonly List<Particle> parts = new();
+        readonly List<SnakeWindow.Particle> parts = new();
         double padX = FW / 2, padW = 140, aim;           // aim: độ lệch tâm AI định đỡ
         double bx, by, vx, vy, speed;
         bool launched, dead, keyL, keyR;
@@ -100,14 +99,7 @@ namespace CydaLio.Services
             }
             LayoutField();
 
-            for (int i = parts.Count - 1; i >= 0; i--)
-            {
-                var p = parts[i];
-                p.Life -= dt;
-                if (p.Life <= 0) { parts.RemoveAt(i); continue; }
-                p.X += p.VX * dt; p.Y += p.VY * dt;
-                p.VX *= 0.94; p.VY *= 0.94;
-            }
+            SnakeWindow.StepParticles(parts, dt);
 
             if (dead)
             {
@@ -202,7 +194,7 @@ namespace CydaLio.Services
             {
                 double ang = rnd.NextDouble() * Math.PI * 2;
                 double sp = 60 + rnd.NextDouble() * 240;
-                parts.Add(new Particle { X = x, Y = y, VX = Math.Cos(ang) * sp, VY = Math.Sin(ang) * sp,
+                parts.Add(new SnakeWindow.Particle { X = x, Y = y, VX = Math.Cos(ang) * sp, VY = Math.Sin(ang) * sp,
                                          Life = .3 + rnd.NextDouble() * .4, C = col });
             }
         }

@@ -43,7 +43,7 @@ namespace CydaLio.Services
 
         public int Score, Best, MaxLength, Deaths, Eaten;
 
-        class Particle { public double X, Y, VX, VY, Life; public Color C; }
+        internal class Particle { public double X, Y, VX, VY, Life; public Color C; }
         List<Particle> parts = new();
 
         public SnakeWindow(bool autoPlay, long durationMs, Func<bool> stop, Action<TimeSpan> tick)
@@ -135,14 +135,7 @@ namespace CydaLio.Services
             LayoutBoard();
 
             // hạt nổ chạy liên tục
-            for (int i = parts.Count - 1; i >= 0; i--)
-            {
-                var p = parts[i];
-                p.Life -= dt;
-                if (p.Life <= 0) { parts.RemoveAt(i); continue; }
-                p.X += p.VX * dt; p.Y += p.VY * dt;
-                p.VX *= 0.94; p.VY *= 0.94;
-            }
+            StepParticles(parts, dt);
 
             if (dead)
             {
@@ -227,6 +220,19 @@ namespace CydaLio.Services
             // RandomFree returns (-1, -1) when no free cell is left. A full board therefore ends
             // the round through Die, the same way a crash does.
             if (food.X < 0) Die();   // thắng (board đầy) cũng xử lý như hết đường
+        }
+
+        /// <summary>Hạt nổ bay chậm dần rồi tắt (dùng chung với Phá gạch).</summary>
+        internal static void StepParticles(List<Particle> parts, float dt)
+        {
+            for (int i = parts.Count - 1; i >= 0; i--)
+            {
+                var p = parts[i];
+                p.Life -= dt;
+                if (p.Life <= 0) { parts.RemoveAt(i); continue; }
+                p.X += p.VX * dt; p.Y += p.VY * dt;
+                p.VX *= 0.94; p.VY *= 0.94;
+            }
         }
 
         void Die()

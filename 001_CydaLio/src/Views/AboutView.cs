@@ -119,13 +119,13 @@ public sealed class AboutView : UserControl
     }
 
     /// <summary>
-    /// Builds a two-column key/value line: a fixed 140-unit key column so values line up across
-    /// rows, and a star column that takes the remaining width.
+    /// Builds a two-column key/value line: a fixed key column (140 units unless given) so values
+    /// line up across rows, and a star column that takes the remaining width.
     /// </summary>
-    private static Grid Row(string key, string value)
+    internal static Grid Row(string key, string value, double keyWidth = 140)
     {
         var g = new Grid { Margin = new Thickness(0, 6, 0, 0) };
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(140) });
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(keyWidth) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         var k = Hint(key);
         // Values such as the data folder path can be long, so they wrap within the star column

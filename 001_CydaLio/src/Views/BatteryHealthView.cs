@@ -53,7 +53,7 @@ internal class BatSession
 
 /// <summary>
 /// Lịch sử dùng pin từ powercfg /batteryreport /xml: biểu đồ % pin, các phiên dùng pin /
-/// cắm sạc và thống kê theo ngày. Nhúng vào trang Pin thì bỏ tiêu đề và thanh cuộn riêng.
+/// cắm sạc và thống kê theo ngày. Nhúng vào trang Pin, không có tiêu đề và thanh cuộn riêng.
 /// </summary>
 public class BatteryV1View : UserControl
 {
@@ -65,14 +65,9 @@ public class BatteryV1View : UserControl
     readonly StackPanel _days = new();
     bool _started;
 
-    public BatteryV1View(bool embedded = false)
+    /// <summary>Chỉ dùng nhúng trong trang Pin (<paramref name="embedded"/> luôn là true).</summary>
+    public BatteryV1View(bool embedded)
     {
-        if (!embedded)
-        {
-            _root.Margin = new Thickness(24);
-            _root.Children.Add(new TextBlock { Text = "Lịch sử dùng pin", Style = S("TiCardTitle"), FontSize = 20 });
-            _root.Children.Add(new TextBlock { Text = "Đọc từ báo cáo pin của Windows (powercfg /batteryreport), gồm vài ngày gần nhất.", Style = S("TiCardHint"), Margin = new Thickness(0, 0, 0, 12) });
-        }
         _status = new TextBlock { Text = "Đang đọc báo cáo pin, có thể mất vài giây...", Style = S("TiCardHint") };
         _summary = new TextBlock { Style = S("TiCardHint") };
 
@@ -85,7 +80,7 @@ public class BatteryV1View : UserControl
         _root.Children.Add(_sessions);
         _root.Children.Add(_days);
 
-        Content = embedded ? _root : new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = _root };
+        Content = _root;
         // The report is read once per page; powercfg takes several seconds, so it runs off the
         // UI thread.
         Loaded += async (_, _) =>

@@ -55,11 +55,10 @@ public sealed class DiskUsageView : UserControl, IKeepOnThemeChange
         };
 
         var row = ToolUi.Row(_drives, _scan, _folder, _cancel);
+        var adminNote = ToolUi.Hint("Chạy bằng quyền Admin để đọc nhanh bảng MFT của ổ NTFS; hiện tại sẽ duyệt từng thư mục (chậm hơn).");
+        if (Elevation.IsAdmin) adminNote.Visibility = Visibility.Collapsed;
         Content = ToolUi.Page(
-            ToolUi.Card(ToolUi.Title("Phân tích dung lượng"),
-                ToolUi.Hint("Xem thư mục nào chiếm nhiều dung lượng, bấm đúp để đi sâu." +
-                    (Elevation.IsAdmin ? "" : " Chạy bằng quyền Admin để đọc nhanh bảng MFT của ổ NTFS; hiện tại sẽ duyệt từng thư mục (chậm hơn).")),
-                row, _progress, _status),
+            ToolUi.Card(ToolUi.Title("Phân tích dung lượng"), adminNote, row, _progress, _status),
             ToolUi.Card(ToolUi.Row(_up, _path), _list));
     }
 

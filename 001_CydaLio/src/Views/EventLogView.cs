@@ -39,9 +39,7 @@ public sealed class EventLogView : UserControl
     {
         _refresh = ToolUi.Button("Làm mới", async (_, _) => await LoadAsync(), primary: true);
         Content = ToolUi.Page(
-            ToolUi.Card(ToolUi.Title("Nhật ký sự cố"),
-                ToolUi.Hint("Lỗi, màn hình xanh, tắt máy đột ngột, ứng dụng crash: sự kiện gần đây trong nhật ký Windows."),
-                ToolUi.Row(_refresh), _status),
+            ToolUi.Card(ToolUi.Title("Nhật ký sự cố"), ToolUi.Row(_refresh), _status),
             _list);
         Loaded += async (_, _) => { if (_list.Children.Count == 0) await LoadAsync(); };
     }

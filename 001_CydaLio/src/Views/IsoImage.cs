@@ -1,10 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace CydaLio.Views;
 
-/// <summary>Gắn / tháo file ISO (Mount-DiskImage) và đọc các bản Windows trong bộ cài (dism).</summary>
+/// <summary>Gắn / tháo file ISO (Mount-DiskImage) và tìm file bộ cài Windows trong đó.</summary>
 internal static class IsoImage
 {
     private const string PowerShell = @"WindowsPowerShell\v1.0\powershell.exe";
@@ -45,17 +44,5 @@ internal static class IsoImage
             if (File.Exists(p)) return p;
         }
         return null;
-    }
-
-    /// <summary>
-    /// Các bản Windows trong file wim/esd. /English keeps the "Index" / "Name" labels the parser
-    /// reads the same on any Windows language.
-    /// </summary>
-    public static List<(int Index, string Name)> Editions(string image, Action<string> log)
-    {
-        var lines = new List<string>();
-        var code = SysTools.Run("dism.exe", $"/English /Get-WimInfo /WimFile:\"{image}\"", l => lines.Add(l));
-        if (code != 0) foreach (var l in lines) log(l);
-        return ToolRules.WimEditions(lines);
     }
 }

@@ -9,14 +9,13 @@ using CydaLio.Core;
 namespace CydaLio.Views;
 
 /// <summary>
-/// Cài lại Windows trên ổ hệ thống từ file ISO: gắn ISO, kiểm tra đúng bộ cài Windows, liệt kê các bản
-/// trong install.wim/esd rồi chạy setup.exe của ISO.
+/// Cài lại Windows trên ổ hệ thống từ file ISO: gắn ISO, kiểm tra đúng bộ cài Windows rồi chạy
+/// setup.exe của ISO.
 /// </summary>
 public sealed class ReinstallView : UserControl, IKeepOnThemeChange
 {
     private readonly TextBox _pathBox = new() { IsReadOnly = true, Width = 460, Margin = new Thickness(0, 0, 8, 0) };
     private readonly TextBlock _status = ToolUi.Text();
-    private readonly ListBox _editions = new() { MinHeight = 60, Margin = new Thickness(0, 8, 0, 0) };
     private readonly TextBox _log = ToolUi.LogBox();
     private readonly Wpf.Ui.Controls.Button _setupBtn, _unmountBtn;
     private string? _iso;
@@ -41,11 +40,9 @@ public sealed class ReinstallView : UserControl, IKeepOnThemeChange
 
         Content = ToolUi.Page(
             ToolUi.Card(ToolUi.Title("File ISO cài Windows"),
-                ToolUi.Hint("Chọn file ISO Windows 10/11. CydaLio gắn ISO, kiểm tra setup.exe và sources\\install.wim (hoặc install.esd), rồi liệt kê các bản Windows có trong đó."),
-                pick, _status),
-            ToolUi.Card(ToolUi.Title("Các bản Windows trong ISO"),
+                ToolUi.Hint("Chọn file ISO Windows 10/11. CydaLio gắn ISO rồi kiểm tra có setup.exe và sources\\install.wim (hoặc install.esd)."),
+                pick, _status,
                 ToolUi.Hint("Trình cài đặt của Windows sẽ chọn bản theo key của máy, hoặc hỏi khi cài."),
-                _editions,
                 ToolUi.Row(_setupBtn, _unmountBtn)),
             ToolUi.Card(ToolUi.Title("Nhật ký"), _log));
     }
@@ -73,7 +70,6 @@ public sealed class ReinstallView : UserControl, IKeepOnThemeChange
         if (_iso == null || !AdminCheck.Require("Cài lại Windows")) return;
         _busy = true;
         _setupBtn.IsEnabled = false;
-        _editions.Items.Clear();
         _status.Text = "Đang gắn và kiểm tra ISO...";
         var iso = _iso;
         try
@@ -93,10 +89,7 @@ public sealed class ReinstallView : UserControl, IKeepOnThemeChange
                 return;
             }
 
-            var editions = await Task.Run(() => IsoImage.Editions(image, Log));
-            foreach (var (index, name) in editions) _editions.Items.Add($"{index}. {name}");
-            if (editions.Count == 0) Log("Không đọc được danh sách bản Windows (dism).");
-            _status.Text = $"ISO hợp lệ: {Path.GetFileName(image)}, {editions.Count} bản Windows.";
+            _status.Text = $"ISO hợp lệ: {Path.GetFileName(image)}.";
             _setupBtn.IsEnabled = true;
         }
         catch (Exception ex)
@@ -138,6 +131,5 @@ public sealed class ReinstallView : UserControl, IKeepOnThemeChange
         Log("Đã tháo ISO khỏi ổ " + _drive);
         _drive = null;
         _setupBtn.IsEnabled = _unmountBtn.IsEnabled = false;
-        _editions.Items.Clear();
     }
 }

@@ -146,23 +146,7 @@ public sealed class SecurityView : UserControl
     {
         var items = new List<UIElement> { ToolUi.Title(s.Title) };
         if (s.Hint != null) items.Add(ToolUi.Hint(s.Hint));
-        foreach (var (k, v) in s.Rows) items.Add(Row(k, v));
+        foreach (var (k, v) in s.Rows) items.Add(AboutView.Row(k, v, 220)); // cột khóa rộng hơn cho tên dài
         return ToolUi.Card(items.ToArray());
-    }
-
-    /// <summary>Dòng khóa / giá trị: cột khóa cố định để các giá trị thẳng hàng.</summary>
-    private static Grid Row(string key, string value)
-    {
-        var g = new Grid { Margin = new Thickness(0, 6, 0, 0) };
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var k = ToolUi.Hint(key);
-        k.Margin = new Thickness(0);
-        var v = new TextBlock { Text = value, TextWrapping = TextWrapping.Wrap };
-        v.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorPrimaryBrush");
-        Grid.SetColumn(v, 1);
-        g.Children.Add(k);
-        g.Children.Add(v);
-        return g;
     }
 }

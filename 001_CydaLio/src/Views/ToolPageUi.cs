@@ -84,20 +84,20 @@ internal static class ToolUi
 }
 
 /// <summary>
-/// HKLM in the 64-bit view, so a 32-bit process reads and writes the same keys Windows does. The
-/// base key is closed at once; the returned subkey keeps its own handle.
+/// HKLM (or the given hive) in the 64-bit view, so a 32-bit process reads and writes the same keys
+/// Windows does. The base key is closed at once; the returned subkey keeps its own handle.
 /// </summary>
 internal static class ToolReg
 {
-    public static Microsoft.Win32.RegistryKey? Open(string path, bool writable = false)
+    public static Microsoft.Win32.RegistryKey? Open(string path, bool writable = false, Microsoft.Win32.RegistryHive hive = Microsoft.Win32.RegistryHive.LocalMachine)
     {
-        using var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-        return hklm.OpenSubKey(path, writable);
+        using var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, Microsoft.Win32.RegistryView.Registry64);
+        return baseKey.OpenSubKey(path, writable);
     }
 
-    public static Microsoft.Win32.RegistryKey Create(string path)
+    public static Microsoft.Win32.RegistryKey Create(string path, Microsoft.Win32.RegistryHive hive = Microsoft.Win32.RegistryHive.LocalMachine)
     {
-        using var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-        return hklm.CreateSubKey(path);
+        using var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, Microsoft.Win32.RegistryView.Registry64);
+        return baseKey.CreateSubKey(path);
     }
 }

@@ -4,34 +4,9 @@ using System.Text.RegularExpressions;
 
 namespace CydaLio.Views;
 
-/// <summary>Các quy tắc thuần của trang công cụ: đọc output dism / netsh / bcdedit, dò phiên bản Windows.</summary>
+/// <summary>Các quy tắc thuần của trang công cụ: đọc output netsh / bcdedit, dò phiên bản Windows.</summary>
 internal static class ToolRules
 {
-    /// <summary>
-    /// Editions from "dism /English /Get-WimInfo": each "Index : n" line opens an image and the
-    /// following "Name : x" line names it. An index without a name is skipped.
-    /// </summary>
-    public static List<(int Index, string Name)> WimEditions(IEnumerable<string> lines)
-    {
-        var list = new List<(int, string)>();
-        int index = -1;
-        foreach (var raw in lines)
-        {
-            var i = raw.IndexOf(':');
-            if (i < 0) continue;
-            var key = raw[..i].Trim();
-            var val = raw[(i + 1)..].Trim();
-            if (key.Equals("Index", StringComparison.OrdinalIgnoreCase))
-                index = int.TryParse(val, out var n) ? n : -1;
-            else if (key.Equals("Name", StringComparison.OrdinalIgnoreCase) && index > 0)
-            {
-                list.Add((index, val));
-                index = -1;
-            }
-        }
-        return list;
-    }
-
     /// <summary>
     /// Profile names from "netsh wlan show profiles". The labels are translated with the Windows
     /// language, so only the layout is used: entries are "label : name" lines below a dashed

@@ -14,16 +14,8 @@ public sealed class ToolsView : UserControl
 {
     public ToolsView()
     {
-        var root = new StackPanel { Margin = new Thickness(24, 16, 24, 24) };
-        var hint = new TextBlock
-        {
-            Text = "Cài đặt Windows, driver, mạng, bảo mật và chẩn đoán. Công cụ có nhãn Admin sẽ hỏi quyền khi bấm.",
-            TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(0, 0, 0, 8),
-        };
-        hint.SetResourceReference(StyleProperty, "TiCardHint");
-        root.Children.Add(hint);
-
+        // Lề ngoài và dòng mô tả trang đã có ở PageRoot / tiêu đề trang của MainWindow.
+        var root = new StackPanel();
         foreach (var group in ToolCatalog.Groups)
         {
             var title = new TextBlock { Text = group.Title, Margin = new Thickness(0, 16, 0, 8) };

@@ -41,7 +41,7 @@ public sealed class TweaksView : UserControl
         // The classic menu switch only means something on Windows 11 (build 22000 and later).
         if (Environment.OSVersion.Version.Build >= 22000)
             list.Add(new("Menu chuột phải kiểu cũ", "Dùng lại menu chuột phải đầy đủ như Windows 10, không phải bấm \"Show more options\".",
-                () => { using var k = Open(RegistryHive.CurrentUser, ClassicMenu + @"\InprocServer32", false); return k != null; },
+                () => { using var k = ToolReg.Open(ClassicMenu + @"\InprocServer32", false, RegistryHive.CurrentUser); return k != null; },
                 SetClassicMenu, false, NeedExplorer));
 
         var panel = new List<UIElement> { ToolUi.Title("Tinh chỉnh Windows"), ToolUi.Hint("Bật / tắt từng mục; trạng thái được đọc lại từ Windows sau mỗi lần đổi.") };
@@ -95,23 +95,16 @@ public sealed class TweaksView : UserControl
         catch (Exception ex) { CrashLog.Write(ex, "Đọc tinh chỉnh: " + t.Title); return false; }
     }
 
-    /// <summary>64-bit view: HKCU\Software\Classes\CLSID is one of the keys WOW64 would redirect.</summary>
-    private static RegistryKey? Open(RegistryHive hive, string path, bool writable)
-    {
-        using var b = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-        return writable ? b.CreateSubKey(path) : b.OpenSubKey(path);
-    }
-
     /// <summary>-1 when the value is missing, so a missing value never matches an "on" number.</summary>
     private static int Get(RegistryHive hive, string path, string name)
     {
-        using var k = Open(hive, path, false);
+        using var k = ToolReg.Open(path, false, hive);
         return k?.GetValue(name) is int v ? v : -1;
     }
 
     private static void Set(RegistryHive hive, string path, string name, int value)
     {
-        using var k = Open(hive, path, true)!;
+        using var k = ToolReg.Create(path, hive);
         k.SetValue(name, value, RegistryValueKind.DWord);
     }
 
@@ -119,11 +112,12 @@ public sealed class TweaksView : UserControl
     {
         if (on)
         {
-            using var k = Open(RegistryHive.CurrentUser, ClassicMenu + @"\InprocServer32", true)!;
+            using var k = ToolReg.Create(ClassicMenu + @"\InprocServer32", RegistryHive.CurrentUser);
             k.SetValue("", "", RegistryValueKind.String);
         }
         else
         {
+            // 64-bit view: HKCU\Software\Classes\CLSID is one of the keys WOW64 would redirect.
             using var b = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
             b.DeleteSubKeyTree(ClassicMenu, throwOnMissingSubKey: false);
         }

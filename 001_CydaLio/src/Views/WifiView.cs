@@ -60,8 +60,11 @@ public sealed class WifiView : UserControl, IKeepOnThemeChange
         {
             // A drive root such as D:\ would end in \" and escape the closing quote, so it gets a trailing dot.
             var target = dir.EndsWith('\\') ? dir + "." : dir;
+            // Only files this export wrote are counted: new ones, or older ones it overwrote.
+            var before = Directory.GetFiles(dir, "*.xml").ToDictionary(f => f, f => File.GetLastWriteTimeUtc(f), StringComparer.OrdinalIgnoreCase);
             var code = SysTools.Run("netsh.exe", $"wlan export profile key=clear folder=\"{target}\"", Log);
-            return code == 0 ? $"Đã xuất {Directory.GetFiles(dir, "*.xml").Length} file cấu hình vào {dir}." : $"netsh báo lỗi {code}.";
+            var written = Directory.GetFiles(dir, "*.xml").Count(f => !before.TryGetValue(f, out var t) || File.GetLastWriteTimeUtc(f) != t);
+            return code == 0 ? $"Đã xuất {written} file cấu hình vào {dir}." : $"netsh báo lỗi {code}.";
         });
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for WPF-UI: Wpf.Ui.Controls.IconElement and SymbolIcon.
 // A symbol is drawn as one glyph of the system icon font (Segoe Fluent Icons on Windows 11,
-// Segoe MDL2 Assets on Windows 10; both use the code points of SymbolRegular).
+// Segoe MDL2 Assets on Windows 10; both use the code points of SymbolRegular). The raw Fluent
+// System Icons code points the app casts to SymbolRegular are mapped to glyphs of the same meaning.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -26,6 +27,21 @@ public abstract class IconElement : FrameworkElement
 public class SymbolIcon : IconElement
 {
     private static readonly FontFamily IconFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
+
+    /// <summary>
+    /// Fluent System Icons code points cast to SymbolRegular (MainWindow's theme button and
+    /// screenshot menu, IconHelper's fallback) → the icon font's glyph; comments name both glyphs.
+    /// </summary>
+    private static readonly Dictionary<int, int> RawCodePoints = new()
+    {
+        [0xF8A2] = 0xE706,  // WeatherSunny24 → Brightness
+        [0xF87E] = 0xE708,  // WeatherMoon24 → QuietHours
+        [0xF5D3] = 0xE724,  // PersonFeedback24 ("Gửi báo lỗi") → Send
+        [0xF32C] = 0xE8C8,  // Copy24 → Copy
+        [0xF680] = 0xE74E,  // Save24 → Save
+        [0xF42F] = 0xE838,  // FolderOpen24 → FolderOpen
+        [0xF2BC] = 0xEA3A,  // Circle24 → CircleRing
+    };
 
     public static readonly DependencyProperty SymbolProperty = DependencyProperty.Register(
         nameof(Symbol), typeof(SymbolRegular), typeof(SymbolIcon),
@@ -82,7 +98,7 @@ public class SymbolIcon : IconElement
 
     private void UpdateGlyph()
     {
-        int code = (int)Symbol;
+        int code = RawCodePoints.TryGetValue((int)Symbol, out int glyph) ? glyph : (int)Symbol;
         _glyph.Text = code > 0 && code <= 0x10FFFF && (code < 0xD800 || code > 0xDFFF) ? char.ConvertFromUtf32(code) : "";
         _glyph.FontWeight = Filled ? FontWeights.Bold : FontWeights.Normal;
     }
