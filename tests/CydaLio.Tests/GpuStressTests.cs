@@ -6,7 +6,7 @@ namespace CydaLio.Tests;
 public class GpuFullBurnConclusionTests
 {
     private static GpuFullBurnConclusion Conclude(bool reset, long vramErr, long computeErr, GpuFullBurnStopReason stop, bool throttled, out string summary, double minutes = 2.5) =>
-        GpuFullBurnReport.Conclude(reset, vramErr, computeErr, stop, 90, throttled, "Giảm xung do nhiệt độ (SW Thermal)", "10:00:20 (giây thứ 20)",
+        BenchD3DFullBurn.Conclude(reset, vramErr, computeErr, stop, 90, throttled, "Giảm xung do nhiệt độ (SW Thermal)", "10:00:20 (giây thứ 20)",
             TimeSpan.FromMinutes(minutes), 7680, out summary);
 
     // Thứ tự ưu tiên: lỗi > dừng vì nhiệt > throttle > ổn định.

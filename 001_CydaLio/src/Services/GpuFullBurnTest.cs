@@ -134,47 +134,5 @@ namespace CydaLio.Services
         /// </summary>
         public string SavedTextReportPath { get; set; } = "";
         public string SavedCsvPath { get; set; } = "";
-
-        /// <summary>
-        /// Kết luận của lần ép tải từ các số đo cuối cùng (BenchD3DFullBurn gọi khi kết thúc).
-        /// </summary>
-        internal static GpuFullBurnConclusion Conclude(bool driverReset, long vramBitErrors, long computeErrors,
-            GpuFullBurnStopReason stopReason, double thermalLimitC, bool throttleDetected, string throttleCause,
-            string throttleStartTs, TimeSpan elapsed, long allocMb, out string conclSummary)
-        {
-            GpuFullBurnConclusion conclusion;
-            // The conclusion follows a fixed priority: errors, then thermal stop, then throttling,
-            // then stable. A run with errors is reported as HasError even if it also hit the thermal
-            // limit.
-            if (driverReset || vramBitErrors > 0 || computeErrors > 0 || stopReason == GpuFullBurnStopReason.StabilityOrDriverError)
-            {
-                conclusion = GpuFullBurnConclusion.HasError;
-                var parts = new List<string>();
-                if (driverReset) parts.Add("driver bị reset / GPU ngừng phản hồi");
-                if (vramBitErrors > 0) parts.Add($"phát hiện {vramBitErrors:N0} lỗi bit VRAM");
-                if (computeErrors > 0) parts.Add($"phát hiện {computeErrors:N0} lỗi tính toán Compute");
-                conclSummary = "Có lỗi ổn định trong lúc ép tải (" + string.Join(", ", parts) + "). Cần kiểm tra lại nhiệt độ, nguồn cấp, cài đặt xung nhịp hoặc driver.";
-            }
-            else if (stopReason == GpuFullBurnStopReason.ThermalLimitReached)
-            {
-                conclusion = GpuFullBurnConclusion.StoppedByThermalLimit;
-                conclSummary = $"Dừng vì nhiệt độ chạm ngưỡng bảo vệ ({thermalLimitC:0} °C). Không phát hiện lỗi bit VRAM hay lỗi tính toán trước khi dừng, nhưng cần vệ sinh tản nhiệt / kiểm tra luồng gió.";
-            }
-            else if (throttleDetected)
-            {
-                conclusion = GpuFullBurnConclusion.Throttled;
-                conclSummary = $"Card chạy không lỗi dữ liệu (0 lỗi VRAM, 0 lỗi tính toán), nhưng CÓ THROTTLE ({throttleCause}) bắt đầu từ {throttleStartTs}.";
-            }
-            else
-            {
-                conclusion = GpuFullBurnConclusion.Stable;
-                conclSummary = stopReason != GpuFullBurnStopReason.UserStopped
-                    ? $"Ổn định suốt {FmtNum(elapsed.TotalMinutes, "0.0")} phút ép tải 3D + Compute + {allocMb:N0} MB VRAM (0 lỗi bit VRAM, 0 lỗi tính toán, không bị throttle)."
-                    : $"Ổn định trong {FmtNum(elapsed.TotalMinutes, "0.0")} phút trước khi người dùng dừng (0 lỗi bit VRAM, 0 lỗi tính toán, không bị throttle).";
-            }
-            return conclusion;
-        }
-
-        private static string FmtNum(double v, string fmt) => v.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture);
     }
 }
