@@ -189,6 +189,8 @@ public partial class MainWindow : FluentWindow
             try { download.SaveAll(); }
             catch { }
         }
+        // The GPU full test has no run window of its own to stop it on exit, as the burn test has.
+        if (_pageCache.TryGetValue("gpu-stress", out var gpu) && gpu is GpuStressView gpuView) gpuView.StopFullTest();
         TrayService.Remove();
     }
 

@@ -191,7 +191,8 @@ public sealed class GpuMonitor : System.IDisposable
     }
 
     /// <summary>Query nhận buffer struct rồi trả về bản copy đã điền dữ liệu.</summary>
-    public static T? QueryStruct<T>(uint hAdapter, int type) where T : struct
+    /// <param name="input">Các trường vào (node, adapter vật lý) cho loại query cần chúng.</param>
+    public static T? QueryStruct<T>(uint hAdapter, int type, T? input = null) where T : struct
     {
         int size = Marshal.SizeOf<T>();
         nint buf = Marshal.AllocHGlobal(size);
@@ -200,6 +201,7 @@ public sealed class GpuMonitor : System.IDisposable
             // The buffer is zeroed so the driver never receives leftover heap bytes as input
             // fields.
             for (int i = 0; i < size; i++) Marshal.WriteByte(buf, i, 0);
+            if (input is { } value) Marshal.StructureToPtr(value, buf, false);
             var q = new D3DKMT_QUERYADAPTERINFO
             {
                 hAdapter = hAdapter,

@@ -74,19 +74,19 @@ public static class NvidiaInfo
     // --- NVML (nvml.dll, ships with the driver) ----------
 
     [DllImport(Nvml, EntryPoint = "nvmlInit_v2")]
-    private static extern int nvmlInit_v2();
+    public static extern int nvmlInit_v2();
 
     [DllImport(Nvml, EntryPoint = "nvmlShutdown")]
-    private static extern int nvmlShutdown();
+    public static extern int nvmlShutdown();
 
     [DllImport(Nvml, CharSet = CharSet.Ansi)]
     private static extern int nvmlSystemGetDriverVersion(StringBuilder version, uint length);
 
     [DllImport(Nvml)]
-    private static extern int nvmlDeviceGetCount_v2(out uint count);
+    public static extern int nvmlDeviceGetCount_v2(out uint count);
 
     [DllImport(Nvml)]
-    private static extern int nvmlDeviceGetHandleByIndex_v2(uint index, out nint device);
+    public static extern int nvmlDeviceGetHandleByIndex_v2(uint index, out nint device);
 
     [DllImport(Nvml, CharSet = CharSet.Ansi)]
     private static extern int nvmlDeviceGetName(nint device, StringBuilder name, uint length);

@@ -1,12 +1,13 @@
 using System.Runtime.InteropServices;
 using static CydaLio.Core.GpuMonitor;
+using static CydaLio.Core.NvidiaInfo;
 
 namespace CydaLio.Services;
 
 /// <summary>
 /// Đọc thông số sống của từng VGA (khoá theo <see cref="GpuAdapterInfo.LuidKey"/>):
-/// tải + VRAM qua PDH, nhiệt độ / quạt qua D3DKMT (gdi32), xung nhịp / công suất / lý do giảm
-/// xung qua NVML trên card NVIDIA. Thiếu số đo thì để NaN / 0 / -1 như GpuCardLiveStat quy định.
+/// tải + VRAM qua PDH, nhiệt độ / quạt / xung nhân qua D3DKMT (gdi32), xung nhịp / công suất / lý do
+/// giảm xung qua NVML trên card NVIDIA. Thiếu số đo thì để NaN / 0 / -1 như GpuCardLiveStat quy định.
 /// Dùng chung được giữa nhiều luồng (vòng ép tải và bộ canh an toàn cùng gọi Sample).
 /// </summary>
 public sealed class GpuTelemetryReader : IDisposable
@@ -16,6 +17,7 @@ public sealed class GpuTelemetryReader : IDisposable
 
     private nint _query, _engineCounter, _dedicatedCounter, _sharedCounter;
     private readonly Dictionary<string, uint> _kmtHandles = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, uint?> _node3D = new(StringComparer.OrdinalIgnoreCase);
 
     // NVML: null = chưa thử khởi tạo; false = không có / lỗi.
     private bool? _nvmlOk;
@@ -124,6 +126,10 @@ public sealed class GpuTelemetryReader : IDisposable
     {
         uint h = KmtHandle(a);
         if (h == 0) return;
+        // Xung nhân = tần số (Hz) của node engine 3D, trên mọi hãng. NVML (nếu có) ghi đè sau.
+        if (Node3D(a, h) is uint node
+            && QueryStruct<D3DKMT_NODE_PERFDATA>(h, KMTQAITYPE_NODEPERFDATA, new D3DKMT_NODE_PERFDATA { NodeOrdinal = node }) is { Frequency: > 0 } np)
+            st.CoreClockMhz = (int)(np.Frequency / 1_000_000UL);
         if (QueryStruct<D3DKMT_ADAPTER_PERFDATA>(h, KMTQAITYPE_ADAPTERPERFDATA) is not { } perf) return;
 
         // Nhiệt độ tính bằng 0,1 °C; ngoài khoảng 5–125 °C coi như không đọc được.
@@ -133,6 +139,23 @@ public sealed class GpuTelemetryReader : IDisposable
         // MemoryFrequency tính bằng Hz. NVML (nếu có) ghi đè sau.
         if (perf.MemoryFrequency > 0) st.MemClockMhz = (int)(perf.MemoryFrequency / 1_000_000UL);
         // Trường Power của D3DKMT là % (đơn vị 0,1%), không phải W, nên không dùng cho PowerW.
+    }
+
+    /// <summary>
+    /// Node của engine 3D: hỏi metadata từng node từ 0 cho tới khi driver báo hết node (tối đa 64).
+    /// Nhớ theo card, kể cả khi không thấy (null), để không hỏi lại mỗi giây.
+    /// </summary>
+    private uint? Node3D(GpuAdapterInfo a, uint h)
+    {
+        if (_node3D.TryGetValue(a.LuidKey, out uint? found)) return found;
+        for (uint n = 0; n < 64 && found == null; n++)
+        {
+            // Word thấp là node, word cao là adapter vật lý (0).
+            if (QueryStruct<D3DKMT_NODEMETADATA>(h, KMTQAITYPE_NODEMETADATA, new D3DKMT_NODEMETADATA { NodeOrdinalAndAdapterIndex = n }) is not { } meta) break;
+            if (meta.EngineType == DXGK_ENGINE_TYPE_3D) found = n;
+        }
+        _node3D[a.LuidKey] = found;
+        return found;
     }
 
     // ----------------------------------------------------------------- NVML
@@ -215,9 +238,13 @@ public sealed class GpuTelemetryReader : IDisposable
     }
 
     // ------------------------------------------------------------- P/Invoke
-    // LUID, D3DKMT_ADAPTER_PERFDATA, QueryStruct, D3DKMTCloseAdapter… dùng chung của GpuMonitor.
+    // LUID, D3DKMT_ADAPTER_PERFDATA, QueryStruct, D3DKMTCloseAdapter… dùng chung của GpuMonitor;
+    // nvmlInit_v2, nvmlShutdown, nvmlDeviceGetCount_v2, nvmlDeviceGetHandleByIndex_v2 của NvidiaInfo.
 
     private const int KMTQAITYPE_ADAPTERADDRESS = 6;
+    private const int KMTQAITYPE_NODEMETADATA = 25;
+    private const int KMTQAITYPE_NODEPERFDATA = 61;
+    private const int DXGK_ENGINE_TYPE_3D = 1;
     private const int NVML_CLOCK_GRAPHICS = 0;
     private const int NVML_CLOCK_MEM = 2;
 
@@ -226,6 +253,32 @@ public sealed class GpuTelemetryReader : IDisposable
 
     [StructLayout(LayoutKind.Sequential)]
     private struct D3DKMT_ADAPTERADDRESS { public uint BusNumber; public uint DeviceNumber; public uint FunctionNumber; }
+
+    /// <summary>
+    /// d3dkmthk.h gói 1 byte: NodeOrdinalAndAdapterIndex, EngineType, FriendlyName (32 WCHAR),
+    /// Flags, GpuMmuSupported, IoMmuSupported = 78 byte; chỉ khai báo hai trường đầu.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 78)]
+    private struct D3DKMT_NODEMETADATA
+    {
+        [FieldOffset(0)] public uint NodeOrdinalAndAdapterIndex;
+        [FieldOffset(4)] public int EngineType;
+    }
+
+    /// <summary>56 byte: các ULONGLONG căn 8 (D3DKMT_ALIGN64), 4 byte đệm trước MaxTransitionLatency.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct D3DKMT_NODE_PERFDATA
+    {
+        public uint NodeOrdinal;
+        public uint PhysicalAdapterIndex;
+        public ulong Frequency;
+        public ulong MaxFrequency;
+        public ulong MaxFrequencyOC;
+        public uint Voltage;
+        public uint VoltageMax;
+        public uint VoltageMaxOC;
+        public ulong MaxTransitionLatency;
+    }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     private struct NvmlPciInfo
@@ -242,10 +295,6 @@ public sealed class GpuTelemetryReader : IDisposable
     [DllImport("gdi32.dll")] private static extern int D3DKMTOpenAdapterFromLuid(ref D3DKMT_OPENADAPTERFROMLUID o);
 
     private const string Nvml = "nvml.dll";
-    [DllImport(Nvml)] private static extern int nvmlInit_v2();
-    [DllImport(Nvml)] private static extern int nvmlShutdown();
-    [DllImport(Nvml)] private static extern int nvmlDeviceGetCount_v2(out uint count);
-    [DllImport(Nvml)] private static extern int nvmlDeviceGetHandleByIndex_v2(uint index, out nint device);
     [DllImport(Nvml)] private static extern int nvmlDeviceGetPciInfo_v3(nint device, out NvmlPciInfo pci);
     [DllImport(Nvml)] private static extern int nvmlDeviceGetTemperature(nint device, int sensor, out uint tempC);
     [DllImport(Nvml)] private static extern int nvmlDeviceGetClockInfo(nint device, int type, out uint clockMhz);

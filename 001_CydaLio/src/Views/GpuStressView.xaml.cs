@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using CydaLio.Core;
 using CydaLio.Services;
 
@@ -16,19 +17,31 @@ namespace CydaLio.Views;
 /// <summary>
 /// Trang Stress GPU: chọn card, độ phân giải, thời lượng và ngưỡng nhiệt rồi chạy
 /// <see cref="GpuStressRunSession"/> (BenchD3DFullBurn). Phiên là singleton nên bài test vẫn chạy
-/// khi rời trang; trang chỉ đọc lại trạng thái của phiên.
+/// khi rời trang; trang chỉ đọc lại trạng thái của phiên. Bên cạnh đó là bài kiểm tra toàn diện
+/// <see cref="GpuFullTestSession"/> trên card đã chọn; hai bài không chạy cùng lúc.
 /// </summary>
 public partial class GpuStressView : UserControl, IKeepOnThemeChange
 {
     private static readonly (uint W, uint H)[] Resolutions = { (1280, 720), (1600, 900), (1920, 1080), (2560, 1440), (3840, 2160) };
     private static readonly int[] ThermalLimits = { 75, 80, 85, 90, 95 };
+    private static readonly (GpuTestMode Mode, string Label)[] FullModes =
+    {
+        (GpuTestMode.FullCombined, "Toàn diện 3 giai đoạn (băng thông + quét bit VRAM + ép tải kết hợp)"),
+        (GpuTestMode.VramOnly, "Chỉ kiểm tra VRAM (băng thông + quét bit)"),
+        (GpuTestMode.ComputeStressOnly, "Chỉ ép tải Compute"),
+    };
 
     private readonly GpuStressRunSession _session = GpuStressRunSession.Shared;
     private List<GpuAdapterInfo> _adapters = new();
     private bool _vmChecked;
 
+    // Bài kiểm tra toàn diện: trang đọc GetSnapshots() mỗi 500 ms trong lúc chạy.
+    private GpuFullTestSession? _fullTest;
+    private readonly DispatcherTimer _fullTimer = new() { Interval = TimeSpan.FromMilliseconds(500) };
+    private bool FullRunning => _fullTest?.IsRunning == true;
+
     /// <summary>Giữ trang khi đổi theme trong lúc phiên đang chạy.</summary>
-    public bool KeepOnThemeChange => _session.IsRunning;
+    public bool KeepOnThemeChange => _session.IsRunning || FullRunning;
 
     public GpuStressView()
     {
@@ -38,6 +51,10 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
             CmbResolution.Items.Add(new ComboBoxItem { Content = $"{w}×{h}", Tag = (w, h) });
         foreach (int t in ThermalLimits)
             CmbThermalLimit.Items.Add(new ComboBoxItem { Content = $"{t} °C", Tag = t });
+        foreach (var (_, label) in FullModes)
+            CmbFullMode.Items.Add(label);
+        CmbFullMode.SelectedIndex = 0;
+        _fullTimer.Tick += (_, _) => FullTick();
 
         // Giá trị mặc định lấy từ phiên (1280×720, 5 phút, 90 °C) hoặc từ lần chạy trước.
         CmbResolution.SelectedIndex = Math.Max(0, Array.FindIndex(Resolutions, r => r.W == _session.RenderWidth && r.H == _session.RenderHeight));
@@ -115,6 +132,11 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
             e.Handled = true;
             _session.RequestStop("ĐÃ DỪNG NGAY THEO PHÍM ESC CỦA NGƯỜI DÙNG (TẠI TRANG STRESS GPU).");
         }
+        else if (e.Key == Key.Escape && FullRunning)
+        {
+            e.Handled = true;
+            StopFullTest();
+        }
     }
 
     private void CmbAdapter_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -181,6 +203,77 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
 
     private void ReopenRunWindow_Click(object sender, RoutedEventArgs e) => StressRunWindow.ShowOrActivate();
 
+    private void FullStart_Click(object sender, RoutedEventArgs e)
+    {
+        if (SelectedAdapter is not { } adapter)
+        {
+            ShowFullError("* Không tìm thấy card đồ họa hỗ trợ DirectX 11 để kiểm tra.");
+            return;
+        }
+        if (!int.TryParse(TxtVramTargetPct.Text.Trim(), out int pct) || pct < 25 || pct > 95)
+        {
+            ShowFullError("* Mức VRAM phải từ 25 đến 95%.");
+            return;
+        }
+        TxtFullError.Visibility = Visibility.Collapsed;
+
+        var (mode, label) = FullModes[Math.Max(0, CmbFullMode.SelectedIndex)];
+        // Log của phiên (từ luồng nền) đi vào log của trang qua AppendLog.
+        _fullTest = new GpuFullTestSession(new[] { adapter }, mode, pct, _session.AppendLog);
+        _session.AppendLog($"Bắt đầu kiểm tra toàn diện: {label} — {adapter.Name}, mức VRAM {pct}%.");
+        _fullTest.Start();
+        _fullTimer.Start();
+        FullTick();
+        SyncFromSession();
+    }
+
+    private void ShowFullError(string text)
+    {
+        TxtFullError.Text = text;
+        TxtFullError.Visibility = Visibility.Visible;
+    }
+
+    private void FullStop_Click(object sender, RoutedEventArgs e) => StopFullTest();
+
+    /// <summary>
+    /// Dừng bài kiểm tra toàn diện nếu đang chạy (nút Dừng, phím Esc, khi thoát hẳn ứng dụng).
+    /// Stop chờ mỗi luồng tối đa 700 ms.
+    /// </summary>
+    public void StopFullTest()
+    {
+        if (!FullRunning) return;
+        _fullTest!.Stop();
+        _session.AppendLog("Đã dừng bài kiểm tra toàn diện VRAM & Compute.");
+        FullTick();
+    }
+
+    /// <summary>Đọc ảnh chụp trạng thái của card đang kiểm tra; hết chạy thì dừng đồng hồ và mở lại nút.</summary>
+    private void FullTick()
+    {
+        if (_fullTest is null) return;
+        foreach (var s in _fullTest.GetSnapshots()) ShowFullSnapshot(s);
+        if (_fullTest.IsRunning) return;
+        _fullTimer.Stop();
+        SyncFromSession();
+    }
+
+    private void ShowFullSnapshot(GpuFullTestCardSnapshot s)
+    {
+        FullStageText.Text = $"{s.Adapter.Name}: {s.StageName} ({Fmt(s.StageProgressPct, "0")}%)";
+        FullProgress.Value = s.StageProgressPct;
+        FullSubStatusText.Text = s.SubStatus;
+        FullStatText.Text =
+            $"Băng thông VRAM: ghi {Fmt(s.WriteBandwidthGbPerSec, "0.0")} · đọc {Fmt(s.ReadBandwidthGbPerSec, "0.0")} · copy {Fmt(s.CopyBandwidthGbPerSec, "0.0")} GB/s\n" +
+            $"Compute:         {Fmt(s.GflopsNow, "0")} GFLOPS (đỉnh {Fmt(s.GflopsPeak, "0")})\n" +
+            $"Mẫu bit:         lượt {s.CurrentPatternPass}/{s.TotalPatternPasses} · {s.CurrentPatternName}\n" +
+            $"Đã ghi/đã kiểm:  {Fmt(s.TotalBytesWritten / 1073741824.0, "0.0")} / {Fmt(s.TotalBytesVerified / 1073741824.0, "0.0")} GB";
+        FullFaultText.Text = $"Lỗi bit VRAM: {s.VramBitErrors:N0} · Lỗi Compute: {s.ComputeErrors:N0} · TDR: {(s.TdrDetected ? "CÓ" : "không")}"
+            + (s.LastErrorDetail.Length > 0 ? "\n" + s.LastErrorDetail : "");
+        FullFaultText.Foreground = s.HasFault ? GpuStressRunSession.BrushRed : GpuStressRunSession.BrushGreen;
+        FullBlockMapTitle.Text = $"Sơ đồ khối VRAM (mỗi ô = 64 MB): {s.AllocatedVramMb:N0} / {s.TotalVramMb:N0} MB";
+        FullBlockMap.UpdateBlocks(s.BlockStates, s.ActiveBlockIndex);
+    }
+
     private void Export_Click(object sender, RoutedEventArgs e)
     {
         try
@@ -224,9 +317,13 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
     private void SyncFromSession()
     {
         bool running = _session.IsRunning;
-        BtnStart.IsEnabled = !running;
+        bool fullRunning = FullRunning;
+        // Hai bài không chạy cùng lúc: bài này chạy thì nút bắt đầu của bài kia tắt.
+        BtnStart.IsEnabled = !running && !fullRunning;
         BtnStop.IsEnabled = running;
-        CmbAdapter.IsEnabled = !running;
+        CmbAdapter.IsEnabled = !running && !fullRunning;
+        BtnFullStart.IsEnabled = !running && !fullRunning;
+        BtnFullStop.IsEnabled = fullRunning;
         BtnReopenRunWindow.Visibility = running || _session.LastReport != null ? Visibility.Visible : Visibility.Collapsed;
 
         HeaderTitleText.Text = _session.HeaderTitle;
