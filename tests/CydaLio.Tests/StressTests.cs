@@ -117,22 +117,38 @@ public class StressTests
 
     // --- RAM test patterns ---
 
-    [Fact]
-    public void RamPatterns_PassOnHealthyBufferAndLeaveTheirData()
+    // Each kernel runs on clean memory, then with two bits (one in each half) flipped when it reports
+    // its first write, before it reads the data back: it must count exactly those bits.
+    [Theory]
+    [InlineData(1)]
+    [InlineData(2)]
+    [InlineData(3)]
+    [InlineData(5)]
+    [InlineData(7)]
+    public void RamPatterns_CountBitsFlippedBetweenWriteAndVerify(int test)
     {
-        var buf = new ulong[1024];
-
-        Assert.Equal(0, BenchRamStress.WalkingBit(buf));
-        Assert.Equal(0, BenchRamStress.AddressTest(buf, 4096));
-        Assert.Equal(~(4096ul + 7), buf[7]);
-        Assert.Equal(0, BenchRamStress.MovingInversions(buf, 0x1234));
-        Assert.All(buf, v => Assert.Equal(0x1234ul, v));
-        Assert.Equal(0, BenchRamStress.SimdFillVerify(buf, 9));
-        foreach (var kind in Enum.GetValues<RamPatternKind>())
-        {
-            Assert.Equal(0, BenchRamStress.BlockMove(buf, kind, 77));
-            Assert.Equal(BenchRamStress.PatternValue(kind, 77, 3), buf[512 + 3]);
-        }
+        foreach (bool flip in new[] { false, true })
+            foreach (var kind in test == 5 ? Enum.GetValues<RamPatternKind>() : [RamPatternKind.Random])
+            {
+                var buf = new ulong[1024];
+                bool pending = flip;
+                Func<long, long, bool> moved = (_, _) =>
+                {
+                    if (pending) { buf[100] ^= 1ul << 9; buf[900] ^= 1ul << 40; }
+                    pending = false;
+                    return true;
+                };
+                long errors = test switch
+                {
+                    1 => BenchRamStress.WalkingBit(buf, moved),
+                    2 => BenchRamStress.AddressTest(buf, 4096, moved),
+                    3 => BenchRamStress.MovingInversions(buf, 0x1234, moved),
+                    5 => BenchRamStress.BlockMove(buf, kind, 77, moved),
+                    _ => BenchRamStress.SimdFillVerify(buf, 9, moved)
+                };
+                Assert.Equal(flip ? 2 : 0, errors);
+            }
+        if (test != 5) return;
         Assert.Equal(0xAAAAAAAAAAAAAAAAul, BenchRamStress.PatternValue(RamPatternKind.Checkerboard, 0, 0));
         Assert.Equal(0x5555555555555555ul, BenchRamStress.PatternValue(RamPatternKind.Checkerboard, 0, 1));
     }

@@ -19,9 +19,6 @@ public sealed class BenchRamStress
     internal const double Gb = 1024.0 * 1024 * 1024;
 
     private static readonly string[] TestNames = ["", "Walking bit", "Address", "Moving inversions", "Random inversion", "Block move", "Bit fade"];
-    // Lưu lượng ghi / đọc của mỗi bài, tính theo số lần kích thước khối (để đo băng thông).
-    private static readonly double[] WriteFactor = [0, 64, 2, 6, 3, 1.5, 1];
-    private static readonly double[] ReadFactor = [0, 64, 2, 4, 2, 1.5, 1];
 
     // --- Trạng thái phiên đang chạy (đọc bởi vòng báo mỗi giây) ---
     private readonly long[] _testErrors = new long[7];
@@ -93,13 +90,6 @@ public sealed class BenchRamStress
         {
             CrashLog.Write(ex, "Giải phóng bộ nhớ (Stress RAM)");
         }
-    }
-
-    private static string PowerText()
-    {
-        bool onBattery = IsRunningOnBattery(out string note);
-        string part = string.IsNullOrEmpty(note) ? "" : $" ({note})";
-        return onBattery ? "Đang dùng PIN" + part : "Nguồn AC" + part;
     }
 
     #endregion
@@ -185,7 +175,7 @@ public sealed class BenchRamStress
         SingleTestRecord? bitFadeRecord = null;
         bool stoppedForError = false;
         (long Errors, TimeSpan Duration)? simd = null;
-        string powerNote = PowerText();
+        string powerNote = BenchPowerPlanScope.ReadPowerSource();
 
         try
         {
@@ -227,7 +217,7 @@ public sealed class BenchRamStress
                 PageFileTotalGb = pt / Gb,
                 PageFileUsedGb = (pt - pa) / Gb,
                 CpuPercent = live.CpuPercent,
-                PowerStateText = powerNote = PowerText(),
+                PowerStateText = powerNote = BenchPowerPlanScope.ReadPowerSource(),
                 WalkingBitErrors = e[1],
                 AddressTestErrors = e[2],
                 MovingInversionsErrors = e[3],
@@ -250,14 +240,12 @@ public sealed class BenchRamStress
             onBlocks((RamBlockState[])states.Clone(), Volatile.Read(ref _activeBlock));
         }
 
-        var ticker = Task.Run(async () =>
+        // Luồng riêng: các bài chiếm hết luồng của thread pool, nhịp mỗi giây không bị trễ theo.
+        var ticker = Task.Factory.StartNew(() =>
         {
-            while (!tickCts.IsCancellationRequested)
-            {
-                try { await Task.Delay(1000, tickCts.Token); } catch (OperationCanceledException) { break; }
+            while (!tickCts.Token.WaitHandle.WaitOne(1000))
                 try { EmitTick(); } catch (Exception ex) { CrashLog.Write(ex, "Báo số liệu Stress RAM"); }
-            }
-        });
+        }, TaskCreationOptions.LongRunning);
 
         try
         {
@@ -297,7 +285,6 @@ public sealed class BenchRamStress
         }
 
         // --- Tổng hợp báo cáo ---
-        var bw = timeline.Where(s => s.ReadGbps > 0 || s.WriteGbps > 0).ToList();
         double[] samples;
         lock (_simdSamples) samples = _simdSamples.ToArray();
         double initialBw = samples.Length > 0 ? samples.Take(30).Average() : 0;
@@ -340,10 +327,11 @@ public sealed class BenchRamStress
             RandomInversionErrors = _testErrors[4],
             BlockMoveErrors = _testErrors[5],
             BitFadeErrors = _testErrors[6],
-            AvgReadGbps = bw.Count > 0 ? bw.Average(s => s.ReadGbps) : 0,
-            MaxReadGbps = bw.Count > 0 ? bw.Max(s => s.ReadGbps) : 0,
-            AvgWriteGbps = bw.Count > 0 ? bw.Average(s => s.WriteGbps) : 0,
-            MaxWriteGbps = bw.Count > 0 ? bw.Max(s => s.WriteGbps) : 0,
+            // Trung bình = tổng byte ÷ thời gian chạy (lần báo cuối); đỉnh = mẫu mỗi giây cao nhất.
+            AvgReadGbps = lastT > 0 ? lastRead / Gb / lastT : 0,
+            MaxReadGbps = timeline.Count > 0 ? timeline.Max(s => s.ReadGbps) : 0,
+            AvgWriteGbps = lastT > 0 ? lastWrite / Gb / lastT : 0,
+            MaxWriteGbps = timeline.Count > 0 ? timeline.Max(s => s.WriteGbps) : 0,
             PeakRamPercent = timeline.Count > 0 ? timeline.Max(s => s.RamPercent) : 0,
             PeakCpuPercent = timeline.Count > 0 ? timeline.Max(s => s.CpuPercent) : 0,
             StopReason = stopReason,
@@ -462,24 +450,29 @@ public sealed class BenchRamStress
         ulong randomPattern = SplitMix((ulong)pass * 0x9E3779B9ul ^ (ulong)Environment.TickCount64);
         long errors = 0;
         int done = 0;
+        var moved = CountTraffic(ct);
 
         Parallel.For(0, memory.Count, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, (i, loop) =>
         {
             if (ct.IsCancellationRequested || workClock.Elapsed >= budget) { loop.Stop(); return; }
             Span<ulong> buf = memory[i];
-            if (states[i] != RamBlockState.Fault) states[i] = RamBlockState.Writing;
+            var before = states[i];
+            if (before != RamBlockState.Fault) states[i] = RamBlockState.Writing;
             Volatile.Write(ref _activeBlock, i);
             long e = t switch
             {
-                1 => WalkingBit(buf),
-                2 => AddressTest(buf, (ulong)i * BlockLongs),
-                3 => MovingInversions(buf, 0) + MovingInversions(buf, ulong.MaxValue),
-                4 => MovingInversions(buf, randomPattern),
-                _ => BlockMove(buf, pattern ?? RamPatternKind.Random, ((ulong)pass << 32) | (uint)i)
+                1 => WalkingBit(buf, moved),
+                2 => AddressTest(buf, (ulong)i * BlockLongs, moved),
+                3 => MovingInversions(buf, 0, moved) + MovingInversions(buf, ulong.MaxValue, moved),
+                4 => MovingInversions(buf, randomPattern, moved),
+                _ => BlockMove(buf, pattern ?? RamPatternKind.Random, ((ulong)pass << 32) | (uint)i, moved)
             };
-            AddTraffic(t);
-            Settle(states, i, e, t);
             if (e > 0) Interlocked.Add(ref errors, e);
+            // Dừng giữa khối: khối chưa kiểm xong, chỉ ghi nhận lỗi đã thấy.
+            bool stopped = ct.IsCancellationRequested;
+            if (stopped && e == 0) states[i] = before;
+            else Settle(states, i, e, t);
+            if (stopped) return;
             Interlocked.Increment(ref done);
             Interlocked.Increment(ref _blocksVerified);
         });
@@ -511,6 +504,7 @@ public sealed class BenchRamStress
             Volatile.Write(ref _blocksVerified, 0);
             Parallel.For(0, memory.Count, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, i =>
             {
+                if (ct.IsCancellationRequested) return;
                 if (states[i] != RamBlockState.Fault) states[i] = RamBlockState.Writing;
                 memory[i].AsSpan().Fill(v);
                 Interlocked.Add(ref _bytesWritten, BlockBytes);
@@ -528,6 +522,7 @@ public sealed class BenchRamStress
             verified = 0;
             Parallel.For(0, memory.Count, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, i =>
             {
+                if (ct.IsCancellationRequested) return;
                 if (states[i] != RamBlockState.Fault) states[i] = RamBlockState.Verifying;
                 Volatile.Write(ref _activeBlock, i);
                 long e = CountBitErrors(memory[i], v);
@@ -558,6 +553,7 @@ public sealed class BenchRamStress
         var sw = Stopwatch.StartNew();
         long errors = 0;
         int round = 0;
+        var moved = CountTraffic(ct);
         while (!ct.IsCancellationRequested && sw.Elapsed < duration)
         {
             int r = round++;
@@ -566,9 +562,7 @@ public sealed class BenchRamStress
             {
                 if (ct.IsCancellationRequested || sw.Elapsed >= duration) { loop.Stop(); return; }
                 Volatile.Write(ref _activeBlock, i);
-                long e = SimdFillVerify(memory[i], ((ulong)r << 32) | (uint)i);
-                Interlocked.Add(ref _bytesWritten, BlockBytes);
-                Interlocked.Add(ref _bytesRead, BlockBytes);
+                long e = SimdFillVerify(memory[i], ((ulong)r << 32) | (uint)i, moved);
                 if (e > 0)
                 {
                     Interlocked.Add(ref errors, e);
@@ -582,11 +576,13 @@ public sealed class BenchRamStress
         return (errors, sw.Elapsed);
     }
 
-    private void AddTraffic(int t)
+    /// <summary>Cộng lưu lượng ngay sau mỗi lượt ghi / đọc của bài (đo băng thông); false khi người dùng dừng.</summary>
+    private Func<long, long, bool> CountTraffic(CancellationToken ct) => (read, written) =>
     {
-        Interlocked.Add(ref _bytesWritten, (long)(WriteFactor[t] * BlockBytes));
-        Interlocked.Add(ref _bytesRead, (long)(ReadFactor[t] * BlockBytes));
-    }
+        Interlocked.Add(ref _bytesRead, read);
+        Interlocked.Add(ref _bytesWritten, written);
+        return !ct.IsCancellationRequested;
+    };
 
     /// <summary>Khối đã lỗi giữ trạng thái Fault đến hết phiên.</summary>
     private void Settle(RamBlockState[] states, int i, long errors, int test)
@@ -607,62 +603,75 @@ public sealed class BenchRamStress
 
     // ---------------------------------------------------------------------------
     // Các mẫu kiểm tra trên một vùng nhớ. Mỗi hàm ghi rồi đọc lại, trả về số bit sai.
+    // moved(byte đọc, byte ghi) được gọi sau mỗi lượt ghi / đọc; trả về false thì dừng ngay.
     // ---------------------------------------------------------------------------
 
     /// <summary>Bài 1: 64 lượt, từ thứ i mang bit (i + lượt) mod 64 — mọi bit của mọi từ đều được bật riêng.</summary>
-    internal static long WalkingBit(Span<ulong> buf)
+    internal static long WalkingBit(Span<ulong> buf, Func<long, long, bool> moved)
     {
-        long errors = 0;
+        long errors = 0, bytes = buf.Length * 8L;
         for (int shift = 0; shift < 64; shift++)
         {
             for (int i = 0; i < buf.Length; i++) buf[i] = 1UL << ((i + shift) & 63);
+            if (!moved(0, bytes)) break;
             for (int i = 0; i < buf.Length; i++) errors += BitOperations.PopCount(buf[i] ^ (1UL << ((i + shift) & 63)));
+            if (!moved(bytes, 0)) break;
         }
         return errors;
     }
 
     /// <summary>Bài 2: mỗi từ chứa địa chỉ của chính nó, rồi phần bù của địa chỉ.</summary>
-    internal static long AddressTest(Span<ulong> buf, ulong baseAddress)
+    internal static long AddressTest(Span<ulong> buf, ulong baseAddress, Func<long, long, bool> moved)
     {
-        long errors = 0;
+        long errors = 0, bytes = buf.Length * 8L;
         for (int i = 0; i < buf.Length; i++) buf[i] = baseAddress + (ulong)i;
+        if (!moved(0, bytes)) return errors;
         for (int i = 0; i < buf.Length; i++) errors += BitOperations.PopCount(buf[i] ^ (baseAddress + (ulong)i));
+        if (!moved(bytes, 0)) return errors;
         for (int i = 0; i < buf.Length; i++) buf[i] = ~(baseAddress + (ulong)i);
+        if (!moved(0, bytes)) return errors;
         for (int i = 0; i < buf.Length; i++) errors += BitOperations.PopCount(buf[i] ^ ~(baseAddress + (ulong)i));
+        moved(bytes, 0);
         return errors;
     }
 
     /// <summary>Bài 3 / 4: ghi mẫu; đi lên kiểm tra và ghi phần bù; đi xuống kiểm tra phần bù và ghi lại mẫu.</summary>
-    internal static long MovingInversions(Span<ulong> buf, ulong pattern)
+    internal static long MovingInversions(Span<ulong> buf, ulong pattern, Func<long, long, bool> moved)
     {
-        long errors = 0;
+        long errors = 0, bytes = buf.Length * 8L;
         ulong inverse = ~pattern;
         buf.Fill(pattern);
+        if (!moved(0, bytes)) return errors;
         for (int i = 0; i < buf.Length; i++)
         {
             errors += BitOperations.PopCount(buf[i] ^ pattern);
             buf[i] = inverse;
         }
+        if (!moved(bytes, bytes)) return errors;
         for (int i = buf.Length - 1; i >= 0; i--)
         {
             errors += BitOperations.PopCount(buf[i] ^ inverse);
             buf[i] = pattern;
         }
+        moved(bytes, bytes);
         return errors;
     }
 
     /// <summary>Bài 5: ghi mẫu vào nửa đầu, chép sang nửa sau, kiểm tra cả hai nửa.</summary>
-    internal static long BlockMove(Span<ulong> buf, RamPatternKind kind, ulong seed)
+    internal static long BlockMove(Span<ulong> buf, RamPatternKind kind, ulong seed, Func<long, long, bool> moved)
     {
         long errors = 0;
         int half = buf.Length / 2;
         for (int i = 0; i < half; i++) buf[i] = PatternValue(kind, seed, i);
         buf[..half].CopyTo(buf.Slice(half, half));
+        // Ghi nửa đầu + chép (đọc nửa đầu, ghi nửa sau); kiểm tra đọc cả khối.
+        if (!moved(half * 8L, half * 16L)) return errors;
         for (int i = 0; i < half; i++)
         {
             ulong expected = PatternValue(kind, seed, i);
             errors += BitOperations.PopCount(buf[i] ^ expected) + BitOperations.PopCount(buf[half + i] ^ expected);
         }
+        moved(half * 16L, 0);
         return errors;
     }
 
@@ -684,7 +693,7 @@ public sealed class BenchRamStress
     }
 
     /// <summary>Ghi rồi đọc kiểm tra cả vùng bằng Vector&lt;ulong&gt; (giá trị tăng dần từ seed).</summary>
-    internal static long SimdFillVerify(Span<ulong> buf, ulong seed)
+    internal static long SimdFillVerify(Span<ulong> buf, ulong seed, Func<long, long, bool> moved)
     {
         var vectors = MemoryMarshal.Cast<ulong, Vector<ulong>>(buf);
         var start = new Vector<ulong>(SplitMix(seed));
@@ -696,6 +705,7 @@ public sealed class BenchRamStress
             cur += one;
         }
         long errors = 0;
+        if (!moved(0, buf.Length * 8L)) return errors;
         cur = start;
         for (int k = 0; k < vectors.Length; k++)
         {
@@ -704,6 +714,7 @@ public sealed class BenchRamStress
                 for (int lane = 0; lane < Vector<ulong>.Count; lane++) errors += BitOperations.PopCount(diff[lane]);
             cur += one;
         }
+        moved(buf.Length * 8L, 0);
         return errors;
     }
 
