@@ -151,6 +151,33 @@ public sealed class DownloadTests : IDisposable
     }
 
     [Fact]
+    public async Task TwoItemsWithOnePresetName_BothFinish_IntoTwoFiles()
+    {
+        var data = Data(100_000);
+        Serve(data);
+        // Every part waits until both items ask for theirs, so the second starts while the first runs.
+        var serve = _handle;
+        _handle = c =>
+        {
+            if (!(c.Request.Headers["Range"] ?? "").EndsWith("-"))
+                SpinWait.SpinUntil(() => _ranges.Count(r => r.StartsWith("bytes=") && !r.EndsWith("-")) >= 2, 10_000);
+            serve(c);
+        };
+        var a = Item("file/w.iso");
+        var b = Item("file/w.iso");
+        a.FileName = b.FileName = "Win11.iso";
+        var first = Task.Run(() => DlEngine.RunHttp(a));
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(_dir, "Win11.iso.part")), 10_000));
+        DlEngine.RunHttp(b);
+        await first;
+        Assert.True(a.State == 3, a.Error);
+        Assert.True(b.State == 3, b.Error);
+        Assert.Equal(("Win11.iso", "Win11 (1).iso"), (a.FileName, b.FileName));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "Win11.iso")));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "Win11 (1).iso")));
+    }
+
+    [Fact]
     public void HashAll_GivesKnownDigests_AndNullWhenCancelled()
     {
         string f = Path.Combine(_dir, "abc.txt");

@@ -94,6 +94,18 @@ public sealed class TorrentTests : IDisposable
     }
 
     [Fact]
+    public void MagnetWithoutTracker_EndsWithTheReason()
+    {
+        var it = new DlItem { Kind = "magnet", Folder = Path.Combine(_dir, "out") };
+        it.Urls.Add("magnet:?xt=urn:btih:0123456789abcdef0123456789abcdef01234567&dn=x");
+        DlEngine.Start(it);
+        bool ended = SpinWait.SpinUntil(() => it.State == 4, 10_000);
+        it.Stop = true;
+        Assert.True(ended, it.Note);
+        Assert.Equal("Link magnet không có tracker (tr=) nên không tìm được peer.", it.Error);
+    }
+
+    [Fact]
     public async Task DownloadsFromLoopbackSeederAndRefetchesCorruptPiece()
     {
         const int pl = 32768;

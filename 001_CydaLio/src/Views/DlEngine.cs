@@ -202,7 +202,10 @@ internal static class DlEngine
             bool partial = res.StatusCode == HttpStatusCode.PartialContent;
             long total = (partial ? res.Content.Headers.ContentRange?.Length : res.Content.Headers.ContentLength) ?? -1;
             bool ranges = total > 0 && (partial || res.Headers.AcceptRanges.Contains("bytes"));
-            if (it.FileName == "") it.FileName = Unique(it.Folder, NameOf(res), true);
+            // A new item takes a name no file or .part in the folder holds, whether the server gave it or
+            // it was preset (ISO list, browser); a resumed item keeps the name of its own .part.
+            if (it.FileName == "" || it.Segs == null && it.TorrentDone == 0)
+                it.FileName = Unique(it.Folder, it.FileName != "" ? it.FileName : NameOf(res), true);
             // Another size (a mirror holding another build) or a lost .part file means starting over.
             if (!ranges || it.Size != total || !File.Exists(it.PartPath)) it.Segs = null;
             it.Size = total;
@@ -390,14 +393,8 @@ internal static class DlEngine
         return CleanName(name);
     }
 
-    /// <summary>Bỏ ký tự Windows không cho dùng trong tên file (kể cả dấu gạch đường dẫn).</summary>
-    public static string CleanName(string name)
-    {
-        foreach (char c in Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }))
-            name = name.Replace(c, '_');
-        name = name.Trim().TrimEnd('.', ' ');
-        return name == "" ? "download" : name;
-    }
+    /// <summary>Tên file hợp lệ (<see cref="SysTools.SafeName"/>); không còn gì thì "download".</summary>
+    public static string CleanName(string name) => SysTools.SafeName(name) is { Length: > 0 } s ? s : "download";
 
     /// <summary>Tên chưa có trong thư mục: "a.iso" → "a (1).iso"… part = tính cả file .part đang tải dở.</summary>
     private static string Unique(string folder, string name, bool part)
@@ -499,7 +496,7 @@ internal static class DlEngine
             }
     }
 
-    private static string Str(JsonElement e, string k, string def = "")
+    public static string Str(JsonElement e, string k, string def = "")
         => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? def : def;
 
     private static long Num(JsonElement e, string k)

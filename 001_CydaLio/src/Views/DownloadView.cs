@@ -161,6 +161,8 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
     private sealed class Row : INotifyPropertyChanged
     {
         public readonly DlItem It;
+        /// <summary>Mục đã chạy hoặc chờ từ lần cả danh sách dừng trước.</summary>
+        public bool Queued;
         public Row(DlItem it) => It = it;
 
         public string Name => It.FileName != "" ? It.FileName : It.Urls.FirstOrDefault() ?? "";
@@ -220,13 +222,21 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
         foreach (var r in _rows) r.Refresh();
         UpdateButtons();
 
-        bool busy = _rows.Any(r => r.It.State <= 1) && !DlEngine.Hold;
-        // Fires once when the last item ends, and only if the list did work while this page ran.
-        if (_busy && !busy && _after.SelectedIndex > 0 && _rows.Any(r => r.It.State == 3))
+        foreach (var r in _rows) if (r.It.State <= 1) r.Queued = true;
+        // Items held by the schedule still wait (state 0), so the list is busy until they have run.
+        bool busy = _rows.Any(r => r.It.State <= 1);
+        // Fires once when the last item ends, only if the items that ran or waited got done: a pause
+        // or the stop time leaves them paused, and the action waits for the next end.
+        if (_busy && !busy)
         {
-            string act = AfterActs[_after.SelectedIndex].Act;
-            _after.SelectedIndex = 0;
-            new AfterDoneWindow(act).Show();
+            var work = _rows.Where(r => r.Queued).ToList();
+            if (_after.SelectedIndex > 0 && work.Any(r => r.It.State == 3) && work.All(r => r.It.State != 2))
+            {
+                string act = AfterActs[_after.SelectedIndex].Act;
+                _after.SelectedIndex = 0;
+                new AfterDoneWindow(act).Show();
+            }
+            foreach (var r in work) r.Queued = false;
         }
         _busy = busy;
 
@@ -353,11 +363,11 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
     {
         using var doc = JsonDocument.Parse(line);
         var r = doc.RootElement;
-        string url = Str(r, "url");
+        string url = DlEngine.Str(r, "url");
         if (url == "") return "không có link";
         lock (ToBrowser)
             if (ToBrowser.Remove(url, out var at) && DateTime.Now - at < TimeSpan.FromMinutes(2)) return "browser";
-        return DlEngine.Probe(url, Str(r, "referrer"), CookieHeader(r));
+        return DlEngine.Probe(url, DlEngine.Str(r, "referrer"), CookieHeader(r));
     }
 
     /// <summary>Thêm link tiện ích gửi sang ("download" hoặc "video"); chạy trên luồng giao diện.</summary>
@@ -365,7 +375,7 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
     {
         using var doc = JsonDocument.Parse(line);
         var r = doc.RootElement;
-        string cmd = Str(r, "cmd"), url = Str(r, "url");
+        string cmd = DlEngine.Str(r, "cmd"), url = DlEngine.Str(r, "url");
         if (url == "") return false;
         if (cmd == "video")
         {
@@ -378,23 +388,20 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
         }
         if (cmd != "download") return false;
         var it = NewItem(url, null);
-        string name = Str(r, "filename");
+        string name = DlEngine.Str(r, "filename");
         if (name != "") it.FileName = DlEngine.CleanName(name);
-        it.Referrer = Str(r, "referrer");
+        it.Referrer = DlEngine.Str(r, "referrer");
         it.Cookies = CookieHeader(r);
         Add(it);
         LastAddedName = it.FileName != "" ? it.FileName : url;
         return true;
     }
 
-    private static string Str(JsonElement e, string k)
-        => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
     /// <summary>Cookie của tiện ích ({n, v, d, p, s, e}) thành header "a=1; b=2".</summary>
     private static string CookieHeader(JsonElement r)
     {
         if (!r.TryGetProperty("cookies", out var ck) || ck.ValueKind != JsonValueKind.Array) return "";
-        return string.Join("; ", ck.EnumerateArray().Select(c => Str(c, "n") + "=" + Str(c, "v")).Where(x => x != "="));
+        return string.Join("; ", ck.EnumerateArray().Select(c => DlEngine.Str(c, "n") + "=" + DlEngine.Str(c, "v")).Where(x => x != "="));
     }
 
     /// <summary>Cookie của tiện ích thành file cookies định dạng Netscape cho yt-dlp.</summary>
@@ -403,13 +410,13 @@ public sealed class DownloadView : UserControl, IKeepOnThemeChange
         var sb = new StringBuilder("# Netscape HTTP Cookie File\n");
         foreach (var c in ck.EnumerateArray())
         {
-            string d = Str(c, "d");
+            string d = DlEngine.Str(c, "d");
             bool secure = c.TryGetProperty("s", out var s) && s.ValueKind == JsonValueKind.True;
             long exp = c.TryGetProperty("e", out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt64() : 0;
-            string path = Str(c, "p");
+            string path = DlEngine.Str(c, "p");
             sb.Append(d).Append('\t').Append(d.StartsWith('.') ? "TRUE" : "FALSE").Append('\t')
               .Append(path == "" ? "/" : path).Append('\t').Append(secure ? "TRUE" : "FALSE").Append('\t')
-              .Append(exp).Append('\t').Append(Str(c, "n")).Append('\t').Append(Str(c, "v")).Append('\n');
+              .Append(exp).Append('\t').Append(DlEngine.Str(c, "n")).Append('\t').Append(DlEngine.Str(c, "v")).Append('\n');
         }
         return sb.ToString();
     }

@@ -40,6 +40,8 @@ internal static class TorrentEngine
         if (it.Kind == "magnet")
         {
             var m = ParseMagnet(it.Urls[0]);
+            // Peers come only from trackers (no DHT), so a link without one would wait forever.
+            if (m.Trackers.Count == 0) throw new FormatException("Link magnet không có tracker (tr=) nên không tìm được peer.");
             job = new TorrentJob(it, m.Hash, m.Trackers);
             if (it.FileName == "" && m.Name != "") it.FileName = DlEngine.CleanName(m.Name);
         }
