@@ -159,10 +159,10 @@ public static class AppSettings
     }
 
     // Một giá trị nằm trên đúng một dòng: \ và xuống dòng được viết lại thành \\, \n, \r.
-    private static string Escape(string s) =>
+    internal static string Escape(string s) =>
         s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r");
 
-    private static string Unescape(string s)
+    internal static string Unescape(string s)
     {
         if (!s.Contains('\\')) return s;
         var sb = new StringBuilder(s.Length);

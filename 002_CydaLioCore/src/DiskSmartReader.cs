@@ -305,7 +305,7 @@ public static partial class DiskSmartReader
         return (tk == 0 || (tk >= 233 && tk <= 400)) && log.Any(b => b != 0);
     }
 
-    private static DiskSmart ParseNvme(int n, byte[] log, string source)
+    internal static DiskSmart ParseNvme(int n, byte[] log, string source)
     {
         int crit = log[0];
         int tk = log[1] | log[2] << 8;   // Kelvin
@@ -339,7 +339,7 @@ public static partial class DiskSmartReader
 
     private static DiskSmart Fail(int n, string msg) => new() { Number = n, Error = msg };
 
-    private static bool IsWarnAta(int id, int value, long raw) => id switch
+    internal static bool IsWarnAta(int id, int value, long raw) => id switch
     {
         5 or 187 or 196 or 197 or 198 or 199 => raw > 0,
         // 173/231/233 tùy hãng: không cảnh báo bằng số thô
@@ -347,7 +347,7 @@ public static partial class DiskSmartReader
         _ => false,
     };
 
-    private static string FormatAta(int id, long raw) => id switch
+    internal static string FormatAta(int id, long raw) => id switch
     {
         190 or 194 => $"{raw & 0xFF} °C",
         9 => $"{raw:N0} giờ",

@@ -20,7 +20,7 @@ public sealed class MachineInfo
     /// <summary>Bản đọc gần nhất; null khi chưa đọc lần nào.</summary>
     public static MachineInfo? Last => _last;
 
-    public string Title { get; private set; } = "";
+    public string Title { get; internal set; } = "";
     public string Serial { get; private set; } = "";
     /// <summary>"Service Tag" trên máy Dell, còn lại "Serial".</summary>
     public string SerialLabel { get; private set; } = "Serial";

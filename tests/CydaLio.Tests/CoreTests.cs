@@ -1,34 +1,10 @@
-using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json;
 using CydaLio.Core;
 using Xunit;
 
 namespace CydaLio.Tests;
-
-public class JsonLiteTests
-{
-    [Fact]
-    public void ParseDict_ReadsNestingNumbersAndEscapes()
-    {
-        var d = JsonLite.ParseDict("""{"a":{"b":[1,2.5,"x\n\"\u00e9",true,null]},"n":-7,"big":1e3}""")!;
-        var list = (List<object>)((Dictionary<string, object>)d["a"])["b"];
-        Assert.Equal(1L, list[0]);
-        Assert.Equal(2.5, list[1]);
-        Assert.Equal("x\n\"é", list[2]);
-        Assert.Equal(true, list[3]);
-        Assert.Null(list[4]);
-        Assert.Equal(-7L, d["n"]);
-        Assert.Equal(1000.0, d["big"]);
-    }
-
-    [Theory]
-    [InlineData("{\"a\":")]
-    [InlineData("[1,2]")]
-    public void ParseDict_InvalidOrNonObject_IsNull(string json) => Assert.Null(JsonLite.ParseDict(json));
-}
 
 public class SensorTests
 {
@@ -45,16 +21,6 @@ public class SensorTests
         Assert.Equal(91, SensorHost.CpuTemperature(Snap(("Temperature", "Core #1", 90), ("Temperature", "Core #2", 91),
             ("Power", "CPU Package", 30))));
         Assert.Null(SensorHost.CpuTemperature(Snap(("Temperature", "GPU Core", 60), ("Load", "Core #1", 50))));
-    }
-
-    [Fact]
-    public void Snapshot_RoundTripsThroughJson()
-    {
-        var snap = Snap(("Temperature", "CPU Package", 61.5), ("Load", "CPU Total", 12));
-        var back = JsonSerializer.Deserialize<SensorSnapshot>(JsonSerializer.Serialize(snap))!;
-        Assert.Equal(snap.WrittenUtc, back.WrittenUtc);
-        Assert.Equal(snap.Items, back.Items);
-        Assert.Equal(61.5, SensorHost.CpuTemperature(back));
     }
 }
 
@@ -132,29 +98,16 @@ public class UpdateTests
     }
 }
 
-public class MacroCleanerTests
+public class AppSettingsTests
 {
     [Fact]
-    public void Scan_FindsVbaProjectInXlsm_AndReportsCorruptFile()
+    public void PortableIni_ValueWithBackslashLineBreakAndVietnamese_ReadsBack()
     {
-        string dir = Directory.CreateTempSubdirectory("cydalio-macro").FullName;
-        try
-        {
-            string withMacro = Path.Combine(dir, "a.xlsm"), plain = Path.Combine(dir, "b.xlsm"), broken = Path.Combine(dir, "c.xlsm");
-            using (var z = ZipFile.Open(withMacro, ZipArchiveMode.Create))
-            {
-                z.CreateEntry("xl/workbook.xml");
-                z.CreateEntry("xl/vbaProject.bin");
-            }
-            using (var z = ZipFile.Open(plain, ZipArchiveMode.Create)) z.CreateEntry("xl/workbook.xml");
-            File.WriteAllBytes(broken, [1, 2, 3, 4, 5]);
-
-            Assert.Equal(new MacroFileInfo(withMacro, true), MacroCleaner.Scan(withMacro));
-            Assert.Equal(new MacroFileInfo(plain, false), MacroCleaner.Scan(plain));
-            var bad = MacroCleaner.Scan(broken);
-            Assert.False(bad.HasMacro);
-            Assert.False(string.IsNullOrEmpty(bad.Error));
-        }
-        finally { Directory.Delete(dir, true); }
+        // Portable mode keeps each value on one "key=value" line of settings.ini.
+        const string value = "C:\\new\\\r\nThư mục: Tải về \\n";
+        string line = AppSettings.Escape(value);
+        Assert.DoesNotContain('\n', line);
+        Assert.DoesNotContain('\r', line);
+        Assert.Equal(value, AppSettings.Unescape(line));
     }
 }

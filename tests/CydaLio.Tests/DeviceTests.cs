@@ -1,3 +1,4 @@
+using CydaLio.Services;
 using CydaLio.Views;
 using Xunit;
 using V = CydaLio.Views.KeyPressRules.Verdict;
@@ -68,4 +69,10 @@ public class DeviceTests
     {
         Assert.Equal(261.626, Tone.NoteFrequency(0), 3);
     }
+
+    [Theory]
+    [InlineData(1200, 0x11u, 0xEu, 120.0)]    // 1200 × 10⁻² cm
+    [InlineData(4000, 0x13u, 0xDu, 101.6)]    // 4000 × 10⁻³ inch
+    public void Touchpad_PhysicalSizeInCentimetresOrInchesToMm(int phys, uint units, uint exp, double mm)
+        => Assert.Equal(mm, PtpRaw.ToMm(phys, units, exp), 6);
 }

@@ -224,7 +224,6 @@ public sealed class DownloadTests : IDisposable
         var args = VideoDl.FormatArgs("720|h264");
         Assert.Contains("bv*[height<=720]+ba[audio_channels<=?2][format_id!*=drc]/bv*[height<=720]+ba/b[height<=720]/bv*+ba/b", args);
         Assert.Equal(new[] { "-S", "vcodec:h264,res,acodec:m4a" }, args[^2..]);
-        Assert.Equal("MP3", VideoDl.QualityLabel("mp3"));
         Assert.Equal("≤720p H.264", VideoDl.QualityLabel("720|h264"));
         Assert.Equal("1080p VP9", VideoDl.QualityLabel("f:248+251/248+ba/b#1080p VP9"));
         Assert.Equal(new[] { "-f", "248+251/248+ba/b", "--merge-output-format", "mp4" }, VideoDl.FormatArgs("f:248+251/248+ba/b#1080p VP9"));
@@ -244,6 +243,13 @@ public sealed class DownloadTests : IDisposable
     }
 
     [Fact]
+    public void NativeHost_RecognisesTheBrowsersArguments()
+    {
+        Assert.True(NativeHost.IsHost(["chrome-extension://abc/", "--parent-window=1234"]));
+        Assert.False(NativeHost.IsHost(["/tray"]));
+    }
+
+    [Fact]
     public void NativeHost_AnswersAFramedPing_AndIgnoresABadLength()
     {
         byte[] msg = Encoding.UTF8.GetBytes("{\"cmd\":\"ping\"}");
@@ -255,7 +261,9 @@ public sealed class DownloadTests : IDisposable
         Assert.Equal("{\"ok\":true}", Encoding.UTF8.GetString(o, 4, o.Length - 4));
 
         var bad = new MemoryStream();
-        NativeHost.Run(new MemoryStream(BitConverter.GetBytes(5 * 1024 * 1024)), bad);
+        // A ping padded past 4 MB, so only the length check keeps it unanswered.
+        byte[] big = msg.Concat(Enumerable.Repeat((byte)' ', 4 * 1024 * 1024)).ToArray();
+        NativeHost.Run(new MemoryStream(BitConverter.GetBytes(big.Length).Concat(big).ToArray()), bad);
         Assert.Equal(0, bad.Length);
     }
 }

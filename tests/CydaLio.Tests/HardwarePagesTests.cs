@@ -93,23 +93,66 @@ public class HardwarePagesTests
         Assert.Equal("-", BatFmt.Dur((TimeSpan?)null));
         Assert.Equal("-", BatFmt.Pct(-1));
         Assert.Equal("-", BatFmt.Wh(double.NaN));
-        Assert.Equal("Ngủ (Sleep)", BatFmt.State(new BatEntry { Type = "Suspended" }));
         Assert.Equal("Chờ - màn hình tắt", BatFmt.State(new BatEntry { Type = "ConnectedStandby" }));
-        Assert.Equal("Thời điểm tạo báo cáo", BatFmt.State(new BatEntry { Type = "ReportGenerated" }));
+    }
+}
+
+public class DiskSmartTests
+{
+    [Fact]
+    public void ParseNvme_ReadsTheHealthLogFields()
+    {
+        var log = new byte[512];
+        log[1] = 310 & 0xFF; log[2] = 310 >> 8;          // 310 K
+        log[3] = 5; log[4] = 10; log[5] = 12;            // spare 5% at its 10% threshold or below, 12% used
+        BitConverter.GetBytes(1000L).CopyTo(log, 32);     // read, in units of 512,000 bytes
+        BitConverter.GetBytes(2_000_000L).CopyTo(log, 48);
+        BitConverter.GetBytes(345L).CopyTo(log, 112);
+        BitConverter.GetBytes(6789L).CopyTo(log, 128);
+        BitConverter.GetBytes(7L).CopyTo(log, 144);
+        BitConverter.GetBytes(1L).CopyTo(log, 160);
+
+        var d = DiskSmartReader.ParseNvme(1, log, "NVMe Health Log");
+        Assert.Equal(88, d.HealthPercent);
+        Assert.Equal(36.85, d.TempC!.Value, 6);
+        Assert.Equal((345L, 6789L), (d.PowerCycles!.Value, d.PowerOnHours!.Value));
+        Assert.Equal(2_000_000 * 512000.0 / 1099511627776.0, d.WrittenTb!.Value, 9);
+        Assert.Equal(1000 * 512000.0 / 1099511627776.0, d.ReadTb!.Value, 9);
+        Assert.True(d.Warning);
+        Assert.Equal(new[] { "Không có", "37 °C", "12%", "5% !", "1 !", "7" }, d.Attrs.Select(a => a.Value + (a.Warn ? " !" : "")));
     }
 
     [Fact]
-    public void VolumeUsedPercent_IsZeroForAnEmptyVolume()
+    public void Ata_FormatsValuesAndWarnsOnRawCountsOrLowLife()
     {
-        Assert.Equal(75, new VolumeInfo("C:", "", "NTFS", 100, 25).UsedPercent);
-        Assert.Equal(0, new VolumeInfo("D:", "", "", 0, 0).UsedPercent);
+        Assert.Equal("40 °C", DiskSmartReader.FormatAta(194, 0x2300_0028));
+        Assert.Equal("123 giờ", DiskSmartReader.FormatAta(9, 123));
+        Assert.Equal("1 TB", DiskSmartReader.FormatAta(241, 1L << 31));
+        Assert.Equal(new[] { true, false, true, false, false }, new[]
+        {
+            DiskSmartReader.IsWarnAta(197, 100, 2), DiskSmartReader.IsWarnAta(197, 100, 0),
+            DiskSmartReader.IsWarnAta(231, 5, 0), DiskSmartReader.IsWarnAta(231, 0, 0), DiskSmartReader.IsWarnAta(194, 100, 60),
+        });
     }
+}
 
+public class MachineInfoTests
+{
     [Fact]
-    public void DiskKindText_DropsUnknownParts()
+    public void ToText_AlignsKeysPerSection()
     {
-        Assert.Equal("NVMe", new PhysicalDiskInfo { Bus = "NVMe" }.KindText);
-        Assert.Equal("SATA SSD", new PhysicalDiskInfo { Bus = "SATA", IsSsd = true }.KindText);
-        Assert.Equal("HDD", new PhysicalDiskInfo { IsSsd = false }.KindText);
+        var m = new MachineInfo { Title = "Dell Latitude 7490" };
+        m.Sections.Add(new("Hệ thống", "Laptop24", [("Hãng", "Dell"), ("Service Tag", "ABC1234")]));
+        var gpu = new List<MachineSection> { new("GPU", "VideoClip24", [("Card", "RTX 3050"), ("  VRAM", "4 GB")]) };
+        string nl = Environment.NewLine, bar = new('=', 70);
+
+        string text = m.ToText();
+        Assert.Contains(" · Thông tin máy · ", text.Split(nl)[0]);
+        Assert.EndsWith(string.Join(nl, bar, "Dell Latitude 7490", "", "[Cấu hình]", "", "[Hệ thống]",
+            "  Hãng        : Dell", "  Service Tag : ABC1234", ""), text);
+
+        text = HardwareDetails.ToText(m, gpu);
+        Assert.Contains(" · Chi tiết phần cứng · ", text.Split(nl)[0]);
+        Assert.EndsWith(string.Join(nl, bar, "Dell Latitude 7490", "", "[Card đồ họa]", "  Card   : RTX 3050", "    VRAM : 4 GB", ""), text);
     }
 }

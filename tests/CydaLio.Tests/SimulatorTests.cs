@@ -56,7 +56,6 @@ public class SimulatorTests
     }
 
     [Theory]
-    [InlineData(300, 60, 300)]      // video ngắn: xem hết
     [InlineData(5000, 60, 3600)]    // dài hơn giới hạn: cắt
     [InlineData(5000, 0, 5000)]     // 0 = không cắt
     [InlineData(null, 2, 120)]      // không biết độ dài

@@ -1,10 +1,9 @@
 using CydaLio.Services;
-using CydaLio.Views;
 using Xunit;
 
 namespace CydaLio.Tests;
 
-public class StartTests
+public class SelfRestartTests
 {
     [Theory]
     [InlineData("", "\"\"")]
@@ -14,9 +13,27 @@ public class StartTests
         => Assert.Equal(quoted, SelfRestart.QuoteArg(arg));
 
     [Fact]
-    public void NativeHost_RecognisesTheBrowsersArguments()
+    public void SelfRestart_PlainLaunch_KeepsArgs()
     {
-        Assert.True(NativeHost.IsHost(["chrome-extension://abc/", "--parent-window=1234"]));
-        Assert.False(NativeHost.IsHost(["/tray"]));
+        string[] args = ["/tray", "/open", "settings"];
+        Assert.False(SelfRestart.Handle(args, out var rest));
+        Assert.Equal(args, rest);
+    }
+
+    [Fact]
+    public void SelfRestart_RestartStep_StripsOwnArgsAndGoesOn()
+    {
+        // Our own pid is never waited for, so this path does not block.
+        string[] args = ["--ti-restart", Environment.ProcessId.ToString(), "/open", "tool:x|tools"];
+        Assert.False(SelfRestart.Handle(args, out var rest));
+        Assert.Equal(["/open", "tool:x|tools"], rest);
+    }
+
+    [Fact]
+    public void SelfRestart_RestartWithoutPid_LeftAlone()
+    {
+        string[] args = ["/open", "x", "--ti-restart"];
+        Assert.False(SelfRestart.Handle(args, out var rest));
+        Assert.Equal(args, rest);
     }
 }

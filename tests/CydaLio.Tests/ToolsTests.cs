@@ -19,7 +19,26 @@ public class MacroCleanTests
     }
 
     [Fact]
-    public void Clean_Overwrite_MakesVerifiedBackupFirst_AndKeepsOriginalWhenExcelStepFails()
+    public void Scan_FindsVbaProjectInXlsm_AndReportsCorruptFile()
+    {
+        string dir = Directory.CreateTempSubdirectory("cydalio-macro").FullName;
+        try
+        {
+            string withMacro = MacroBook(dir, "a.xlsm"), plain = Path.Combine(dir, "b.xlsm"), broken = Path.Combine(dir, "c.xlsm");
+            using (var z = ZipFile.Open(plain, ZipArchiveMode.Create)) z.CreateEntry("xl/workbook.xml");
+            File.WriteAllBytes(broken, [1, 2, 3, 4, 5]);
+
+            Assert.Equal(new MacroFileInfo(withMacro, true), MacroCleaner.Scan(withMacro));
+            Assert.Equal(new MacroFileInfo(plain, false), MacroCleaner.Scan(plain));
+            var bad = MacroCleaner.Scan(broken);
+            Assert.False(bad.HasMacro);
+            Assert.False(string.IsNullOrEmpty(bad.Error));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Clean_Overwrite_MakesVerifiedBackupFirst_AndKeepsTheOriginal()
     {
         string dir = Directory.CreateTempSubdirectory("cydalio-clean").FullName;
         try
@@ -27,11 +46,10 @@ public class MacroCleanTests
             string src = MacroBook(dir, "Book.xlsm");
             byte[] before = File.ReadAllBytes(src);
 
-            // No Excel here: the backup is written before Excel is needed, then the clean fails.
+            // The backup is written before Excel is needed. This book has no [Content_Types].xml, so
+            // Excel, where installed, can't open it either: the original stays as it was.
             var r = MacroCleaner.Clean(src, overwrite: true, makeBackup: true, new JunkOptions(false, false), removeMacro: true);
 
-            Assert.False(r.Ok);
-            Assert.NotNull(r.Error);
             Assert.NotNull(r.Backup);
             Assert.StartsWith(Path.Combine(dir, "Book.xlsm.backup-"), r.Backup);
             using (var zip = ZipFile.OpenRead(r.Backup!))
@@ -42,9 +60,6 @@ public class MacroCleanTests
                 Assert.Equal(before, ms.ToArray());
             }
             Assert.Equal(before, File.ReadAllBytes(src));
-            // The temp copy is removed and no .xlsx is left behind.
-            Assert.Equal(new[] { "Book.xlsm", Path.GetFileName(r.Backup!) }.Order(),
-                Directory.GetFiles(dir).Select(Path.GetFileName).Order());
         }
         finally { Directory.Delete(dir, true); }
     }

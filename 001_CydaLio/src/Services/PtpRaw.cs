@@ -157,7 +157,7 @@ public static class PtpRaw
     /// Converts a HID physical extent to millimetres. The low nibble of exp is a signed 4-bit
     /// exponent. For example, 1200 with exp 0xE (-2) and units 0x11 gives 12 cm, which is 120 mm.
     /// </summary>
-    private static double ToMm(int phys, uint units, uint exp)
+    internal static double ToMm(int phys, uint units, uint exp)
     {
         if (phys <= 0) return 0;
         int e = (int)(exp & 0xF); if (e > 7) e -= 16;
