@@ -151,30 +151,48 @@ public sealed class DownloadTests : IDisposable
     }
 
     [Fact]
-    public async Task TwoItemsWithOnePresetName_BothFinish_IntoTwoFiles()
+    public async Task ItemsWithOnePresetName_StartedTogether_FinishIntoTheirOwnFiles()
     {
         var data = Data(100_000);
         Serve(data);
-        // Every part waits until both items ask for theirs, so the second starts while the first runs.
+        // The four first answers (and then the four parts) are held until every item asked, so the items
+        // pick their names at the same moment.
         var serve = _handle;
         _handle = c =>
         {
-            if (!(c.Request.Headers["Range"] ?? "").EndsWith("-"))
-                SpinWait.SpinUntil(() => _ranges.Count(r => r.StartsWith("bytes=") && !r.EndsWith("-")) >= 2, 10_000);
+            bool first = (c.Request.Headers["Range"] ?? "").EndsWith("-");
+            SpinWait.SpinUntil(() => _ranges.Count(r => r.EndsWith("-") == first) >= 4, 10_000);
             serve(c);
         };
-        var a = Item("file/w.iso");
-        var b = Item("file/w.iso");
-        a.FileName = b.FileName = "Win11.iso";
-        var first = Task.Run(() => DlEngine.RunHttp(a));
-        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(_dir, "Win11.iso.part")), 10_000));
-        DlEngine.RunHttp(b);
-        await first;
-        Assert.True(a.State == 3, a.Error);
-        Assert.True(b.State == 3, b.Error);
-        Assert.Equal(("Win11.iso", "Win11 (1).iso"), (a.FileName, b.FileName));
-        Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "Win11.iso")));
-        Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "Win11 (1).iso")));
+        var items = Enumerable.Range(0, 4).Select(_ => Item("file/w.iso")).ToList();
+        foreach (var it in items) it.FileName = "Win11.iso";
+        await Task.WhenAll(items.Select(it => Task.Run(() => DlEngine.RunHttp(it))));
+        foreach (var it in items) Assert.True(it.State == 3, it.Error);
+        Assert.Equal(new[] { "Win11 (1).iso", "Win11 (2).iso", "Win11 (3).iso", "Win11.iso" }, items.Select(i => i.FileName).Order(StringComparer.Ordinal));
+        foreach (var it in items) Assert.Equal(data, File.ReadAllBytes(it.FullPath));
+    }
+
+    [Fact]
+    public void SourceFailingBeforeItsFirstByte_LeavesTheItemItsName()
+    {
+        var data = Data(5000);
+        Serve(data, ranges: false);
+        var serve = _handle;
+        // The first source sends its headers, then breaks before the body.
+        _handle = c =>
+        {
+            if (c.Request.Url!.AbsolutePath != "/cut") { serve(c); return; }
+            c.Response.ContentLength64 = data.Length;
+            c.Response.OutputStream.Write(data, 0, 0);
+            c.Response.OutputStream.Flush();
+            Thread.Sleep(200);
+            c.Response.Abort();
+        };
+        var it = Item("cut", "file/c.iso");
+        it.FileName = "c.iso";
+        DlEngine.RunHttp(it);
+        Assert.True(it.State == 3, it.Error);
+        Assert.Equal(new[] { "c.iso" }, Directory.GetFiles(_dir).Select(Path.GetFileName));
     }
 
     [Fact]
@@ -272,7 +290,8 @@ public sealed class DownloadTests : IDisposable
     [Fact]
     public void NativeHost_RecognisesTheBrowsersArguments()
     {
-        Assert.True(NativeHost.IsHost(["chrome-extension://abc/", "--parent-window=1234"]));
+        Assert.True(NativeHost.IsHost(["chrome-extension://abc/"]));
+        Assert.True(NativeHost.IsHost(["--parent-window=1234"]));
         Assert.False(NativeHost.IsHost(["/tray"]));
     }
 

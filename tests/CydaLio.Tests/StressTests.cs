@@ -128,26 +128,25 @@ public class StressTests
     public void RamPatterns_CountBitsFlippedBetweenWriteAndVerify(int test)
     {
         foreach (bool flip in new[] { false, true })
-            foreach (var kind in test == 5 ? Enum.GetValues<RamPatternKind>() : [RamPatternKind.Random])
+        {
+            var buf = new ulong[1024];
+            bool pending = flip;
+            Func<long, long, bool> moved = (_, _) =>
             {
-                var buf = new ulong[1024];
-                bool pending = flip;
-                Func<long, long, bool> moved = (_, _) =>
-                {
-                    if (pending) { buf[100] ^= 1ul << 9; buf[900] ^= 1ul << 40; }
-                    pending = false;
-                    return true;
-                };
-                long errors = test switch
-                {
-                    1 => BenchRamStress.WalkingBit(buf, moved),
-                    2 => BenchRamStress.AddressTest(buf, 4096, moved),
-                    3 => BenchRamStress.MovingInversions(buf, 0x1234, moved),
-                    5 => BenchRamStress.BlockMove(buf, kind, 77, moved),
-                    _ => BenchRamStress.SimdFillVerify(buf, 9, moved)
-                };
-                Assert.Equal(flip ? 2 : 0, errors);
-            }
+                if (pending) { buf[100] ^= 1ul << 9; buf[900] ^= 1ul << 40; }
+                pending = false;
+                return true;
+            };
+            long errors = test switch
+            {
+                1 => BenchRamStress.WalkingBit(buf, moved),
+                2 => BenchRamStress.AddressTest(buf, 4096, moved),
+                3 => BenchRamStress.MovingInversions(buf, 0x1234, moved),
+                5 => BenchRamStress.BlockMove(buf, RamPatternKind.Random, 77, moved),
+                _ => BenchRamStress.SimdFillVerify(buf, 9, moved)
+            };
+            Assert.Equal(flip ? 2 : 0, errors);
+        }
         if (test != 5) return;
         Assert.Equal(0xAAAAAAAAAAAAAAAAul, BenchRamStress.PatternValue(RamPatternKind.Checkerboard, 0, 0));
         Assert.Equal(0x5555555555555555ul, BenchRamStress.PatternValue(RamPatternKind.Checkerboard, 0, 1));

@@ -56,6 +56,8 @@ public class WinLicenseTests
 
     [Theory]
     [InlineData("Windows(R) Operating System, VOLUME_KMSCLIENT channel, OEM", true, "Volume / KMS (thường là crack)")]
+    [InlineData("Windows(R) Operating System, OEM_DM channel", false, "OEM (key theo máy)")]
+    [InlineData("Windows(R) Operating System, RETAIL channel", false, "Retail (key bán lẻ / bản quyền số)")]
     [InlineData("Windows(R) Operating System, VOLUME_MAK channel", false, "-")]
     public void Channel_UsesIsKmsBeforeTheDescription(string desc, bool kms, string channel)
     {

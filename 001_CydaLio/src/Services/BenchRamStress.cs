@@ -193,14 +193,15 @@ public sealed class BenchRamStress
         long lastRead = 0, lastWrite = 0;
         double lastT = 0;
 
-        void EmitTick()
+        // Lần báo cuối sau khi dừng (khoảng đo ngắn) chỉ cập nhật trung bình và màn hình, không thành mẫu mỗi giây.
+        void EmitTick(bool sample = true)
         {
             double now = clock.Elapsed.TotalSeconds;
             double dt = Math.Max(0.001, now - lastT);
             long r = Interlocked.Read(ref _bytesRead), w = Interlocked.Read(ref _bytesWritten);
             double readGbps = (r - lastRead) / Gb / dt, writeGbps = (w - lastWrite) / Gb / dt;
             lastRead = r; lastWrite = w; lastT = now;
-            if (_inSimd) lock (_simdSamples) _simdSamples.Add(readGbps + writeGbps);
+            if (sample && _inSimd) lock (_simdSamples) _simdSamples.Add(readGbps + writeGbps);
 
             ReadSystemMemory(out ulong tot, out ulong av, out uint load, out ulong pt, out ulong pa);
             live.Sample();
@@ -235,7 +236,7 @@ public sealed class BenchRamStress
                 CurrentPatternName = _patternName,
                 BitFadeRemainingSec = _bitFadeRemaining
             };
-            lock (timeline) timeline.Add(stat);
+            if (sample) lock (timeline) timeline.Add(stat);
             tick(stat);
             onBlocks((RamBlockState[])states.Clone(), Volatile.Read(ref _activeBlock));
         }
@@ -280,7 +281,7 @@ public sealed class BenchRamStress
         {
             tickCts.Cancel();
             await ticker;
-            try { EmitTick(); } catch (Exception ex) { CrashLog.Write(ex, "Báo số liệu Stress RAM"); }
+            try { EmitTick(sample: false); } catch (Exception ex) { CrashLog.Write(ex, "Báo số liệu Stress RAM"); }
             memory.Clear();
         }
 

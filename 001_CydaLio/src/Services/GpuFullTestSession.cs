@@ -222,8 +222,8 @@ public sealed class GpuFullTestSession : IDisposable
             }
 
             // VRAM-only mode finishes here with StageIndex 4 as the done marker. Stage 3 never
-            // runs in this mode.
-            if (_mode == GpuTestMode.VramOnly)
+            // runs in this mode. A stopped run reports no finished scan.
+            if (_running && _mode == GpuTestMode.VramOnly)
             {
                 UpdateState(card.Index, s =>
                 {

@@ -45,6 +45,8 @@ internal class DlItem
     public volatile bool Stop;
     /// <summary>Các đoạn tải song song { đầu, cuối (không tính), đã tải }; null = tải một luồng.</summary>
     public long[][]? Segs;
+    /// <summary>Đã nhận tên và tạo file .part của mình: lần tải lại giữ tên đó.</summary>
+    public bool Named;
 
     public string FullPath => Path.Combine(Folder, FileName);
     public string PartPath => FullPath + ".part";
@@ -203,9 +205,13 @@ internal static class DlEngine
             long total = (partial ? res.Content.Headers.ContentRange?.Length : res.Content.Headers.ContentLength) ?? -1;
             bool ranges = total > 0 && (partial || res.Headers.AcceptRanges.Contains("bytes"));
             // A new item takes a name no file or .part in the folder holds, whether the server gave it or
-            // it was preset (ISO list, browser); a resumed item keeps the name of its own .part.
-            if (it.FileName == "" || it.Segs == null && it.TorrentDone == 0)
+            // it was preset (ISO list, browser), and creates its .part in the same step; a resumed or
+            // retried item keeps the name of its own .part.
+            if (!it.Named && (it.FileName == "" || it.Segs == null && it.TorrentDone == 0))
+            {
                 it.FileName = Unique(it.Folder, it.FileName != "" ? it.FileName : NameOf(res), true);
+                it.Named = true;
+            }
             // Another size (a mirror holding another build) or a lost .part file means starting over.
             if (!ranges || it.Size != total || !File.Exists(it.PartPath)) it.Segs = null;
             it.Size = total;
@@ -401,12 +407,19 @@ internal static class DlEngine
     {
         string stem = Path.GetFileNameWithoutExtension(name), ext = Path.GetExtension(name);
         string p = Path.Combine(folder, name);
-        for (int i = 1; File.Exists(p) || (part && File.Exists(p + ".part")); i++)
+        for (int i = 1; File.Exists(p) || (part && !CreateNew(p + ".part")); i++)
         {
             name = stem + " (" + i + ")" + ext;
             p = Path.Combine(folder, name);
         }
         return name;
+    }
+
+    /// <summary>Tạo file rỗng nếu chưa có (một bước, hai mục tải cùng lúc không lấy chung một tên).</summary>
+    private static bool CreateNew(string path)
+    {
+        try { new FileStream(path, FileMode.CreateNew).Dispose(); return true; }
+        catch (IOException) when (File.Exists(path)) { return false; }
     }
 
     // ===== Danh sách lưu lại =====
@@ -442,6 +455,7 @@ internal static class DlEngine
                     // Running and waiting items are saved as waiting, so they go on by themselves
                     // at the next start.
                     w.WriteNumber("state", it.State <= 1 ? 0 : it.State);
+                    w.WriteBoolean("named", it.Named);
                     // Read once: the worker sets Segs to null when the file is done.
                     if (it.Segs is { } segs)
                     {
@@ -487,6 +501,7 @@ internal static class DlEngine
                     Size = Num(e, "size"),
                     TorrentDone = Num(e, "done"),
                     State = (int)Num(e, "state"),
+                    Named = e.TryGetProperty("named", out var nm) && nm.ValueKind == JsonValueKind.True,
                 };
                 if (e.TryGetProperty("urls", out var us))
                     foreach (var u in us.EnumerateArray()) it.Urls.Add(u.GetString() ?? "");

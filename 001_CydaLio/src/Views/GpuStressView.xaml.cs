@@ -38,7 +38,9 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
     // Bài kiểm tra toàn diện: trang đọc GetSnapshots() mỗi 500 ms trong lúc chạy.
     private GpuFullTestSession? _fullTest;
     private readonly DispatcherTimer _fullTimer = new() { Interval = TimeSpan.FromMilliseconds(500) };
-    private bool FullRunning => _fullTest?.IsRunning == true;
+    private bool _fullStopped;
+    // Sau Stop, luồng nền có thể còn giữ VRAM: trang vẫn coi là đang chạy đến khi trạng thái card hết chạy.
+    private bool FullRunning => _fullTest is { } t && (t.IsRunning || t.GetSnapshots().Any(s => s.IsRunning));
 
     /// <summary>Giữ trang khi đổi theme trong lúc phiên đang chạy.</summary>
     public bool KeepOnThemeChange => _session.IsRunning || FullRunning;
@@ -220,6 +222,7 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
         var (mode, label) = FullModes[Math.Max(0, CmbFullMode.SelectedIndex)];
         // Log của phiên (từ luồng nền) đi vào log của trang qua AppendLog.
         _fullTest = new GpuFullTestSession(new[] { adapter }, mode, pct, _session.AppendLog);
+        _fullStopped = false;
         _session.AppendLog($"Bắt đầu kiểm tra toàn diện: {label} — {adapter.Name}, mức VRAM {pct}%.");
         _fullTest.Start();
         _fullTimer.Start();
@@ -241,25 +244,27 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
     /// </summary>
     public void StopFullTest()
     {
-        if (!FullRunning) return;
-        _fullTest!.Stop();
+        if (_fullTest?.IsRunning != true) return;
+        _fullStopped = true;
+        _fullTest.Stop();
         _session.AppendLog("Đã dừng bài kiểm tra toàn diện VRAM & Compute.");
         FullTick();
     }
 
-    /// <summary>Đọc ảnh chụp trạng thái của card đang kiểm tra; hết chạy thì dừng đồng hồ và mở lại nút.</summary>
+    /// <summary>Đọc ảnh chụp trạng thái của card đang kiểm tra; luồng nền hết chạy thì dừng đồng hồ và mở lại nút.</summary>
     private void FullTick()
     {
         if (_fullTest is null) return;
         foreach (var s in _fullTest.GetSnapshots()) ShowFullSnapshot(s);
-        if (_fullTest.IsRunning) return;
-        _fullTimer.Stop();
+        if (!FullRunning) _fullTimer.Stop();
         SyncFromSession();
     }
 
     private void ShowFullSnapshot(GpuFullTestCardSnapshot s)
     {
-        FullStageText.Text = $"{s.Adapter.Name}: {s.StageName} ({Fmt(s.StageProgressPct, "0")}%)";
+        FullStageText.Text = !_fullStopped ? $"{s.Adapter.Name}: {s.StageName} ({Fmt(s.StageProgressPct, "0")}%)"
+            : s.IsRunning ? $"{s.Adapter.Name}: Đang dừng, chờ giải phóng VRAM... ({s.StageName})"
+            : $"{s.Adapter.Name}: Đã dừng kiểm tra theo yêu cầu (tại: {s.StageName})";
         FullProgress.Value = s.StageProgressPct;
         FullSubStatusText.Text = s.SubStatus;
         FullStatText.Text =
@@ -323,7 +328,7 @@ public partial class GpuStressView : UserControl, IKeepOnThemeChange
         BtnStop.IsEnabled = running;
         CmbAdapter.IsEnabled = !running && !fullRunning;
         BtnFullStart.IsEnabled = !running && !fullRunning;
-        BtnFullStop.IsEnabled = fullRunning;
+        BtnFullStop.IsEnabled = _fullTest?.IsRunning == true;
         BtnReopenRunWindow.Visibility = running || _session.LastReport != null ? Visibility.Visible : Visibility.Collapsed;
 
         HeaderTitleText.Text = _session.HeaderTitle;
