@@ -240,6 +240,7 @@ namespace CydaLio.Services
 
             var coreResults = new List<CpuCoreResult>();
             var clockHistory = new List<double>();
+            int multiStartIdx = 0;
             var tempHistory = new List<double>();
             var powerHistory = new List<double>();
 
@@ -567,6 +568,7 @@ namespace CydaLio.Services
                         }, rToken, TaskCreationOptions.LongRunning, TaskScheduler.Default));
                     }
 
+                    multiStartIdx = clockHistory.Count;
                     long overallStartOps = Volatile.Read(ref totalOps);
                     while (!rToken.IsCancellationRequested && elapsedOverallSec < totalSeconds)
                     {
@@ -598,12 +600,12 @@ namespace CydaLio.Services
                         // Throttling detection: compare average of first 30s vs last 30s
                         bool throttlingDetected = false;
                         double throttlePercent = 0.0;
-                        // Needs at least 60 samples so the first 30 and last 30 never overlap; the
-                        // history spans both stages, so stage 1 single-core clocks form the
-                        // baseline.
-                        if (clockHistory.Count >= 60)
+                        // Needs at least 60 samples so the first 30 and last 30 never overlap; only
+                        // samples from stage 2 are compared, so stage 1 single-core clocks are not
+                        // the baseline.
+                        if (clockHistory.Count - multiStartIdx >= 60)
                         {
-                            double avgFirst30 = clockHistory.Take(30).Average();
+                            double avgFirst30 = clockHistory.Skip(multiStartIdx).Take(30).Average();
                             double avgLast30 = clockHistory.Skip(clockHistory.Count - 30).Average();
                             // A drop of more than 15% counts as throttling; for example 4.0 GHz
                             // first and 3.2 GHz last gives 20%, while 3.5 GHz gives 12.5% and is
@@ -664,6 +666,7 @@ namespace CydaLio.Services
                     // are swallowed so the report is still built.
                     try { await Task.WhenAll(workerTasks); } catch { }
                 }
+                ct.ThrowIfCancellationRequested();
             }
             catch (OperationCanceledException)
             {
@@ -694,9 +697,9 @@ namespace CydaLio.Services
 
                 // Same rule as the live check, repeated on the full history so the report reflects
                 // the end of the run rather than the last tick shown.
-                if (clockHistory.Count >= 60)
+                if (clockHistory.Count - multiStartIdx >= 60)
                 {
-                    double avgFirst30 = clockHistory.Take(30).Average();
+                    double avgFirst30 = clockHistory.Skip(multiStartIdx).Take(30).Average();
                     double avgLast30 = clockHistory.Skip(clockHistory.Count - 30).Average();
                     if (avgFirst30 > 0.0 && avgLast30 < avgFirst30 * 0.85)
                     {
