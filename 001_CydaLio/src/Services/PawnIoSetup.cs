@@ -216,7 +216,9 @@ public static class PawnIoSetup
                 res.CopyTo(file);
 
             // Kiểm tra đúng file đã kiểm tra trước khi chạy (chống bị thay thế).
-            var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(exe)));
+            // The handle stays open until the installer exits, so the file cannot be written or deleted meanwhile.
+            using var locked = new FileStream(exe, FileMode.Open, FileAccess.Read, FileShare.Read);
+            var hash = Convert.ToHexString(SHA256.HashData(locked));
             // Hashes the file actually written to disk, which is the same file that gets executed.
             if (!hash.Equals(BundledSha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Bộ cài PawnIO không khớp mã SHA-256, không chạy.");
