@@ -68,6 +68,7 @@ namespace CydaLio.Views
             {
                 _lastFrame = frameTime;
                 _fpsWindowStart = frameTime;
+                _frameCount = 0;
                 return;
             }
             // Capped at 0.1 s so a stall does not jump the fill.
