@@ -59,6 +59,7 @@ public partial class CamMicView : UserControl
     private bool _firstFrame;
     private bool _enumerated;
     private bool _loading;
+    private int _camGen;
 
     // Micro
     private WaveInEvent? _mic;
@@ -211,13 +212,15 @@ public partial class CamMicView : UserControl
         // The previous reader and capture have to be released before a new one is opened, or the
         // new device may refuse to open.
         await StopCamAsync();
+        var gen = ++_camGen;
         var group = _groups[idx];
         var info = PickInfo(group)!;
+        var capture = new MediaCapture();
+        _mediaCapture = capture;
 
         try
         {
-            _mediaCapture = new MediaCapture();
-            await _mediaCapture.InitializeAsync(new MediaCaptureInitializationSettings
+            await capture.InitializeAsync(new MediaCaptureInitializationSettings
             {
                 SourceGroup = group,
                 SharingMode = MediaCaptureSharingMode.SharedReadOnly,
@@ -225,14 +228,31 @@ public partial class CamMicView : UserControl
                 MemoryPreference = MediaCaptureMemoryPreference.Cpu
             });
 
-            var source = _mediaCapture.FrameSources[info.Id];
-            _reader = await _mediaCapture.CreateFrameReaderAsync(source,
+            if (gen != _camGen)
+            {
+                capture.Dispose();
+                return;
+            }
+
+            var source = capture.FrameSources[info.Id];
+            var reader = await capture.CreateFrameReaderAsync(source,
                 Windows.Media.MediaProperties.MediaEncodingSubtypes.Bgra8);
+            if (gen != _camGen)
+            {
+                reader.Dispose();
+                capture.Dispose();
+                return;
+            }
+            _reader = reader;
             _reader.FrameArrived += Reader_FrameArrived;
             // Set before StartAsync so a frame that arrives right away clears it.
             // WatchFirstFrameAsync reads it to decide whether no picture ever came.
             _firstFrame = true;
-            var status = await _reader.StartAsync();
+            var status = await reader.StartAsync();
+            if (gen != _camGen)
+            {
+                return;
+            }
             if (status != MediaFrameReaderStartStatus.Success)
             {
                 throw new InvalidOperationException("Không khởi động được luồng hình: " + status);
@@ -248,6 +268,11 @@ public partial class CamMicView : UserControl
         catch (Exception ex)
         {
             CrashLog.Write(ex, "Bật camera");
+            if (gen != _camGen)
+            {
+                capture.Dispose();
+                return;
+            }
             await StopCamAsync();
             // 0x80070005 is E_ACCESSDENIED. Any other HResult gets the device-in-use message.
             var reason = ex.HResult == unchecked((int)0x80070005)
@@ -340,8 +365,11 @@ public partial class CamMicView : UserControl
     {
         // _reader is cleared first so ShowFrame and WatchFirstFrameAsync see the camera as stopped
         // while StopAsync is awaited.
+        _camGen++;
         var reader = _reader;
         _reader = null;
+        var capture = _mediaCapture;
+        _mediaCapture = null;
         if (reader is not null)
         {
             reader.FrameArrived -= Reader_FrameArrived;
@@ -349,8 +377,7 @@ public partial class CamMicView : UserControl
             reader.Dispose();
         }
 
-        _mediaCapture?.Dispose();
-        _mediaCapture = null;
+        capture?.Dispose();
         _bitmap = null;
         CamImage.Source = null;
         CamOnButton.IsEnabled = _groups.Count > 0;
