@@ -88,9 +88,10 @@ public partial class SensorsView
         foreach (Reading r in readings)
         {
             if (double.IsNaN(r.Value)) continue;
-            string key = r.Group + "|" + r.Name;
-            // Min/max are kept per "Group|Name" and only from real readings. NaN values are
-            // skipped above, so they never pull the range. Reset empties this dictionary.
+            string key = Key(r);
+            // Min/max are kept per group, kind, unit and name, and only from real readings. NaN
+            // values are skipped above, so they never pull the range. Reset empties this
+            // dictionary.
             _range[key] = _range.TryGetValue(key, out var b)
                 ? (Math.Min(b.min, r.Value), Math.Max(b.max, r.Value))
                 : (r.Value, r.Value);
@@ -275,7 +276,7 @@ public partial class SensorsView
 
         // The shape is the ordered list of row keys. Rows are recreated only when it changes, and
         // otherwise only the cell texts update.
-        string shape = string.Join("\n", visible.Select(r => r.Group + "|" + r.Name));
+        string shape = string.Join("\n", visible.Select(Key));
         if (shape != _structure)
         {
             _structure = shape;
@@ -286,7 +287,7 @@ public partial class SensorsView
         {
             // Rows exist only for keys created by the last Rebuild. Any reading without a row is
             // skipped.
-            if (!_rows.TryGetValue(r.Group + "|" + r.Name, out RowView? rv)) continue;
+            if (!_rows.TryGetValue(Key(r), out RowView? rv)) continue;
             UpdateRow(rv, r);
         }
     }
@@ -332,7 +333,7 @@ public partial class SensorsView
             Grid.SetColumn(bar, 4);
             grid.Children.Add(bar);
 
-            _rows[r.Group + "|" + r.Name] = rv;
+            _rows[Key(r)] = rv;
             RowsHost.Children.Add(grid);
         }
     }
@@ -341,7 +342,7 @@ public partial class SensorsView
     private void UpdateRow(RowView rv, Reading r)
     {
         bool has = !double.IsNaN(r.Value);
-        (double min, double max) range = _range.TryGetValue(r.Group + "|" + r.Name, out var found)
+        (double min, double max) range = _range.TryGetValue(Key(r), out var found)
             ? found
             : (double.NaN, double.NaN);
 
@@ -367,6 +368,9 @@ public partial class SensorsView
 
     private static Brush LevelBrush(double value, double warn, double bad) =>
         value >= bad ? BadBrush : value >= warn ? WarnBrush : GoodBrush;
+
+    // Group, kind, unit and name together, so same-named sensors of different types stay apart.
+    private static string Key(Reading r) => r.Group + "|" + r.Kind + "|" + r.Unit + "|" + r.Name;
 
     /// <summary>
     /// Values of 100 or more drop decimals and smaller ones keep one. For example, 123.4 shows as
