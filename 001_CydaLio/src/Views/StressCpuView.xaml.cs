@@ -352,7 +352,7 @@ public partial class StressCpuView : UserControl, IKeepOnThemeChange
                 // The total is rebuilt from elapsed plus remaining on each tick, so it follows
                 // whatever the session reports rather than the configured duration.
                 int totalAll = stat.ElapsedSec + stat.RemainingSec;
-                SummaryElapsedText.Text = $"Thời gian: {TimeSpan.FromSeconds(stat.ElapsedSec):mm\\:ss} / {TimeSpan.FromSeconds(totalAll):mm\\:ss}  ·  Còn lại: {TimeSpan.FromSeconds(stat.RemainingSec):mm\\:ss}  ·  Lỗi: {stat.TotalErrors}";
+                SummaryElapsedText.Text = $"Thời gian: {SimEngine.Fmt(TimeSpan.FromSeconds(stat.ElapsedSec))} / {SimEngine.Fmt(TimeSpan.FromSeconds(totalAll))}  ·  Còn lại: {SimEngine.Fmt(TimeSpan.FromSeconds(stat.RemainingSec))}  ·  Lỗi: {stat.TotalErrors}";
                 SummaryLiveDetailsText.Text = _session.StatusNote;
             }
         }));
