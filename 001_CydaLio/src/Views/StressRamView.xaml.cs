@@ -124,8 +124,7 @@ public partial class StressRamView : UserControl, IKeepOnThemeChange
             : new SolidColorBrush(Color.FromRgb(16, 185, 129));
 
         int totalMins = _session.Config.OverallTotalMinutes;
-        // The mm:ss format drops hours, so runs of 60 minutes or more wrap around in this text.
-        SummaryElapsedText.Text = $"Thời gian: {_session.Elapsed:mm\\:ss} / {TimeSpan.FromMinutes(totalMins):mm\\:ss}  ·  Còn lại: {_session.Remaining:mm\\:ss}  ·  Kết luận: {_session.Conclusion}";
+        SummaryElapsedText.Text = $"Thời gian: {SimEngine.Fmt(_session.Elapsed)} / {SimEngine.Fmt(TimeSpan.FromMinutes(totalMins))}  ·  Còn lại: {SimEngine.Fmt(_session.Remaining)}  ·  Kết luận: {_session.Conclusion}";
         SummaryLiveDetailsText.Text = _session.StatusNote;
 
         if (_session.LatestReport is not null)
