@@ -13,7 +13,7 @@ public static class DiskCatalog
     /// the device descriptor (property 0) and seek penalty (property 7).
     /// </summary>
     private const uint IOCTL_STORAGE_QUERY_PROPERTY = 0x002D1400;
-    private const uint IOCTL_STORAGE_GET_DEVICE_NUMBER = 0x002D0F90;
+    private const uint IOCTL_STORAGE_GET_DEVICE_NUMBER = 0x002D1080;
     private const uint IOCTL_DISK_GET_DRIVE_GEOMETRY_EX = 0x000700A0;
 
     static readonly string[] Brands = { "Samsung", "Toshiba", "Kioxia", "Kingston", "Crucial",
