@@ -8,7 +8,7 @@ namespace CydaLio.Core;
 public sealed class DiskInfo
 {
     private const uint FILE_SHARE_READ = 1, FILE_SHARE_WRITE = 2, OPEN_EXISTING = 3;
-    private const uint IOCTL_STORAGE_QUERY_PROPERTY = 0x002D1400, IOCTL_STORAGE_GET_DEVICE_NUMBER = 0x002D0F90;
+    private const uint IOCTL_STORAGE_QUERY_PROPERTY = 0x002D1400, IOCTL_STORAGE_GET_DEVICE_NUMBER = 0x002D1080;
     private const int StorageDeviceProperty = 0, StorageDeviceSeekPenaltyProperty = 7, PropertyStandardQuery = 0;
 
     public string DriveLetter { get; private set; } = "C:";
