@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CydaLio.Core;
 
@@ -111,14 +112,15 @@ public static class MacroCleaner
         }
     }
 
-    private static bool IsBrokenName(dynamic name)
+    internal static bool IsBrokenName(dynamic name)
     {
         try
         {
             string reference = name.RefersTo;
-            // A '[' in RefersTo means the name points into another workbook. A name whose RefersTo
-            // cannot be read counts as not broken.
-            return reference.Contains("#REF!") || reference.Contains('[');
+            // A bracketed workbook name followed by a sheet part and '!' means the name points into
+            // another workbook; table structured references have no '!' after the bracket. A name
+            // whose RefersTo cannot be read counts as not broken.
+            return reference.Contains("#REF!") || Regex.IsMatch(reference, @"\[[^\[\]]+\][^\[\]!,()]*!");
         }
         catch
         {

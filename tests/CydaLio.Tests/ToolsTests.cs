@@ -104,6 +104,21 @@ public class MacroCleanTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void BrokenNames_AreRefErrorsAndOtherWorkbooks_NotTableColumns()
+    {
+        static bool Broken(string refersTo)
+        {
+            dynamic name = new System.Dynamic.ExpandoObject();
+            name.RefersTo = refersTo;
+            return MacroCleaner.IsBrokenName(name);
+        }
+
+        Assert.True(Broken("=Sheet1!#REF!"));
+        Assert.True(Broken("='C:\\Data\\[Book2.xlsx]Sheet 1'!$A$1"));
+        Assert.False(Broken("=Table1[[#This Row],[Price]]"));
+    }
 }
 
 public class NtfsMftTests
