@@ -579,8 +579,15 @@ public static class SensorHost
         // Write to a temp file, then rename over the target, so readers never see half-written
         // JSON.
         var tmp = SnapshotPath + ".tmp";
-        File.WriteAllText(tmp, json);
-        File.Move(tmp, SnapshotPath, true);
+        try
+        {
+            File.WriteAllText(tmp, json);
+            File.Move(tmp, SnapshotPath, true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Tiến trình chính đang đọc file; nhịp sau ghi lại.
+        }
     }
 
     /// <summary>
