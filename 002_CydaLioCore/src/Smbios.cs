@@ -52,7 +52,7 @@ internal static class Smbios
                 // area is just the double zero.
                 if (end == start)
                 {
-                    end++;
+                    end += 2;
                     break;
                 }
                 strings.Add(Encoding.ASCII.GetString(buf, start, end - start).Trim());
