@@ -573,7 +573,7 @@ public sealed class BenchRamStress
             });
         }
         _inSimd = false;
-        log($"SIMD: {errors} lỗi bit sau {sw.Elapsed:mm\\:ss}.");
+        log($"SIMD: {errors} lỗi bit sau {SimEngine.Fmt(sw.Elapsed)}.");
         return (errors, sw.Elapsed);
     }
 

@@ -81,9 +81,7 @@ public sealed class RamStressReport
         sb.AppendLine($"Máy tính             : {MachineName}");
         sb.AppendLine($"Thời gian bắt đầu    : {StartTime:yyyy-MM-dd HH:mm:ss}");
         sb.AppendLine($"Thời gian kết thúc   : {EndTime:yyyy-MM-dd HH:mm:ss}");
-        // The mm\:ss format prints only the minutes and seconds within the hour, so a run of 1 h
-        // 05 min 12 s shows as 05:12. The same applies to every Duration formatted this way below.
-        sb.AppendLine($"Thời lượng test      : {Duration:mm\\:ss}");
+        sb.AppendLine($"Thời lượng test      : {SimEngine.Fmt(Duration)}");
         sb.AppendLine($"Trạng thái nguồn     : {PowerStatusNote}");
 
         sb.AppendLine($"Mức tải cấu hình     : {TargetPercent}% RAM khả dụng ({TestedRamGb:0.00} GB / {TotalRamGb:0.00} GB tổng)");
@@ -104,7 +102,7 @@ public sealed class RamStressReport
             if (HasSimdResult)
             {
                 sb.AppendLine($"  - Trạng thái bài SIMD       : {(SimdPassed ? "ĐẠT (0 lỗi bit & băng thông ổn định ≥ 80%)" : "CÓ LỖI HOẶC SỤT BĂNG THÔNG")}");
-                sb.AppendLine($"  - Thời lượng SIMD thực tế   : {SimdDuration:mm\\:ss}");
+                sb.AppendLine($"  - Thời lượng SIMD thực tế   : {SimEngine.Fmt(SimdDuration)}");
                 sb.AppendLine($"  - Lỗi bit dữ liệu SIMD      : {SimdTotalErrors} lỗi bit");
             }
             sb.AppendLine($"  - Băng thông ban đầu (30s đầu): {InitialBandwidthGbps:0.00} GB/s");
@@ -128,8 +126,8 @@ public sealed class RamStressReport
                 string resStr = !t.Executed
                     ? "BỎ QUA"
                     : (t.Passed
-                        ? $"ĐẠT (0 lỗi · độ phủ: {t.CoverageNote} · {t.Duration:mm\\:ss})"
-                        : $"LỖI ({t.ErrorCount} lỗi · độ phủ: {t.CoverageNote} · {t.Duration:mm\\:ss})");
+                        ? $"ĐẠT (0 lỗi · độ phủ: {t.CoverageNote} · {SimEngine.Fmt(t.Duration)})"
+                        : $"LỖI ({t.ErrorCount} lỗi · độ phủ: {t.CoverageNote} · {SimEngine.Fmt(t.Duration)})");
                 string patStr = !string.IsNullOrEmpty(t.PatternName) ? $", Mẫu: {t.PatternName}" : "";
                 sb.AppendLine($"      - [{t.TestIndex}] {t.TestName}{patStr}: {resStr}");
             }
@@ -142,8 +140,8 @@ public sealed class RamStressReport
             sb.AppendLine("--------------------------------------------------------------------------------");
             sb.AppendLine("PHẦN MỘT LẦN (BÀI 6 - BIT FADE):");
             string resStr = BitFadeRecord.Passed
-                ? $"ĐẠT (0 lỗi · độ phủ: {BitFadeRecord.CoverageNote} · {BitFadeRecord.Duration:mm\\:ss})"
-                : $"LỖI ({BitFadeRecord.ErrorCount} lỗi · độ phủ: {BitFadeRecord.CoverageNote} · {BitFadeRecord.Duration:mm\\:ss})";
+                ? $"ĐẠT (0 lỗi · độ phủ: {BitFadeRecord.CoverageNote} · {SimEngine.Fmt(BitFadeRecord.Duration)})"
+                : $"LỖI ({BitFadeRecord.ErrorCount} lỗi · độ phủ: {BitFadeRecord.CoverageNote} · {SimEngine.Fmt(BitFadeRecord.Duration)})";
             sb.AppendLine($"  - [{BitFadeRecord.TestIndex}] {BitFadeRecord.TestName}: {resStr}");
         }
 

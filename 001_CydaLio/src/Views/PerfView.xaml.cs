@@ -712,8 +712,8 @@ namespace CydaLio.Views
                     {
                         string activeStr = string.Join(" + ", snap.ActiveGroups.Select(g => g.ShortName()));
                         StatusText.Text = snap.IsResting
-                            ? $"Đang nghỉ giữa đoạn ({snap.SegmentRemainingSec}s)... Tổng còn: {TimeSpan.FromSeconds(snap.TotalRemainingSec):mm\\:ss}"
-                            : $"Đang chạy Đoạn #{snap.CurrentSegmentIndex + 1}/{runConfig.Segments.Count} · {activeStr} ({snap.SegmentRemainingSec}s)... Tổng còn: {TimeSpan.FromSeconds(snap.TotalRemainingSec):mm\\:ss}";
+                            ? $"Đang nghỉ giữa đoạn ({snap.SegmentRemainingSec}s)... Tổng còn: {SimEngine.Fmt(TimeSpan.FromSeconds(snap.TotalRemainingSec))}"
+                            : $"Đang chạy Đoạn #{snap.CurrentSegmentIndex + 1}/{runConfig.Segments.Count} · {activeStr} ({snap.SegmentRemainingSec}s)... Tổng còn: {SimEngine.Fmt(TimeSpan.FromSeconds(snap.TotalRemainingSec))}";
                     }
                 }));
             }

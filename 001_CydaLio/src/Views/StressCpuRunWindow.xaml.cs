@@ -163,8 +163,8 @@ namespace CydaLio.Views
             double progressRatio = Math.Clamp((double)stat.ElapsedSec / total, 0, 1);
 
             RunProgressBar.SetState(progressRatio * 100, _session.IsRunning);
-            RunElapsedText.Text = $"Thời gian: {TimeSpan.FromSeconds(stat.ElapsedSec):mm\\:ss} / {TimeSpan.FromSeconds(total):mm\\:ss}";
-            RunRemainingText.Text = $"Còn lại: {TimeSpan.FromSeconds(stat.RemainingSec):mm\\:ss}";
+            RunElapsedText.Text = $"Thời gian: {SimEngine.Fmt(TimeSpan.FromSeconds(stat.ElapsedSec))} / {SimEngine.Fmt(TimeSpan.FromSeconds(total))}";
+            RunRemainingText.Text = $"Còn lại: {SimEngine.Fmt(TimeSpan.FromSeconds(stat.RemainingSec))}";
             RunStatusLineText.Text = _session.StatusNote;
             RunOpsRateBadge.Text = $"Tốc độ: {stat.OpsPerSec / 1_000_000.0:0.0} MOps/s";
 

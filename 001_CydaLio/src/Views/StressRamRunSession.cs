@@ -96,7 +96,7 @@ namespace CydaLio.Views
                                 Remaining = TimeSpan.FromSeconds(remainingSec);
                                 // The displayed bandwidth is ReadGbps doubled; for example, 12.5
                                 // becomes 25.0 GB/s.
-                                StatusNote = $"[SIMD] Băng thông: {stat.ReadGbps * 2:0.0} GB/s · Đã chạy {Elapsed:mm\\:ss} · Lỗi: {stat.CumulativeErrors}";
+                                StatusNote = $"[SIMD] Băng thông: {stat.ReadGbps * 2:0.0} GB/s · Đã chạy {SimEngine.Fmt(Elapsed)} · Lỗi: {stat.CumulativeErrors}";
                                 LiveTickUpdated?.Invoke(stat);
                             },
                             (states, active) =>

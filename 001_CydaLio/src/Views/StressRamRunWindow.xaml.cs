@@ -146,8 +146,8 @@ public partial class StressRamRunWindow : FluentWindow
             : (_session.Config.IncludeSimd 
                 ? $"ĐANG ÉP TẢI TOÀN DIỆN RAM ({_session.Config.TargetPercent}% DUNG LƯỢNG · CÁC BÀI TEST + SIMD)"
                 : $"ĐANG ÉP TẢI VÀ KIỂM TRA ĐỘ ỔN ĐỊNH BỘ NHỚ RAM ({_session.Config.TargetPercent}% DUNG LƯỢNG)");
-        RunElapsedText.Text = $"Thời gian: {_session.Elapsed:mm\\:ss} / {TimeSpan.FromMinutes(total):mm\\:ss}";
-        RunRemainingText.Text = $"Còn lại: {_session.Remaining:mm\\:ss}";
+        RunElapsedText.Text = $"Thời gian: {SimEngine.Fmt(_session.Elapsed)} / {SimEngine.Fmt(TimeSpan.FromMinutes(total))}";
+        RunRemainingText.Text = $"Còn lại: {SimEngine.Fmt(_session.Remaining)}";
         RunConclusionBadge.Text = "Kết luận: " + _session.Conclusion;
 
         if (!_session.IsRunning)
@@ -367,7 +367,7 @@ public partial class StressRamRunWindow : FluentWindow
 
         // 8. Test & Pattern
         _metricValueBlocks[7].Text = s.BitFadeRemainingSec > 0
-            ? $"6. Bit fade (Chờ: {TimeSpan.FromSeconds(s.BitFadeRemainingSec):mm\\:ss})"
+            ? $"6. Bit fade (Chờ: {SimEngine.Fmt(TimeSpan.FromSeconds(s.BitFadeRemainingSec))})"
             : (string.IsNullOrEmpty(s.CurrentPatternName) ? s.CurrentTestName : $"{s.CurrentTestName} ({s.CurrentPatternName})");
 
         // 9. Blocks & Coverage
