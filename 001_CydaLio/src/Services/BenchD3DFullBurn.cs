@@ -440,8 +440,7 @@ public static class BenchD3DFullBurn
                     double elapsedMs = renderUiWatch.Elapsed.TotalMilliseconds;
                     // The frame rate is measured over windows of at least 500 ms. Example: 120
                     // frames in 512 ms gives about 234 FPS.
-                    double thisFps = (renderFramesAcc * 1000.0) / Math.Max(1.0, elapsedMs);
-                    renderFpsComputed = thisFps;
+                    renderFpsComputed = (renderFramesAcc * 1000.0) / Math.Max(1.0, elapsedMs);
                     renderFramesAcc = 0;
                     renderUiWatch.Restart();
                 }
