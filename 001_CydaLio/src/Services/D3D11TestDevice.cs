@@ -386,7 +386,7 @@ namespace CydaLio.Services
         /// A failed check returns 0, and so does an unsupported sample count. Callers should read 0
         /// as "do not use this MSAA count".
         /// </summary>
-        public uint GetMsaaQualityLevels(uint sampleCount, uint format = 28)
+        public uint GetMsaaQualityLevels(uint sampleCount, uint format = DXGI_FORMAT_R8G8B8A8_UNORM)
         {
             if (_checkMsaaQuality(_dev, format, sampleCount, out uint levels) != 0) return 0;
             return levels;
@@ -594,7 +594,7 @@ namespace CydaLio.Services
         /// Thiết lập trạng thái Graphics Pipeline 3D (viewport, render target, blending, shader, SRV, sampler)
         /// Configures the 3D rendering graphics pipeline state (viewport, targets, blending, shaders, resources, samplers)
         /// </summary>
-        public void Setup3DPipeline(uint width, uint height, nint rtv, nint dsv, nint vs, nint ps, nint vertexPoolSrv, nint texSrv = 0, nint hs = 0, nint ds = 0, nint gs = 0, bool enableAlphaBlend = false, uint topology = 4)
+        public void Setup3DPipeline(uint width, uint height, nint rtv, nint dsv, nint vs, nint ps, nint vertexPoolSrv, nint texSrv = 0, nint hs = 0, nint ds = 0, nint gs = 0, bool enableAlphaBlend = false, uint topology = D3D11_PRIMITIVE_TOPOLOGY_TRIANGLELIST)
         {
             // Khởi tạo an toàn trạng thái cấu hình độ phân giải cao và blending siêu mịn
             // Safely bootstraps high resolution and volumetric blending states
@@ -666,7 +666,7 @@ namespace CydaLio.Services
             _drawInstanced(_ctx, vertexCountPerInstance, instanceCount, 0, 0);
         }
 
-        public void ResolveMsaaTarget(nint dstTex, nint srcMsaaTex, uint format = 28u)
+        public void ResolveMsaaTarget(nint dstTex, nint srcMsaaTex, uint format = DXGI_FORMAT_R8G8B8A8_UNORM)
         {
             _resolveSubresource(_ctx, dstTex, 0, srcMsaaTex, 0, format);
         }
