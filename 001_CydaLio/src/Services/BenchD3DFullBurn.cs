@@ -347,7 +347,7 @@ public static class BenchD3DFullBurn
                     vertexSrv,
                     0, 0, 0, 0,
                     false,
-                    4u);
+                    D3D11_PRIMITIVE_TOPOLOGY_TRIANGLELIST);
                 device.Clear3DTargets(renderRtv, depthDsv);
                 // This draws three vertices and one instance, a single full-screen primitive that
                 // the pixel shader ray-marches.
