@@ -174,7 +174,7 @@ void main(uint3 id : SV_DispatchThreadID)
             /// <summary>
             /// Works out as 1024 * 4 * 2 * 8 = 65536 FLOP per thread.
             /// </summary>
-            public const double FlopsPerThread = 1024.0 * 4 * 2 * 8; // iter * 4 làn * 2 FLOP/FMA * 8 lệnh mad
+            public const double FlopsPerThread = Iters * 4.0 * 2 * 8; // iter * 4 làn * 2 FLOP/FMA * 8 lệnh mad
 
             /// <summary>
             /// Buffers are sized for MaxGroups * 256 threads * 4 bytes, which is 16 MiB. Run must
