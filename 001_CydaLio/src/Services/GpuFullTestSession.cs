@@ -545,8 +545,7 @@ public sealed class GpuFullTestSession : IDisposable
         {
             // 1. Dispatch FMA Compute ép 100% tải (Device Write Compute)
             double ms = ctx.RunFmaDispatch(groups, out int compErr);
-            double flopsThisCycle = gflopsPerCycle;
-            double gflops = flopsThisCycle / Math.Max(ms / 1000.0, 1e-6) / 1e9;
+            double gflops = gflopsPerCycle / Math.Max(ms / 1000.0, 1e-6) / 1e9;
             loopCounter++;
 
             // 2. Xen kẽ kiểm tra VRAM (Tuần tra mỗi 4 dispatch để đảm bảo đạt tối đa FMA dispatch rate)
