@@ -526,7 +526,7 @@ public sealed class GpuFullTestSession : IDisposable
         uint groups = ctx.CalibrateFmaGroups(); // Nhóm tối đa đạt Đỉnh FP32 Compute
         // This holds FLOPs per dispatch (same formula as stage 1), not GFLOPS. The division by 1e9
         // happens per cycle below.
-        double gflopsPerCycle = groups * 256.0 * 262144.0;
+        double flopsPerCycle = groups * 256.0 * 262144.0;
 
         UpdateState(card.Index, s =>
         {
@@ -545,7 +545,7 @@ public sealed class GpuFullTestSession : IDisposable
         {
             // 1. Dispatch FMA Compute ép 100% tải (Device Write Compute)
             double ms = ctx.RunFmaDispatch(groups, out int compErr);
-            double gflops = gflopsPerCycle / Math.Max(ms / 1000.0, 1e-6) / 1e9;
+            double gflops = flopsPerCycle / Math.Max(ms / 1000.0, 1e-6) / 1e9;
             loopCounter++;
 
             // 2. Xen kẽ kiểm tra VRAM (Tuần tra mỗi 4 dispatch để đảm bảo đạt tối đa FMA dispatch rate)
