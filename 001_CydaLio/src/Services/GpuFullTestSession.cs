@@ -366,7 +366,7 @@ public sealed class GpuFullTestSession : IDisposable
             // FLOPs per dispatch are counted as groups × 256 threads × 262,144 operations. For
             // example, 1,024 groups gives 68,719,476,736 FLOPs; at 100 ms that is about 687
             // GFLOPS.
-            double currentGflops = (groups * 256.0 * 262144.0) / (ms / 1000.0) / 1e9;
+            double currentGflops = (groups * 256.0 * VramD3DContext.FlopsPerThread) / (ms / 1000.0) / 1e9;
             if (currentGflops > bestGflops) bestGflops = currentGflops;
 
             UpdateState(card.Index, s =>
@@ -526,7 +526,7 @@ public sealed class GpuFullTestSession : IDisposable
         uint groups = ctx.CalibrateFmaGroups(); // Nhóm tối đa đạt Đỉnh FP32 Compute
         // This holds FLOPs per dispatch (same formula as stage 1), not GFLOPS. The division by 1e9
         // happens per cycle below.
-        double flopsPerCycle = groups * 256.0 * 262144.0;
+        double flopsPerCycle = groups * 256.0 * VramD3DContext.FlopsPerThread;
 
         UpdateState(card.Index, s =>
         {
