@@ -138,7 +138,7 @@ void main(uint3 id : SV_DispatchThreadID)
     /// Sized for the largest dispatch: 65535 groups × 256 threads, one int per thread, so
     /// RunFmaDispatch never copies past the end.
     /// </summary>
-    private readonly int[] _fmaOutput = new int[65535 * 256];
+    private readonly int[] _fmaOutput = new int[MaxFmaGroups * 256];
     private int[]? _expectedFmaPattern;
 
     // Vtables
@@ -177,9 +177,9 @@ void main(uint3 id : SV_DispatchThreadID)
 
         // Byte width matches _fmaOutput (65535 × 256 × 4 bytes); the staging copy below must be
         // the same size for CopyResource to succeed.
-        var fmaDesc = new BufferDesc { ByteWidth = 65535u * 256u * 4u, BindFlags = 0x80, MiscFlags = 0x40, StructureByteStride = 4 };
+        var fmaDesc = new BufferDesc { ByteWidth = MaxFmaGroups * 256u * 4u, BindFlags = 0x80, MiscFlags = 0x40, StructureByteStride = 4 };
         Check(Fn<CreateBufferFn>(_dev, 3)(_dev, ref fmaDesc, 0, out _fmaBuf), "CreateBuffer(FMA)");
-        var stagingDesc = new BufferDesc { ByteWidth = 65535u * 256u * 4u, Usage = 3, CPUAccessFlags = 0x20000 };
+        var stagingDesc = new BufferDesc { ByteWidth = MaxFmaGroups * 256u * 4u, Usage = 3, CPUAccessFlags = 0x20000 };
         Check(Fn<CreateBufferFn>(_dev, 3)(_dev, ref stagingDesc, 0, out _fmaStaging), "CreateBuffer(FMA Staging)");
         Check(Fn<CreateUavFn>(_dev, 8)(_dev, _fmaBuf, 0, out _fmaUav), "CreateUAV(FMA)");
 
@@ -369,7 +369,7 @@ void main(uint3 id : SV_DispatchThreadID)
             // groups become 512.
             double mul = Math.Clamp(90.0 / Math.Max(ms, 1.0), 1.5, 8.0);
             // Capped at 65535 because a Dispatch dimension cannot exceed that limit.
-            g = (uint)Math.Min(65535.0, g * mul);
+            g = (uint)Math.Min(MaxFmaGroups, g * mul);
         }
         return g;
     }
