@@ -213,7 +213,7 @@ void main(uint3 id : SV_DispatchThreadID)
     {
         // Each block is 16777216 uints = 64 MB. The write and verify shaders handle 4 uints per
         // thread, so 16384 groups × 256 threads × 4 covers exactly one block.
-        var blockDesc = new BufferDesc { ByteWidth = 16777216 * 4u, BindFlags = 0x80, MiscFlags = 0x40, StructureByteStride = 4 };
+        var blockDesc = new BufferDesc { ByteWidth = GpuFullTestSession.UintsPerBlock * 4u, BindFlags = 0x80, MiscFlags = 0x40, StructureByteStride = 4 };
         var createBuf = Fn<CreateBufferFn>(_dev, 3);
         var createUav = Fn<CreateUavFn>(_dev, 8);
 
@@ -246,7 +246,7 @@ void main(uint3 id : SV_DispatchThreadID)
         _setUavs(_ctx, 0, 2, new[] { _vramUavs[blockIndex], _ctrlUav }, 0);
         // 16384 groups × 256 threads × 4 uints = 16777216 uints, exactly one block; more would
         // write outside the buffer.
-        _dispatch(_ctx, 16384u, 1, 1);
+        _dispatch(_ctx, GpuFullTestSession.VramGroupsPerBlock, 1, 1);
         // Reading the control buffer back waits for the dispatch to finish, so the elapsed time
         // includes GPU work, not only submission.
         ReadControlResult(out _, out _, out _, out _);
@@ -259,7 +259,7 @@ void main(uint3 id : SV_DispatchThreadID)
         var sw = Stopwatch.StartNew();
         _setShader(_ctx, _csVerify, 0, 0);
         _setUavs(_ctx, 0, 2, new[] { _vramUavs[blockIndex], _ctrlUav }, 0);
-        _dispatch(_ctx, 16384u, 1, 1);
+        _dispatch(_ctx, GpuFullTestSession.VramGroupsPerBlock, 1, 1);
         ReadControlResult(out errCount, out firstBadOffset, out expectedVal, out actualVal);
         return sw.Elapsed.TotalMilliseconds;
     }
@@ -279,7 +279,7 @@ void main(uint3 id : SV_DispatchThreadID)
         {
             onBlock(i);
             _setUavs(_ctx, 0, 2, new[] { _vramUavs[i], _ctrlUav }, 0);
-            _dispatch(_ctx, 16384u, 1, 1); // 64MB transaction
+            _dispatch(_ctx, GpuFullTestSession.VramGroupsPerBlock, 1, 1); // 64MB transaction
         }
         // One readback at the end waits for all queued dispatches; timing therefore spans the
         // whole burst. Example: 4 blocks × 64 MB in 0.5 s gives about 0.54 GB/s.
@@ -303,7 +303,7 @@ void main(uint3 id : SV_DispatchThreadID)
         {
             onBlock(i);
             _setUavs(_ctx, 0, 2, new[] { _vramUavs[i], _ctrlUav }, 0);
-            _dispatch(_ctx, 16384u, 1, 1); // 64MB transaction
+            _dispatch(_ctx, GpuFullTestSession.VramGroupsPerBlock, 1, 1); // 64MB transaction
         }
         // The error counter is reset only by SetControlParams, so totalErrors sums mismatches
         // across every block in the burst.
