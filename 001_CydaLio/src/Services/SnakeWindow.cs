@@ -178,13 +178,13 @@ namespace CydaLio.Services
             }
 
             var head = body[0] + dir;
-            // willGrow is true when grow is 0, meaning the tail will be removed this step, so the
+            // tailLeaves is true when grow is 0, meaning the tail will be removed this step, so the
             // loop below skips the last body cell and the head may move into the cell the tail is
             // leaving. When the snake is still growing, the tail stays put and counts as a
             // collision.
-            bool willGrow = grow == 0;
+            bool tailLeaves = grow == 0;
             // đuôi sẽ rời đi, nên ô cuối cùng vẫn đi vào được (trừ khi đang lớn)
-            for (int i = 0; i < body.Count - (willGrow ? 1 : 0); i++)
+            for (int i = 0; i < body.Count - (tailLeaves ? 1 : 0); i++)
                 if (body[i] == head) { Die(); return; }
             if (!Inside(head)) { Die(); return; }
 
