@@ -842,8 +842,8 @@ public sealed class PerfStabilityRunner
                 {
                     // The wait after each dispatch is dispatch × (1 − frac) / frac, limited to
                     // 1–180 ms. Example: a 10 ms dispatch at 50% waits 10 ms.
-                    int duty = (int)Math.Clamp(dispatchMs * (1.0 - targetFrac) / targetFrac, 1, 180);
-                    ct.WaitHandle.WaitOne(duty);
+                    int waitMs = (int)Math.Clamp(dispatchMs * (1.0 - targetFrac) / targetFrac, 1, 180);
+                    ct.WaitHandle.WaitOne(waitMs);
                 }
             }
         }, CancellationToken.None);
