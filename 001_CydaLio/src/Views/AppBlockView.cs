@@ -104,13 +104,12 @@ public partial class AppBlockView : UserControl
         Grid.SetColumn(remove, 3);
         grid.Children.Add(remove);
 
-        var row = new System.Windows.Controls.Border
+        return new System.Windows.Controls.Border
         {
             BorderThickness = new Thickness(0, 0, 0, 1),
             BorderBrush = (System.Windows.Media.Brush)FindResource("CardStrokeColorDefaultBrush"),
             Child = grid,
         };
-        return row;
     }
 
     private void UpdateButtons()
