@@ -49,8 +49,7 @@ namespace CydaLio.Views
             var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
             row.Children.Add(go);
             row.Children.Add(cancel);
-            var panel = new StackPanel { Margin = new Thickness(18), Children = { _msg, row } };
-            Content = panel;
+            Content = new StackPanel { Margin = new Thickness(18), Children = { _msg, row } };
             Show1();
             _timer.Tick += (_, _) =>
             {
