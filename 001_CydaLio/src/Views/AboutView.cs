@@ -91,8 +91,7 @@ public sealed class AboutView : UserControl
         // The page content is built once, in the constructor; the scroller is what makes the long
         // terms section reachable when the window is shorter than the stacked cards, and the
         // vertical bar only appears when the content overflows.
-        var scroller = new Wpf.Ui.Controls.DynamicScrollViewer { Content = root, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
-        Content = scroller;
+        Content = new Wpf.Ui.Controls.DynamicScrollViewer { Content = root, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
     }
 
     /// <summary>
