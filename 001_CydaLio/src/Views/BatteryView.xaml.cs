@@ -136,15 +136,14 @@ public partial class BatteryView : System.Windows.Controls.UserControl
             ("Công suất pin", double.IsNaN(rate) ? "—" : rate >= 0 ? $"+{rate:0.0} W (nạp vào)" : $"{rate:0.0} W (xả ra)", (System.Windows.Media.Brush)null),
             ("Cục sạc đang cấp", ChargerEstimate(b, rate), ConsoleUi.Warn)));
 
-        var note = new System.Windows.Controls.TextBlock
+        DetailsHost.Children.Add(new System.Windows.Controls.TextBlock
         {
             Text = "Windows không cho biết công suất ghi trên cục sạc (65 W, 90 W...). CydaLio ước tính công suất cục sạc đang cấp = công suất nạp vào pin + mức máy tiêu thụ đo được lúc rút sạc gần nhất.",
             Style = (Style)FindResource("TiConsoleKey"),
             TextWrapping = TextWrapping.Wrap,
             FontSize = 12,
             Margin = new System.Windows.Thickness(0, -12, 24, 24)
-        };
-        DetailsHost.Children.Add(note);
+        });
     }
 
     private string ChargerEstimate(BatteryReading b, double rate)
