@@ -131,9 +131,9 @@ public partial class BatteryView : System.Windows.Controls.UserControl
             ("Nhiệt độ pin", double.IsNaN(b.TempC) ? "Pin không báo" : $"{b.TempC:0.0} °C")));
 
         DetailsHost.Children.Add(ConsoleUi.Section("Nguồn điện",
-            ("Trạng thái", b.Charging ? "Cắm sạc, đang sạc" : b.PowerOnline ? "Cắm sạc, không sạc (pin đầy hoặc bị giới hạn)" : "Rút sạc, chạy bằng pin", (System.Windows.Media.Brush)null),
-            ("Điện áp pin", double.IsNaN(b.VoltageV) ? "—" : $"{b.VoltageV:0.00} V", (System.Windows.Media.Brush)null),
-            ("Công suất pin", double.IsNaN(rate) ? "—" : rate >= 0 ? $"+{rate:0.0} W (nạp vào)" : $"{rate:0.0} W (xả ra)", (System.Windows.Media.Brush)null),
+            ("Trạng thái", b.Charging ? "Cắm sạc, đang sạc" : b.PowerOnline ? "Cắm sạc, không sạc (pin đầy hoặc bị giới hạn)" : "Rút sạc, chạy bằng pin", null),
+            ("Điện áp pin", double.IsNaN(b.VoltageV) ? "—" : $"{b.VoltageV:0.00} V", null),
+            ("Công suất pin", double.IsNaN(rate) ? "—" : rate >= 0 ? $"+{rate:0.0} W (nạp vào)" : $"{rate:0.0} W (xả ra)", null),
             ("Cục sạc đang cấp", ChargerEstimate(b, rate), ConsoleUi.Warn)));
 
         DetailsHost.Children.Add(new System.Windows.Controls.TextBlock
