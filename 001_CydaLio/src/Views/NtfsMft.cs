@@ -40,15 +40,15 @@ public static class NtfsMft
         var vd = new byte[96];
         if (!DeviceIoControl(h, FSCTL_GET_NTFS_VOLUME_DATA, IntPtr.Zero, 0, vd, (uint)vd.Length, out _, IntPtr.Zero))
         { err = "ổ không phải NTFS"; return null; }
-        // Offset 44 of the volume data buffer holds bytes per cluster, so bytesPerSector scales
+        // Offset 44 of the volume data buffer holds bytes per cluster, so bytesPerCluster scales
         // cluster numbers to byte positions below.
-        int bytesPerSector = BitConverter.ToInt32(vd, 44), recBytes = BitConverter.ToInt32(vd, 48),
+        int bytesPerCluster = BitConverter.ToInt32(vd, 44), recBytes = BitConverter.ToInt32(vd, 48),
             clusPerRec = BitConverter.ToInt32(vd, 52);
         long mftLcn = BitConverter.ToInt64(vd, 64);
-        if (bytesPerSector <= 0) { err = "thông tin ổ không hợp lệ"; return null; }
+        if (bytesPerCluster <= 0) { err = "thông tin ổ không hợp lệ"; return null; }
         // With no record size given, derive it; a negative count means 2^-n bytes, so -10 gives
         // 1024.
-        if (recBytes <= 0) recBytes = clusPerRec > 0 ? clusPerRec * bytesPerSector : 1 << -clusPerRec;
+        if (recBytes <= 0) recBytes = clusPerRec > 0 ? clusPerRec * bytesPerCluster : 1 << -clusPerRec;
         // Kích thước bản ghi phải là luỹ thừa 2, từ 512B đến 64KB.
         if (recBytes < Sector || recBytes > 65536 || (recBytes & (recBytes - 1)) != 0)
         { err = "kích thước bản ghi MFT không hợp lệ"; return null; }
@@ -58,7 +58,7 @@ public static class NtfsMft
         using var fs = new FileStream(h, FileAccess.Read, 1, false);
         // Đọc bản ghi $MFT (chỉ số 0) để có danh sách đoạn dữ liệu.
         var rec0 = new byte[recBytes];
-        ReadAt(fs, mftLcn * bytesPerSector, rec0, recBytes);
+        ReadAt(fs, mftLcn * bytesPerCluster, rec0, recBytes);
         if (!ApplyFixups(rec0) || !IsRecord(rec0)) { err = "không đọc được bản ghi $MFT"; return null; }
         int dataBase = FindUnnamedData(rec0, out long mftSize);
         // A zero non-resident flag means $DATA is resident and carries no run list.
@@ -82,10 +82,10 @@ public static class NtfsMft
         long doneBytes = 0;
         foreach (var run in runs)
         {
-            long lcn = run[0], len = run[1] * bytesPerSector;
+            long lcn = run[0], len = run[1] * bytesPerCluster;
             // Sparse runs still advance doneBytes so later record numbers stay aligned.
             if (lcn < 0) { doneBytes += len; continue; }
-            long pos = lcn * bytesPerSector;
+            long pos = lcn * bytesPerCluster;
             // A run can reach past the table's real size; bytes beyond it are not parsed.
             long left = Math.Min(len, mftSize - doneBytes);
             while (left > 0)
