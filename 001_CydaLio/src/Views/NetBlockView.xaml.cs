@@ -75,7 +75,7 @@ public partial class NetBlockView
         // True when this row can be acted on. CydaLio rules always can; other rules only while the
         // allow-others box is ticked. Only these rows get a checkbox and enter _rows, so bulk
         // actions never reach view-only rules.
-        var others = rule.Owned || AllowOthers;  // dòng của CydaLio luôn được thao tác
+        var editable = rule.Owned || AllowOthers;  // dòng của CydaLio luôn được thao tác
 
         var grid = new Grid { Margin = new Thickness(16, 10, 16, 10) };
         // The columns are checkbox, name and path (star width), badges, inbound button, toggle and
@@ -86,7 +86,7 @@ public partial class NetBlockView
                 Width = i == 1 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto
             });
 
-        if (others)
+        if (editable)
         {
             var box = new CheckBox { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
             box.Checked += (_, _) => UpdateButtons();
@@ -118,11 +118,11 @@ public partial class NetBlockView
         var badges = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
         if (rule.Outbound) badges.Children.Add(Badge("Chặn ra"));
         if (rule.Inbound) badges.Children.Add(Badge("Chặn vào"));
-        if (!rule.Owned) badges.Children.Add(Badge(others ? "Luật khác" : "Luật khác (chỉ xem)"));
+        if (!rule.Owned) badges.Children.Add(Badge(editable ? "Luật khác" : "Luật khác (chỉ xem)"));
         Grid.SetColumn(badges, 2);
         grid.Children.Add(badges);
 
-        if (others)
+        if (editable)
         {
             if (rule.Owned && !rule.Inbound)
             {
