@@ -194,17 +194,17 @@ public partial class NetBlockView
         // This counts selected rules that are paused, which the button would resume. The next line
         // counts the rest, which it would pause. For example, 2 paused and 3 active gives "Đổi
         // trạng thái đã chọn (5)".
-        var activeCount = chosen.Count(r => r.Paused);
-        var pausedCount = chosen.Count - activeCount;
+        var pausedCount = chosen.Count(r => r.Paused);
+        var activeCount = chosen.Count - pausedCount;
         ToggleSelectedButton.IsEnabled = chosen.Count > 0;
-        if (chosen.Count == 0 || activeCount == 0)
+        if (chosen.Count == 0 || pausedCount == 0)
         {
-            ToggleSelectedButton.Content = chosen.Count == 0 ? "Ngừng chặn đã chọn" : $"Ngừng chặn đã chọn ({pausedCount})";
+            ToggleSelectedButton.Content = chosen.Count == 0 ? "Ngừng chặn đã chọn" : $"Ngừng chặn đã chọn ({activeCount})";
             ToggleSelectedButton.Icon = new Wpf.Ui.Controls.SymbolIcon { Symbol = Wpf.Ui.Controls.SymbolRegular.Pause24 };
         }
-        else if (pausedCount == 0)
+        else if (activeCount == 0)
         {
-            ToggleSelectedButton.Content = $"Chặn đã chọn ({activeCount})";
+            ToggleSelectedButton.Content = $"Chặn đã chọn ({pausedCount})";
             ToggleSelectedButton.Icon = new Wpf.Ui.Controls.SymbolIcon { Symbol = Wpf.Ui.Controls.SymbolRegular.Play24 };
         }
         else
