@@ -163,13 +163,12 @@ public partial class NetBlockView
             grid.Children.Add(removeBtn);
         }
 
-        var row = new Border
+        return new Border
         {
             BorderThickness = new Thickness(0, 0, 0, 1),
             BorderBrush = (Brush)FindResource("CardStrokeColorDefaultBrush"),
             Child = grid
         };
-        return row;
     }
 
     private Border Badge(string text) => new()
