@@ -299,10 +299,9 @@ namespace CydaLio.Views
                 if (LblRamGbHint != null)
                 {
                     // Worked out from free RAM, not total RAM. Example: 16 GB free at 50% gives
-                    // about 8.0 GB. The 0.1 floor keeps the hint from showing 0.0. The name says
-                    // Mb, but the value is in GB.
-                    double targetMb = Math.Max(0.1, ramAvailGb * (ramPct / 100.0));
-                    LblRamGbHint.Text = $"% (~{targetMb:0.0} GB trống)";
+                    // about 8.0 GB. The 0.1 floor keeps the hint from showing 0.0.
+                    double targetGb = Math.Max(0.1, ramAvailGb * (ramPct / 100.0));
+                    LblRamGbHint.Text = $"% (~{targetGb:0.0} GB trống)";
                 }
             }
 
@@ -398,8 +397,8 @@ namespace CydaLio.Views
                         // Uses the cached free RAM from the last sample, so it matches the value
                         // that ValidateAndRefreshPreview reads directly. Here too the value is in
                         // GB.
-                        double targetMb = Math.Max(0.1, _latestRamAvailGb * (ramPct / 100.0));
-                        LblRamGbHint.Text = $"% (~{targetMb:0.0} GB trống)";
+                        double targetGb = Math.Max(0.1, _latestRamAvailGb * (ramPct / 100.0));
+                        LblRamGbHint.Text = $"% (~{targetGb:0.0} GB trống)";
                     }
                 }
                 StabilityVisual?.UpdatePreviewConfig(_currentConfig, BuildCurrentIdleSnapshot());
