@@ -644,7 +644,7 @@ namespace CydaLio.Views
         {
             if (_isRunning) return;
 
-            var singleConfig = new PerfSegmentResult
+            var singleSegment = new PerfSegmentResult
             {
                 SegmentIndex = 1,
                 Kind = seg.Kind,
@@ -654,11 +654,11 @@ namespace CydaLio.Views
                 StatusNote = "Chờ chạy lại"
             };
 
-            int durationMin = Math.Max(1, (int)Math.Ceiling(singleConfig.PlannedSeconds / 60.0));
+            int durationMin = Math.Max(1, (int)Math.Ceiling(singleSegment.PlannedSeconds / 60.0));
             var rerunConfig = new PerfStabilityConfig
             {
                 Mode = baseConfig.Mode,
-                Segments = new List<PerfSegmentResult> { singleConfig },
+                Segments = new List<PerfSegmentResult> { singleSegment },
                 TotalDurationMinutes = durationMin,
                 RestSeconds = baseConfig.RestSeconds,
                 CpuPercent = baseConfig.CpuPercent,
