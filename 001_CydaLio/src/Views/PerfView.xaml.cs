@@ -913,8 +913,7 @@ namespace CydaLio.Views
                     var miniRerunBtn = new Wpf.Ui.Controls.Button { Content = "Chạy lại đoạn này", Padding = new Thickness(8, 2, 8, 2), FontSize = 11 };
                     // Each button is wired to its own segment and to the config the table was
                     // drawn for.
-                    var currentSegLocal = seg;
-                    miniRerunBtn.Click += (_, _) => RerunSingleSegment_Click(currentSegLocal, config);
+                    miniRerunBtn.Click += (_, _) => RerunSingleSegment_Click(seg, config);
 
                     rerunPanel.Children.Add(miniRerunBtn);
                     System.Windows.Controls.Grid.SetColumn(rerunPanel, 7);
