@@ -966,7 +966,7 @@ namespace CydaLio.Views
             };
             // Numeric cells use the app's number font; FindResource throws if that resource is
             // missing.
-            if (mono) tb.FontFamily = (System.Windows.Media.FontFamily?)(object?)FindResource("TiNumberFont");
+            if (mono) tb.FontFamily = (System.Windows.Media.FontFamily?)FindResource("TiNumberFont");
             System.Windows.Controls.Grid.SetColumn(tb, col);
             g.Children.Add(tb);
         }

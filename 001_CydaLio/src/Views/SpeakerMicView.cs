@@ -215,7 +215,7 @@ public class SpeakerMicView : UserControl
         return canvas;
     }
 
-    private static string KeyText(Key k) => k >= Key.D0 && k <= Key.D9 ? ((int)(k - Key.D0)).ToString() : k.ToString();
+    private static string KeyText(Key k) => k >= Key.D0 && k <= Key.D9 ? (k - Key.D0).ToString() : k.ToString();
 
     private void PressNote(int n)
     {
