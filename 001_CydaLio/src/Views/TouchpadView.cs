@@ -133,7 +133,7 @@ public class TouchpadView : UserControl
         {
             // Any left press on the pad counts as a left click, and a second press within the
             // system double-click time also counts as a double-click.
-            Hit(0);
+            Hit(T_LEFT);
             if (e.ClickCount == 2) Hit(T_DOUBLE);
             drawing = true;
             last = e.GetPosition(pad);
@@ -365,12 +365,12 @@ public class TouchpadView : UserControl
         if (live.Count == 0) frameCount = 0;
         if (fingers > maxFingers) maxFingers = fingers;
 
-        if (fingers >= 2 && counts[T_F2] == 0) Hit(9);
-        if (fingers >= 3 && counts[T_F3] == 0) Hit(10);
-        if (fingers >= 4 && counts[T_F4] == 0) Hit(11);
+        if (fingers >= 2 && counts[T_F2] == 0) Hit(T_F2);
+        if (fingers >= 3 && counts[T_F3] == 0) Hit(T_F3);
+        if (fingers >= 4 && counts[T_F4] == 0) Hit(T_F4);
         // Coverage needs 95%, not every cell, so a few cells at the very edge cannot block the
         // test.
-        if (Coverage() >= 0.95 && counts[T_X8] == 0) Hit(8);
+        if (Coverage() >= 0.95 && counts[T_X8] == 0) Hit(T_X8);
         UpdateInfo();
         pad.InvalidateVisual();
     }
