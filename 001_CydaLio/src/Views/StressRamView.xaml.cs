@@ -281,7 +281,7 @@ public partial class StressRamView : UserControl, IKeepOnThemeChange
         // Estimated minutes: 14 per round, plus the bit-fade wait, plus 15 when SIMD is on. For
         // example, 3 rounds with a 2-minute wait and SIMD gives 42 + 2 + 15 = 59. This is display
         // only and goes into no config field.
-        int totalDurationMins = (rounds * 14) + bitFadeMin + (includeSimd ? 15 : 0);
+        int totalDurationMins = (rounds * RamStressConfig.MinutesPerRound) + bitFadeMin + (includeSimd ? RamStressConfig.SimdMinutes : 0);
 
         if (TxtCalculatedDuration is not null)
             TxtCalculatedDuration.Text = $"{totalDurationMins} phút";
