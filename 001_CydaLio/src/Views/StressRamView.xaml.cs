@@ -74,8 +74,7 @@ public partial class StressRamView : UserControl, IKeepOnThemeChange
             double totalGb = totalPhysRaw / (1024.0 * 1024.0 * 1024.0);
             double availGb = availPhysRaw / (1024.0 * 1024.0 * 1024.0);
 
-            string ramUsageLine = $"Tổng RAM vật lý: {totalGb:0.00} GB  |  Đang dùng: {(totalGb - availGb):0.00} GB ({memoryLoad}%)  |  Khả dụng: {availGb:0.00} GB";
-            SysMemorySummaryText.Text = ramUsageLine;
+            SysMemorySummaryText.Text = $"Tổng RAM vật lý: {totalGb:0.00} GB  |  Đang dùng: {(totalGb - availGb):0.00} GB ({memoryLoad}%)  |  Khả dụng: {availGb:0.00} GB";
 
             var mem = new MemoryModules();
             if (mem.Installed.Count > 0)
