@@ -111,8 +111,7 @@ public class UsbChargeView : UserControl {
             Grid.SetRow(logCard,1); Grid.SetColumn(logCard,0);    // nhật ký chiếm hàng dưới
         }
 
-        var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Content=grid};
-        Content=scroll;
+        Content=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Content=grid};
 
         tChg=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(2000)};
         tChg.Tick+=(s,e)=>ReadCharge();
@@ -159,8 +158,7 @@ public class UsbChargeView : UserControl {
         thumbTpl.VisualTree=bg; grip.SetValue(Control.TemplateProperty,thumbTpl);
         grid.AppendChild(grip);
         border.AppendChild(grid);
-        var tpl=new ControlTemplate(typeof(GridViewColumnHeader)) { VisualTree=border };
-        return tpl;
+        return new ControlTemplate(typeof(GridViewColumnHeader)) { VisualTree=border };
     }
     // Màu chữ đen/xám -> chữ theo theme; các màu trạng thái giữ nguyên
     static Brush TextBrush(Color c){
