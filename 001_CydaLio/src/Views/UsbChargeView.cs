@@ -321,14 +321,14 @@ public class UsbChargeView : UserControl {
         if(bs==null){ SetChg(0,"Không có pin / không đọc được",Muted); for(int i=1;i<chg.Length;i++) SetChg(i,"-",Muted); return; }
         bool online=B(bs,"PowerOnline"), charging=B(bs,"Charging"), discharging=B(bs,"Discharging");
         long chargeRate=L(bs,"ChargeRate"), dischRate=L(bs,"DischargeRate"), volt=L(bs,"Voltage");
-        long remaining=L(Q("root\\wmi","SELECT * FROM BatteryFullChargedCapacity").FirstOrDefault(),"FullChargedCapacity");
+        long fullCapacity=L(Q("root\\wmi","SELECT * FROM BatteryFullChargedCapacity").FirstOrDefault(),"FullChargedCapacity");
         long cur=L(bs,"RemainingCapacity");
 
         SetChg(0, online?"CÓ (đang cắm sạc)":"Không (đang chạy pin)",online?Good:Warn);
-        // Percent is cur over the value read into remaining, rounded and capped at 100. For
+        // Percent is cur over fullCapacity, rounded and capped at 100. For
         // example, 42000 and 50000 give 84. A failed read yields -1 from L, which leads to the
         // Win32_Battery fallback.
-        int pct=remaining>0 && cur>=0 ? (int)Math.Min(100,Math.Round(cur*100.0/remaining)) : -1;
+        int pct=fullCapacity>0 && cur>=0 ? (int)Math.Min(100,Math.Round(cur*100.0/fullCapacity)) : -1;
         if(pct<0){ int e=(int)L(Q("root\\cimv2","SELECT EstimatedChargeRemaining FROM Win32_Battery").FirstOrDefault(),"EstimatedChargeRemaining"); if(e>=0) pct=e; }
         // pct of 95 or more while plugged in counts as full. An unknown pct of -1 on mains without
         // charging is shown as "not charging" in red.
