@@ -647,9 +647,9 @@ internal static class VideoDl
         string f;
         if (q.StartsWith("f:", StringComparison.Ordinal))
         { f = q[2..]; int hash = f.IndexOf('#'); if (hash >= 0) f = f[..hash]; } // chuỗi -f chọn sẵn từ Probe
-        else if (int.TryParse(q, out int trim))
+        else if (int.TryParse(q, out int height))
         {
-            string cap = "[height<=" + trim + "]";
+            string cap = "[height<=" + height + "]";
             // Example for "720":
             // "bv*[height<=720]+ba[...]/bv*[height<=720]+ba/b[height<=720]/bv*+ba/b". The last
             // choice drops the cap, so a video with no stream under the limit still downloads.
@@ -675,7 +675,7 @@ internal static class VideoDl
         if (q.StartsWith("f:", StringComparison.Ordinal))
         { int hash = q.IndexOf('#'); name = hash >= 0 ? q[(hash + 1)..] : "tự chọn"; }
         else if (q == "mp3") name = "MP3";
-        else name = int.TryParse(q, out int trim) ? "≤" + trim + "p" : "tốt nhất";
+        else name = int.TryParse(q, out int height) ? "≤" + height + "p" : "tốt nhất";
         return h264 ? name + " H.264" : name;
     }
 
