@@ -837,14 +837,14 @@ internal static class VideoDl
             int h = int.Parse(parts[0]);
             // Picks the one non-H.264 codec kept for this height: VP9 first, then AV1, then the
             // first other codec found. It is null when only H.264 exists.
-            string best_ = best.ContainsKey(h + "|VP9") ? "VP9"
+            string other = best.ContainsKey(h + "|VP9") ? "VP9"
                          : best.ContainsKey(h + "|AV1") ? "AV1"
                          : best.Keys.Where(x => x.StartsWith(h + "|", StringComparison.Ordinal) && x != h + "|H.264")
                                .Select(x => x.Split('|')[1]).FirstOrDefault();
             // A row is dropped if it is neither H.264 nor the chosen other codec. Rows under 360p
             // are also dropped when the video reaches 360p or more, but a video that is only low
             // resolution keeps them.
-            if ((parts[1] != "H.264" && parts[1] != best_) || (h < 360 && topH >= 360))
+            if ((parts[1] != "H.264" && parts[1] != other) || (h < 360 && topH >= 360))
                 best.Remove(lb);
         }
 
@@ -888,9 +888,9 @@ internal static class VideoDl
         // Tallest first. Within the same height the order is H.264, VP9, AV1, then others, by the
         // codec name in the label.
         list.Sort((a, b) => a.Height != b.Height ? b.Height.CompareTo(a.Height) : CodecRank(a.Label).CompareTo(CodecRank(b.Label)));
-        double best0 = prefAudio != null ? Est((JsonElement)prefAudio) : 0;
+        double audioSize = prefAudio != null ? Est((JsonElement)prefAudio) : 0;
         // The MP3 row always comes last with height 0, sized by the best audio stream.
-        list.Add(new VideoFmt { Height = 0, Label = "Chỉ âm thanh (MP3)" + (best0 > 0 ? " · ~" + DlEngine.Fmt((long)best0) : ""), Quality = "mp3" });
+        list.Add(new VideoFmt { Height = 0, Label = "Chỉ âm thanh (MP3)" + (audioSize > 0 ? " · ~" + DlEngine.Fmt((long)audioSize) : ""), Quality = "mp3" });
         return list;
     }
 
