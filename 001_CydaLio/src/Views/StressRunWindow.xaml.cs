@@ -427,12 +427,12 @@ public partial class StressRunWindow : FluentWindow
                 vb.TextAlignment = textAlign;
             }
 
-            var hexColor = rows[i].Color;
-            if (hexColor is not null)
+            var brush = rows[i].Color;
+            if (brush is not null)
             {
-                if (vb.Foreground != hexColor)
+                if (vb.Foreground != brush)
                 {
-                    vb.Foreground = hexColor;
+                    vb.Foreground = brush;
                 }
             }
             else
