@@ -73,10 +73,10 @@ namespace CydaLio.Views
 
             for (int i = 0; i < count; i++)
             {
-                int rrow = i / cols_;
-                int ccol = i % cols_;
+                int row = i / cols_;
+                int col = i % cols_;
 
-                var rect = new Rect(ccol * (cellW_ + gap), rrow * (cellH_ + gap), cellW_, cellH_);
+                var rect = new Rect(col * (cellW_ + gap), row * (cellH_ + gap), cellW_, cellH_);
                 
                 // Any state not listed falls back to the unallocated colour.
                 Brush b = _states[i] switch
