@@ -24,8 +24,7 @@ public sealed class DiskInfo
         {
             // Example: Bus "NVMe" with IsSsd true gives "NVMe SSD". Bus "" with IsSsd null gives
             // "".
-            var g = string.Join(" ", new[] { Bus, IsSsd == true ? "SSD" : IsSsd == false ? "HDD" : "" }.Where(s => s.Length > 0));
-            return g;
+            return string.Join(" ", new[] { Bus, IsSsd == true ? "SSD" : IsSsd == false ? "HDD" : "" }.Where(s => s.Length > 0));
         }
     }
     public double UsedGb => TotalGb - FreeGb;
