@@ -358,8 +358,7 @@ public static class HardwareDetails
         if (mods.TotalSlots > 0) r.Add("Khe đã gắn", $"{mods.Installed.Count}/{mods.TotalSlots}");
         if (mods.MaxCapacityGb >= 1) r.Add("Hỗ trợ tối đa (theo BIOS)", $"{mods.MaxCapacityGb:0} GB");
 
-        string ch = ChannelMode(mods.Installed);
-        r.Add("Chế độ kênh", ch);
+        r.Add("Chế độ kênh", ChannelMode(mods.Installed));
 
         int n = 0;
         foreach (MemoryModule m in mods.Installed)
