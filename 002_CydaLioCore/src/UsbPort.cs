@@ -94,17 +94,17 @@ namespace CydaLio.Core
                 }
                 // IOCTL_CONN_INFO_EX — byte 23 là tốc độ hiện tại (0 = Low, 1 = Full, 2 = High, 3 = Super).
                 var v1 = new byte[512]; BitConverter.GetBytes(reg0).CopyTo(v1, 0);
-                int port = -1;
+                int speed = -1;
                 if (DeviceIoControl(h, IOCTL_CONN_INFO_EX, v1, v1.Length, v1, v1.Length, out ret, 0)
-                    && ret >= 24) port = v1[23];
+                    && ret >= 24) speed = v1[23];
                 // Chuỗi tốc độ.
                 if (v2ok && (v2Flags & 4) != 0) r.Speed = "USB 3.x • 10 Gbps trở lên";
-                else if (v2ok && (v2Flags & 1) != 0 || port == 3) r.Speed = "USB 3.x • 5 Gbps";
-                else if (port == 2) r.Speed = "USB 2.0 • 480 Mbps";
-                else if (port == 1) r.Speed = "USB 1.1 • 12 Mbps";
-                else if (port == 0) r.Speed = "USB 1.0 • 1.5 Mbps";
+                else if (v2ok && (v2Flags & 1) != 0 || speed == 3) r.Speed = "USB 3.x • 5 Gbps";
+                else if (speed == 2) r.Speed = "USB 2.0 • 480 Mbps";
+                else if (speed == 1) r.Speed = "USB 1.1 • 12 Mbps";
+                else if (speed == 0) r.Speed = "USB 1.0 • 1.5 Mbps";
                 // Thiết bị đang chạy USB 2 trở xuống trong khi chưa đạt tốc độ USB 3.
-                if (v2ok && (v2Flags & 2) != 0 && (port == 2 || port == 1) && (v2Flags & 1) == 0)
+                if (v2ok && (v2Flags & 2) != 0 && (speed == 2 || speed == 1) && (v2Flags & 1) == 0)
                 {
                     r.Slow = true;
                     r.Speed += ssCapable ? "  ⚠ thiết bị USB 3 chỉ chạy USB 2 (kiểm tra cổng / cáp)" : "  (cổng này chỉ là USB 2)";
