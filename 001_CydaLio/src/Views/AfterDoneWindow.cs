@@ -50,7 +50,7 @@ namespace CydaLio.Views
             row.Children.Add(go);
             row.Children.Add(cancel);
             Content = new StackPanel { Margin = new Thickness(18), Children = { _msg, row } };
-            Show1();
+            ShowCountdown();
             _timer.Tick += (_, _) =>
             {
                 if (--_left <= 0)
@@ -59,7 +59,7 @@ namespace CydaLio.Views
                 }
                 else
                 {
-                    Show1();
+                    ShowCountdown();
                 }
             };
             go.Click += (_, _) => Run();
@@ -72,7 +72,7 @@ namespace CydaLio.Views
             Loaded += (_, _) => { _timer.Start(); Activate(); };
         }
 
-        void Show1()
+        void ShowCountdown()
         {
             _msg.Text = "Đã tải xong tất cả."
                 + "\nMáy sẽ " + Verb + " sau " + _left + " giây.";
