@@ -32,7 +32,7 @@ public static partial class DiskSmartReader
     // Miniport passthrough dành cho driver RAID Intel.
     private const uint IoctlScsiMiniport = 0x0004D008;
     private const uint IoctlScsiGetAddress = 0x00041018;
-    private const uint IntelNvmSignature = 0xF0002808;
+    private const uint IntelNvmControlCode = 0xF0002808;
 
     public static DiskSmart Read(int number, string bus)
     {
@@ -268,7 +268,7 @@ public static partial class DiskSmartReader
         WriteU32(buf, 0, 28);                  // SRB_IO_CONTROL.HeaderLength
         Encoding.ASCII.GetBytes("IntelNvm").CopyTo(buf, 4);  // SRB_IO_CONTROL.Signature
         WriteU32(buf, 12, 10);                 // Timeout
-        WriteU32(buf, 16, -268425208);         // ControlCode = 0xF0002808
+        WriteU32(buf, 16, unchecked((int)IntelNvmControlCode)); // SRB_IO_CONTROL.ControlCode
         // The offsets inside this buffer are fixed: data at 164, completion dword at 108, and a
         // length of 4232 = 4260 − 28 after the header. The data length field is 4096, so dataLen
         // must not exceed it.
